@@ -220,7 +220,7 @@ namespace BudgetManageLib
                     sb.Append(dt.Rows[i]["SubjectCode"]).Append("∝");
                     sb.Append(dt.Rows[i]["SubjectCodeName"]).Append("∝");
                     //预算数
-                    if (detailType == BudgetManageGlobal.BudgetDetailType.Pre || detailType == BudgetManageGlobal.BudgetDetailType.All)
+                    if (detailType == BudgetManageGlobal.BudgetDetailType.PreMoney || detailType == BudgetManageGlobal.BudgetDetailType.All)
                     {
                         sb.Append(dt.Rows[i]["M1MoneyPre"]).Append("∝");
                         sb.Append(dt.Rows[i]["M2MoneyPre"]).Append("∝");

@@ -5,7 +5,7 @@ using COSystemLib.Base;
 using COSystemLib.CAB;
 using COSystemLib.Report;
 using COSystemLib.BPMWorkFlow;
-using BudgetManageGlobal;
+using static BudgetManageLib.BudgetManageGlobal;
 
 namespace BudgetManageLib
 {

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Text;
-using BudgetManageGlobal;
+using static BudgetManageLib.BudgetManageGlobal;
 using BudgetManageLib;
 using COSystemLib.Ado;
 using COSystemLib.Base;

@@ -997,13 +997,13 @@ namespace BudgetManageLib
 
         public static string GetCanNotAdjustLowerMessage(int month, BudgetDetailDTO budgetDetailDto)
         {
-            decimal monthPreMoney = BudgetDetail.GetMonthPreMoney(month, budgetDetailDto);
+            decimal monthPreMoney = BudgetDetail.GetMonthPreMoney(month, budgetDetailDto, false);
             string msg = "科目:" + budgetDetailDto.SubjectCode + "实际调整金额大于可调整金额。\n调整前预算金额：" + monthPreMoney
                         + "，浮动比例：" + budgetDetailDto.UfidaSubjectInfo.ReportSlidingPercent + "%";
             if (BudgetDetail.NeedApplyFirst.Value == true)
             {
-                decimal applyedMoney = BudgetDetail.GetMonthApplyedMoney(month, budgetDetailDto);
-                decimal applyFreezeMoney = BudgetDetail.GetMonthApplyFreezeMoney(month, budgetDetailDto);
+                decimal applyedMoney = BudgetDetail.GetMonthApplyedMoney(month, budgetDetailDto, false);
+                decimal applyFreezeMoney = BudgetDetail.GetMonthApplyFreezeMoney(month, budgetDetailDto, false);
                 msg = msg + "，已申请/正在申请金额:" + (applyedMoney + applyFreezeMoney) +
                   "。\n该科目最大可调低金额：\n预算-(已申请+申请冻结)/(1+可浮动比例)\n"
                   + monthPreMoney + "-(" + applyedMoney +"+"+ applyFreezeMoney + ")/(1+" +
@@ -1012,8 +1012,8 @@ namespace BudgetManageLib
             }
             else
             {
-                decimal realMoney = BudgetDetail.GetMonthRealMoney(month, budgetDetailDto);
-                decimal reportFreeze = BudgetDetail.GetMonthReportFreezeMoney(month, budgetDetailDto);
+                decimal realMoney = BudgetDetail.GetMonthRealMoney(month, budgetDetailDto, false);
+                decimal reportFreeze = BudgetDetail.GetMonthReportFreezeMoney(month, budgetDetailDto, false);
                 msg = msg + "，已报销/正在报销金额:" + (realMoney + reportFreeze) +
                     "。\n该科目最大可调低金额：\n预算-(已报销+报销冻结)/(1+可浮动比例)\n"
                     + monthPreMoney + "-(" + realMoney + "+" + reportFreeze + ")/(1+" +

@@ -816,7 +816,7 @@ namespace BudgetManageLib
                                     if (int.TryParse(sPid, out pid))
                                     {
                                         decimal canReportMoney = new decimal(0);
-                                        if (obj.ReportType == (int)BudgetManageGlobal.BudgetManagementType.ReportingFundsApply && obj.BudgetExpenseReportDetailList.Count > 0)
+                                        if (obj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && obj.BudgetExpenseReportDetailList.Count > 0)
                                         {
                                             canReportMoney = BudgetDetail.GetCanReportMoneyByApply(pid, budgetdetail,false);
                                         }

@@ -25,6 +25,11 @@ namespace BudgetManageLib
             支票=2,
             网银=3
         }
+
+        public enum BudgetExpenseReportType
+        {
+            采购招待费报销 = 6 //按月度采购计划报销
+        }
         #endregion
     }
 }
