@@ -46,7 +46,7 @@ Example [--db FILE] [--user ID] [--step ID] [--action NAME] CLASS[:TASKID] METHO
         }
 
         /// <summary>A new database file from the platform's tables (stubs/) and the module's (db/).</summary>
-        static int Init()
+        public static int Init()
         {
             string file = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = DataSource.ConnectionString }["Data Source"].ToString();
             if (File.Exists(file)) File.Delete(file);
@@ -109,6 +109,12 @@ Example [--db FILE] [--user ID] [--step ID] [--action NAME] CLASS[:TASKID] METHO
             catch (TargetInvocationException ex) when (ex.InnerException is NSBPMException)
             {
                 Console.WriteLine(ex.InnerException.Message);
+                return 1;
+            }
+            catch (Exception ex)
+            {
+                Exception inner = ex is TargetInvocationException ? ex.InnerException : ex;
+                Console.WriteLine(inner.GetType().Name + ": " + inner.Message);
                 return 1;
             }
         }

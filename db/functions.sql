@@ -1,0 +1,59 @@
+-- BudgetManageLib: the user functions the module's SQL calls (dbo.Get_StrArrayStrOfIndex, dbo.f_splitstr), T-SQL for SQL Server.
+-- The @index-th (1-based) piece of @str split at @split; null when there are fewer pieces. len(x + 'x') - 1 counts trailing blanks.
+create function dbo.Get_StrArrayStrOfIndex(@str nvarchar(max), @split nvarchar(100), @index int)
+returns nvarchar(4000)
+as
+begin
+    declare @splitLen int
+    declare @start int
+    declare @pos int
+    declare @n int
+    if @str is null or @split is null or @index is null or @index < 1 return null
+    set @splitLen = len(@split + 'x') - 1
+    if @splitLen = 0
+    begin
+        if @index = 1 return @str
+        return null
+    end
+    set @start = 1
+    set @n = 1
+    set @pos = charindex(@split, @str)
+    while @n < @index
+    begin
+        if @pos = 0 return null
+        set @start = @pos + @splitLen
+        set @pos = charindex(@split, @str, @start)
+        set @n = @n + 1
+    end
+    if @pos = 0 set @pos = len(@str + 'x')
+    return substring(@str, @start, @pos - @start)
+end
+GO
+-- The pieces of @str split at @split, one row each, trimmed; an empty piece after a final separator is left out.
+create function dbo.f_splitstr(@str nvarchar(max), @split nvarchar(100))
+returns @t table (F1 nvarchar(4000))
+as
+begin
+    declare @splitLen int
+    declare @start int
+    declare @pos int
+    if @str is null or @split is null return
+    set @splitLen = len(@split + 'x') - 1
+    if @splitLen = 0
+    begin
+        insert into @t (F1) values (ltrim(rtrim(@str)))
+        return
+    end
+    set @start = 1
+    set @pos = charindex(@split, @str)
+    while @pos > 0
+    begin
+        insert into @t (F1) values (ltrim(rtrim(substring(@str, @start, @pos - @start))))
+        set @start = @pos + @splitLen
+        set @pos = charindex(@split, @str, @start)
+    end
+    if @start < len(@str + 'x')
+        insert into @t (F1) values (ltrim(rtrim(substring(@str, @start, len(@str + 'x') - @start))))
+    return
+end
+GO

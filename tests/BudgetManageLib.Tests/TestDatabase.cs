@@ -1,0 +1,62 @@
+using System;
+using System.Data;
+using System.IO;
+using COSystemLib;
+using COSystemLib.Base;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BudgetManageLib.Tests
+{
+    /// <summary>A fresh database built by the start's init from db/ and stubs/, with user 1 signed in.</summary>
+    public class TestDatabase : IDisposable
+    {
+        static string template;
+        readonly string file;
+
+        public TestDatabase()
+        {
+            if (template == null)
+            {
+                template = Path.Combine(Path.GetTempPath(), "budget-template-" + Guid.NewGuid().ToString("N") + ".db");
+                DataSource.ConnectionString = "Data Source=" + template;
+                Assert.Equal(0, Example.Program.Init());
+            }
+            file = Path.Combine(Path.GetTempPath(), "budget-test-" + Guid.NewGuid().ToString("N") + ".db");
+            File.Copy(template, file);
+            DataSource.ConnectionString = "Data Source=" + file;
+            BudgetDetail.NeedApplyFirst = null;
+            BudgetDetail.IsCanReportQuarter = null;
+            BudgetDetail.subjectPreControl = "";
+            Sql("insert into System_Users(UserID, Account, UserName) values(1, 'admin', '管理员')");
+            Example.Program.SignIn("1");
+        }
+
+        /// <summary>Runs T-SQL that loads the rows a test needs.</summary>
+        public void Sql(string tsql)
+        {
+            ReturnCode rc = DataSource.Execute(tsql);
+            Assert.True(rc.Code == 100, rc.Message);
+        }
+
+        public DataTable Rows(string query)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = DataSource.Query(query, null, dt);
+            Assert.True(rc.Code == 100, rc.Message);
+            return dt;
+        }
+
+        public object Value(string query)
+        {
+            DataTable dt = Rows(query);
+            return dt.Rows.Count == 0 ? null : dt.Rows[0][0];
+        }
+
+        public void Dispose()
+        {
+            File.Delete(file);
+        }
+    }
+}
