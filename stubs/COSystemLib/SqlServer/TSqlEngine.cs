@@ -36,9 +36,11 @@ namespace COSystemLib.SqlServer
         [ThreadStatic] static TSqlEngine current;
         [ThreadStatic] static Exception functionError;
         static readonly Dictionary<string, TSqlFragment> parsed = new Dictionary<string, TSqlFragment>();
+        static readonly Dictionary<string, Dictionary<string, SqlType>> schemas = new Dictionary<string, Dictionary<string, SqlType>>();
         static bool registered;
 
         readonly SqliteConnection connection;
+        readonly string file;
         readonly TSqlEngine outer;
         int tranCount;
         int tempCount;
@@ -59,6 +61,7 @@ namespace COSystemLib.SqlServer
                     registered = true;
                 }
             }
+            file = databaseFile;
             connection = new SqliteConnection("Data Source=" + databaseFile);
             connection.Open();
             using (SqliteCommand cmd = connection.CreateCommand())
@@ -554,29 +557,41 @@ namespace COSystemLib.SqlServer
         {
             if (columnTypes == null)
             {
-                columnTypes = new Dictionary<string, SqlType>(StringComparer.OrdinalIgnoreCase);
-                HashSet<string> ambiguous = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (string master in new[] { "sqlite_master", "sqlite_temp_master" })
+                bool temp = QueryRaw("SELECT name FROM sqlite_temp_master WHERE type='table'", null, false).Rows.Count > 0;
+                string key = file + "|" + QueryRaw("PRAGMA schema_version", null, false).Rows[0][0];
+                lock (schemas)
                 {
-                    DataTable tables = QueryRaw("SELECT name FROM " + master + " WHERE type='table'", null, false);
-                    foreach (DataRow table in tables.Rows)
-                    {
-                        DataTable info = QueryRaw("PRAGMA " + (master == "sqlite_temp_master" ? "temp." : "main.") + "table_info(" + TSqlTranslator.Quote((string)table[0]) + ")", null, false);
-                        foreach (DataRow column in info.Rows)
-                        {
-                            SqlType type = SqlType.FromSqlite(column["type"] as string);
-                            string key = (string)column["name"];
-                            SqlType known;
-                            if (type == null) continue;
-                            if (columnTypes.TryGetValue(key, out known) && known.ClrType != type.ClrType) ambiguous.Add(key);
-                            else columnTypes[key] = type;
-                        }
-                    }
+                    if (temp || !schemas.TryGetValue(key, out columnTypes)) columnTypes = ReadColumnTypes(temp);
+                    if (!temp) schemas[key] = columnTypes;
                 }
-                foreach (string key in ambiguous) columnTypes.Remove(key);
             }
             SqlType result;
             return columnTypes.TryGetValue(name, out result) ? result : null;
+        }
+
+        Dictionary<string, SqlType> ReadColumnTypes(bool temp)
+        {
+            Dictionary<string, SqlType> types = new Dictionary<string, SqlType>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> ambiguous = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string master in temp ? new[] { "sqlite_master", "sqlite_temp_master" } : new[] { "sqlite_master" })
+            {
+                DataTable tables = QueryRaw("SELECT name FROM " + master + " WHERE type='table'", null, false);
+                foreach (DataRow table in tables.Rows)
+                {
+                    DataTable info = QueryRaw("PRAGMA " + (master == "sqlite_temp_master" ? "temp." : "main.") + "table_info(" + TSqlTranslator.Quote((string)table[0]) + ")", null, false);
+                    foreach (DataRow column in info.Rows)
+                    {
+                        SqlType type = SqlType.FromSqlite(column["type"] as string);
+                        string key = (string)column["name"];
+                        SqlType known;
+                        if (type == null) continue;
+                        if (types.TryGetValue(key, out known) && known.ClrType != type.ClrType) ambiguous.Add(key);
+                        else types[key] = type;
+                    }
+                }
+            }
+            foreach (string key in ambiguous) types.Remove(key);
+            return types;
         }
 
         // ---------------------------------------------------------------- evaluation
