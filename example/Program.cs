@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -66,9 +67,13 @@ Example [--db FILE] [--user ID] [--step ID] [--action NAME] CLASS[:TASKID] METHO
             return rc.Code == 100 ? 0 : 1;
         }
 
-        /// <summary>The web request of the signed-in user: a Session with UserID, UserName and Account from System_Users.</summary>
+        /// <summary>
+        /// The web request of the signed-in user: a Session with UserID, UserName and Account from System_Users,
+        /// under the platform's culture (zh-CN), in which the module writes numbers into its SQL.
+        /// </summary>
         public static void SignIn(string userID)
         {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("zh-CN");
             HttpContext context = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
             SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("example", new SessionStateItemCollection(),
                 new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseUri, SessionStateMode.InProc, false));
