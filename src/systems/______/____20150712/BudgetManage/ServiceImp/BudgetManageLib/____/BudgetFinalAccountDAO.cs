@@ -148,7 +148,7 @@ namespace BudgetManageLib
                                 "select  @FinalAccountMonth =  FinalAccountMonth from " + DbName + "..Budget_FinalAccount where ID = @FinalAccountID \r\n\r\n" +
                                   "insert into " + DbName + "..Budget_FinalAccountDetail(FinalAccountID,BudgetPlanID,BudgetTitle,FinalAccountMonth,DepartmentID,NSDepartmentID,DepartmentName,OpUserId,OpUserName)  \r\n" +
                                   "select @FinalAccountID, TaskID,BudgetTitle,@FinalAccountMonth,DepartmentID, \r\n" +
-                                  "substring(DepartmentID,12,charindex('-',DepartmentID) -12),DepartmentName,\r\n" +
+                                  "substring(DepartmentID,13,charindex('-',DepartmentID) -13),DepartmentName,\r\n" +
                                 "@OpUserId,@OpUserName \r\n" +
                                   "from " + DbName + "..Budget_BudgetPlan   \r\n" +
                                  "where TaskID in (" + BudgetPlanIDList + ") and TaskID not in (select BudgetPlanID from " + DbName + "..Budget_FinalAccountDetail where FinalAccountID = @FinalAccountID ) \r\n" +
