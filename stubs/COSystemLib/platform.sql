@@ -83,11 +83,13 @@ create table CRM_OperatorHouse (
     OperatorCode bigint
 )
 GO
+-- DataServerID: the ParamValueID of the precinct's data server (System_ParamValue 90100585); null: this server
 create table CRM_HouseInfo (
     ID int primary key,
     HouseName nvarchar(200),
     DepartmentID int,
-    ResKind int
+    ResKind int,
+    DataServerID varchar(20)
 )
 GO
 create function dbo.Fn_System_UserDepartmentRight_GetDepartmentID(@UserID bigint)
