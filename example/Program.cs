@@ -155,8 +155,8 @@ Example [--db FILE] [--user ID] [--step ID] [--action NAME] CLASS[:TASKID] METHO
                 foreach (object item in (IEnumerable)result) Print(item);
                 return;
             }
-            Console.WriteLine(string.Join("; ", result.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && p.PropertyType.IsValueType || p.PropertyType == typeof(string))
-                .Select(p => p.Name + "=" + Value(p, result))));
+            Console.WriteLine(string.Join("; ", result.GetType().GetFields().Select(f => f.Name + "=" + f.GetValue(result)).Concat(result.GetType().GetProperties()
+                .Where(p => p.GetIndexParameters().Length == 0 && (p.PropertyType.IsValueType || p.PropertyType == typeof(string))).Select(p => p.Name + "=" + Value(p, result)))));
         }
 
         static object Value(PropertyInfo property, object item)
