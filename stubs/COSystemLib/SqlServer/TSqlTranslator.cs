@@ -80,8 +80,8 @@ namespace COSystemLib.SqlServer
                 if (star != null) elements.Add(star.Qualifier == null ? "*" : Quote(star.Qualifier.Identifiers.Last().Value) + ".*");
                 else if (set != null) elements.Add(Expression(set.Expression) + " AS " + Quote("v" + i));
                 else if (scalar.ColumnName != null) elements.Add(Expression(scalar.Expression) + " AS " + Quote(scalar.ColumnName.Value));
-                else if (scalar.Expression is ColumnReferenceExpression && ((ColumnReferenceExpression)scalar.Expression).ColumnType == ColumnType.Regular)
-                    elements.Add(Expression(scalar.Expression) + " AS " + Quote(((ColumnReferenceExpression)scalar.Expression).MultiPartIdentifier.Identifiers.Last().Value));
+                else if (Bare(scalar.Expression) is ColumnReferenceExpression && ((ColumnReferenceExpression)Bare(scalar.Expression)).ColumnType == ColumnType.Regular)
+                    elements.Add(Expression(scalar.Expression) + " AS " + Quote(((ColumnReferenceExpression)Bare(scalar.Expression)).MultiPartIdentifier.Identifiers.Last().Value));
                 else elements.Add(Expression(scalar.Expression) + " AS " + Quote("Column" + (++unnamed)));
             }
             sb.Append(string.Join(", ", elements));
@@ -92,6 +92,13 @@ namespace COSystemLib.SqlServer
             if (spec.HavingClause != null) sb.Append(" HAVING ").Append(Boolean(spec.HavingClause.SearchCondition));
             sb.Append(OrderAndLimit(query, spec.TopRowFilter, false));
             return sb.ToString();
+        }
+
+        /// <summary>A column in parentheses, as in distinct(t.State), keeps the column's name.</summary>
+        static ScalarExpression Bare(ScalarExpression e)
+        {
+            while (e is ParenthesisExpression) e = ((ParenthesisExpression)e).Expression;
+            return e;
         }
 
         string Member(QueryExpression query)
