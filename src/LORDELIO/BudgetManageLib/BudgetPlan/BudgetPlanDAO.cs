@@ -53,7 +53,7 @@ namespace BudgetManageLib
         {
             string subStatment = "select a.* from " + DbName + "..Budget_BudgetPlan a WITH(NOLOCK), " + DbName + "..BPMInstTasks t WITH(NOLOCK) where a.TaskID = t.TaskID and t.State in('Running','Approved') and a.BudgetYear=@year ";
             if (BPMStyle)
-                subStatment = subStatment+ " and a.DepartmentID like 'ObtelixOU://'+substring(@departID,12,CHARINDEX('-',@departID,0)-12)+'-%' ";
+                subStatment = subStatment+ " and a.DepartmentID like 'ObtelixOU://'+substring(@departID,13,CHARINDEX('-',@departID,0)-13)+'-%' ";
             else
                 subStatment = subStatment + "and a.DepartmentID like 'ObtelixOU://'+@departID+'-%'";
             ParameterList pList = new ParameterList();
