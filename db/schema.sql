@@ -45,6 +45,29 @@ create table Budget_BudgetPlan (
     PrecinctID int default 0
 )
 GO
+-- the plan summary (预算计划汇总审批流程) form: the year and the member plans chosen (TaskIDs, comma list);
+-- SumState 0 editing, 1 in approval, 2 approved
+create table Budget_BudgetPlanSum (
+    TaskID int primary key,
+    BudgetYear int,
+    SumTitle nvarchar(200),
+    BudgetPlanIDs nvarchar(max),
+    ApplyUserID bigint,
+    ApplyUserName nvarchar(50),
+    ApplyDate datetime,
+    SumState int default 0,
+    LastStepID int,
+    LastUserID bigint,
+    FinishDate datetime
+)
+GO
+-- the summary's business data: one row per member plan, cleared on reject, abort and delete, rebuilt on restart
+create table Budget_BudgetPlanSumDetail (
+    ID int identity(1,1) primary key,
+    TaskID int,
+    BudgetPlanID int
+)
+GO
 create table Budget_BudgetAdjust (
     TaskID int primary key,
     BudgetPlanID int,
@@ -410,6 +433,16 @@ create table BPM_FR_城市公司预算明细表 (
     JanMoney decimal(18,2), FebMoney decimal(18,2), MarMoney decimal(18,2), AprMoney decimal(18,2), MayMoney decimal(18,2), JunMoney decimal(18,2),
     JulMoney decimal(18,2), AugMoney decimal(18,2), SepMoney decimal(18,2), OctMoney decimal(18,2), NovMoney decimal(18,2), DecMoney decimal(18,2),
     SumMoney decimal(18,2)
+)
+GO
+-- FR's view of each plan's preparation status (制作情况), kept by BPM_BudgetUpdateFRStatus: 1 editing, 2 submitted,
+-- 3 approved, 4 finished or deleted; DepartmentID as in the FR tables (the id without 'ObtelixOU://' and the name)
+create table BPM_FR_预算制作情况 (
+    TaskID int primary key,
+    DepartmentID nvarchar(50),
+    填报年份 int,
+    制作情况 int,
+    UpdateDate datetime
 )
 GO
 create table BPM_2018_流程表单步骤汇总表 (
