@@ -1377,8 +1377,8 @@ namespace BudgetManageLib
 
         internal DataTable FindByParentCodeAndBudgetPlanIsContailSelf(int budgetPlanID, string parentCode)
         {
-            string condition = " And a.BudgetPlanID=" + budgetPlanID + " where s.ParentCode = '" + EscapeSql(parentCode) + "' " 
-                + "or s.SubjectCode = '" + EscapeSql(parentCode) + "' " ;
+            string condition = " And a.BudgetPlanID=" + budgetPlanID + " where (s.ParentCode = '" + EscapeSql(parentCode) + "' " 
+                + "or s.SubjectCode = '" + EscapeSql(parentCode) + "') " ;
             return Query(condition, budgetPlanID);
         }
 
