@@ -45,6 +45,7 @@ create table Budget_BudgetPlan (
     PrecinctID int default 0
 )
 GO
+-- FRStatus: the adjustment's FR (freeze) status, set by BPM_BudgetUpdateAdjustFRStatus (1 cancelled, 2 frozen, 3 approved)
 create table Budget_BudgetAdjust (
     TaskID int primary key,
     BudgetPlanID int,
@@ -66,7 +67,8 @@ create table Budget_BudgetAdjust (
     DetailData nvarchar(max),
     LastCommitDateTime datetime,
     PrecinctID int default 0,
-    OtherMatterTaskID int
+    OtherMatterTaskID int,
+    FRStatus int
 )
 GO
 create table Budget_BudgetAdjustDetail (
