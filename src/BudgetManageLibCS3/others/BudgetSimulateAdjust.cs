@@ -197,7 +197,7 @@ namespace BudgetManageLib
             //提交申请步骤
             if (stepName.Equals("提交申请"))
             {
-                return new BudgetSimulateAdjust().BudgetSimulateAdjustStart(false);
+                return this.BudgetSimulateAdjustStart(false);
             }
             else
             {
