@@ -341,7 +341,8 @@ namespace BudgetManageLib
         /// <returns></returns>
         public string ExpenseReportComplete(string reportData, int planID, bool fromBPM)
         {
-            return "";
+            ReturnCode returnValue = new BudgetLoanDao().ExpenseReportComplete(taskID, fromBPM);
+            return returnValue.Code == 100 ? "" : returnValue.Message;
         }
         #endregion
 
@@ -476,7 +477,7 @@ namespace BudgetManageLib
         #region 流程实例撤销方法
         public override string Reject(bool fromBPM)
         {
-            return this.ExpenseReportCancel(fromBPM);
+            return this.ExpenseReportReject(fromBPM);
         }
         #endregion 流程实例撤销方法
 
@@ -773,7 +774,7 @@ namespace BudgetManageLib
             {
                 return result;
             }
-            List<BudgetERDetailDTO> erdetailList = this.GetExpenseReportDetailList();//报销单明细
+            List<BudgetERDetailDTO> erdetailList = this.GetLoanDetailList();//借款单明细
             List<BudgetDetailDTO> budgetDetaiList = new BudgetDetail().FindByBudgetPlanID(erdetailList[0].BudgetPlanID.ToString());//预算方案明细
             BudgetLoanDto erDto = new BudgetLoanDao().QueryByTaskID(taskID, base.FromBPM);
             List<Hashtable> adjustDetailList = this.ReportDataToList(erDto.ReportData);//调整方案明细
