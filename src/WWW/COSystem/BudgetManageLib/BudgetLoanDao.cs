@@ -492,10 +492,10 @@ namespace BudgetManageLib
             string strSql = "select a.*,case when c.KindID = 1 then 2 when c.KindID = 3 and c.TypeID in (0,1) then 1 else 0 end as DepartmentKind "
             + "\r\nfrom " + DbName + "..Budget_BudgetPlan a "
             + " \r\ninner join " + DbName + "..BPMInstTasks b on a.TaskID = b.TaskID "
-            + "\r\nleft join System_Department c on c.DepartmentID = substring(a.DepartmentID,12,charindex('-',a.DepartmentID) -12) "
-            + "\r\ninner join System_UserDepartmentRight D WITH(NOLOCK) on D.DepartmentID=substring(a.DepartmentID,12,charindex('-',a.DepartmentID) -12)"
+            + "\r\nleft join System_Department c on c.DepartmentID = substring(a.DepartmentID,13,charindex('-',a.DepartmentID) -13) "
+            + "\r\ninner join System_UserDepartmentRight D WITH(NOLOCK) on D.DepartmentID=substring(a.DepartmentID,13,charindex('-',a.DepartmentID) -13)"
             + " and D.UserID=@UserID \r\n" 
-                            + "where b.State = 'Approved' and charindex('-',a.DepartmentID) >=12 and a.BudgetYear = @BudgetYear \r\n";
+                            + "where b.State = 'Approved' and charindex('-',a.DepartmentID) >=13 and a.BudgetYear = @BudgetYear \r\n";
 
             if (budgetTitle != "")
             {
@@ -522,7 +522,7 @@ namespace BudgetManageLib
             {
                 if (nsDepartmentID != "")
                 {
-                    strSql += " and substring(a.DepartmentID,12,charindex('-',a.DepartmentID) -12) = @NSDepartmentID \r\n";
+                    strSql += " and substring(a.DepartmentID,13,charindex('-',a.DepartmentID) -13) = @NSDepartmentID \r\n";
                     param.addParameter("@NSDepartmentID", SqlDbType.VarChar, 0, nsDepartmentID);
                 }
             }
@@ -569,7 +569,7 @@ namespace BudgetManageLib
 
             if (DepartID.StartsWith("ObtelixOU://") && DepartID.IndexOf('-') > 0)
             {
-                DepartID = DepartID.Substring(11, DepartID.IndexOf('-') - 11);
+                DepartID = DepartID.Substring(12, DepartID.IndexOf('-') - 12);
             }
 
             ParameterList param = new ParameterList();
