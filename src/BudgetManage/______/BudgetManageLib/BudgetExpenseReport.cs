@@ -510,7 +510,7 @@ namespace BudgetManageLib
 
         public override String Reject(bool fromBPM)
         {
-            return ExpenseReportCancel(fromBPM);
+            return ExpenseReportReject(fromBPM);
         }
 
         public override string TaskDelete(bool fromBPM)
