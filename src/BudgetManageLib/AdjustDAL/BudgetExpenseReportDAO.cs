@@ -499,8 +499,8 @@ namespace BudgetManageLib
             string sql = "select a.*,case when c.KindID = 1 then 2 when c.KindID = 3 and c.TypeID in (0,1) then 1 else 0 end as DepartmentKind " + "\r\n" +
                             "from " + DbName + "..Budget_BudgetPlan a  " + "\r\n" +
                             "inner join " + DbName + "..BPMInstTasks b on a.TaskID = b.TaskID " + "\r\n" +
-                            "left join System_Department c on c.DepartmentID = substring(a.DepartmentID,12,charindex('-',a.DepartmentID) -12) " + "\r\n" +
-                            "inner join System_UserDepartmentRight D WITH(NOLOCK) on D.DepartmentID=substring(a.DepartmentID,12,charindex('-',a.DepartmentID) -12) and D.UserID='" + COSystemLib.Ado.SystemUsers.UserID + "' " + "\r\n" +
+                            "left join System_Department c on c.DepartmentID = substring(a.DepartmentID,13,charindex('-',a.DepartmentID) -13) " + "\r\n" +
+                            "inner join System_UserDepartmentRight D WITH(NOLOCK) on D.DepartmentID=substring(a.DepartmentID,13,charindex('-',a.DepartmentID) -13) and D.UserID='" + COSystemLib.Ado.SystemUsers.UserID + "' " + "\r\n" +
                             "where b.State = 'Approved' and charindex('-',a.DepartmentID) >=12 and a.BudgetYear = @BudgetYear " + "\r\n";
 
             if (BudgetTitle != "")
@@ -541,7 +541,7 @@ namespace BudgetManageLib
 
                 if (NSDepartmentID != "")
                 {
-                    sql += " and substring(a.DepartmentID,12,charindex('-',a.DepartmentID) -12) = @NSDepartmentID " + "\r\n";
+                    sql += " and substring(a.DepartmentID,13,charindex('-',a.DepartmentID) -13) = @NSDepartmentID " + "\r\n";
                     param.addParameter("@NSDepartmentID", SqlDbType.VarChar, 0, NSDepartmentID);
 
                 }
@@ -594,7 +594,7 @@ namespace BudgetManageLib
             ReportDate = Convert.ToString(Convert.ToInt32(ReportDate.Substring(0, 4)) + 1);
             if (DepartID.StartsWith("ObtelixOU://") && DepartID.IndexOf('-') > 0)
             {
-                DepartID = DepartID.Substring(11, DepartID.IndexOf('-') - 11);
+                DepartID = DepartID.Substring(12, DepartID.IndexOf('-') - 12);
             }
             ParameterList param = new ParameterList();
             param.addParameter("@ReportDate", System.Data.SqlDbType.VarChar, 20, ReportDate);
