@@ -115,7 +115,10 @@ create table Budget_ExpenseReport (
     PurchasePlanID int,
     LastCommitDateTime datetime,
     CGSn bigint,
-    OrderSn bigint
+    OrderSn bigint,
+    -- what BPM_Budget_ExpenseReport froze (its ReportData at start) and what BPM_BudgetJt_ExpenseReport froze at group level
+    FrozenReportData nvarchar(max),
+    JtReportData nvarchar(max)
 )
 GO
 -- no DepartmentName here: FindByExpenseReportID selects a.* before the header's DepartmentName, and the first column of a name wins
