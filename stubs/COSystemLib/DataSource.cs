@@ -140,7 +140,7 @@ namespace COSystemLib
                 case SqlDbType.SmallInt: return new SqlType("smallint");
                 case SqlDbType.TinyInt: return new SqlType("tinyint");
                 case SqlDbType.Bit: return new SqlType("bit");
-                case SqlDbType.Decimal: return new SqlType("decimal", 38, 10);
+                case SqlDbType.Decimal: return new SqlType("decimal");
                 case SqlDbType.Money: case SqlDbType.SmallMoney: return new SqlType("money");
                 case SqlDbType.Float: return new SqlType("float");
                 case SqlDbType.Real: return new SqlType("real");

@@ -130,7 +130,7 @@ insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, B
                 Assert.Contains("=636.36", refusal);
                 Assert.Equal(new[] { 1000M, 1000M, 0M, 0M, 0M, 1000M }, Ledger(db, "660101"));
                 var ex = Assert.Throws<NSBPMException>(() => new BudgetSimulateAdjust(200).BeforeContinue(false));
-                Assert.Contains("1000-363.64", ex.Message);
+                Assert.Contains("1000.00-363.64", ex.Message);
             }
         }
 

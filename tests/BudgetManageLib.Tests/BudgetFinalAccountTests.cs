@@ -121,7 +121,7 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, SubjectCodeName, M3Mo
 
                 Expect(100, "月结成功", fa.RealFinalAccount(detail));
                 // the plan's budget, and the month's real money of its precincts' approved plans
-                Assert.Equal(new[] { "600101|物业费收入|1|1000|850|0|1,2|1", "6601|管理费用|0|300|0|0||0" }, fa.GetFinalAccountCalcDetail(long.Parse(detail)).Rows.Cast<DataRow>()
+                Assert.Equal(new[] { "600101|物业费收入|1|1000.00|850.00|0.00|1,2|1", "6601|管理费用|0|300.00|0.00|0.00||0" }, fa.GetFinalAccountCalcDetail(long.Parse(detail)).Rows.Cast<DataRow>()
                     .Select(r => string.Join("|", r["SubjectCode"], r["SubjectName"], r["IsOnMonth"], (decimal)r["M3PreMoney"], (decimal)r["M3RealMoney"], (decimal)r["M2RealMoney"], r["ChargeItemIDList"], r["IsPreChargeSubject"])));
                 Assert.Equal("501,502", string.Join(",", db.Rows("select PrecinctID from Budget_FinalAccountDetailPrecinct order by PrecinctID").Rows.Cast<DataRow>().Select(r => r[0])));
                 Assert.Equal(1, db.Value("select IsClosing from Budget_FinalAccountDetail"));

@@ -70,8 +70,8 @@ insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, M
                 Approve(db);
                 Assert.Equal("", new BudgetLoan(900).Approved());
                 Assert.Equal(new[] { 0M, 300M }, Ledger(db));
-                Assert.Equal("300", new BudgetLoanDao().QueryLoanMoney("660101", 900, 3));
-                Assert.Equal("300", new BudgetLoanDao().QueryLoanMoney("660101", 900, 0));
+                Assert.Equal("300.00", new BudgetLoanDao().QueryLoanMoney("660101", 900, 3));
+                Assert.Equal("300.00", new BudgetLoanDao().QueryLoanMoney("660101", 900, 0));
 
                 // a loan of the department in the next year keeps this one from being deleted
                 db.Sql(@"insert into BPMInstTasks(TaskID, ProcessName, State) values(901, '费用借款审批流程', 'Running')

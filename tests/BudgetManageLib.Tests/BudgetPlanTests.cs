@@ -154,8 +154,8 @@ namespace BudgetManageLib.Tests
                 Assert.Equal("660101∝办公费∝2∝2∝2∝2∝2∝2∝2∝2∝2∝2∝2∝2∝24∝∝∝", dao.FindFRPlanByDepartAndYear("ObtelixOU://13-城市公司", "2024"));
                 string[] adjust = dao.FindFRPlanAdjust(120, 0).Split('§');
                 Assert.Equal(11, adjust.Length);
-                Assert.Equal("1∝660101∝销售费用-办公费∝100∝10∝110∝", adjust[0]);
-                Assert.Equal("3∝660101∝销售费用-办公费∝0∝100∝100∝", adjust[1]);
+                Assert.Equal("1∝660101∝销售费用-办公费∝100.00∝10.00∝110∝", adjust[0]);
+                Assert.Equal("3∝660101∝销售费用-办公费∝0.00∝100.00∝100∝", adjust[1]);
                 Assert.Equal("6000§0", dao.FindFRPlanIncome(Dept12, 2024));
                 Assert.Equal("V2§12§部门§2024§计划120§1200§7210§6010", dao.FindPlanEdition("120"));
             }

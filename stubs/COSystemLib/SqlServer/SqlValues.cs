@@ -136,7 +136,7 @@ namespace COSystemLib.SqlServer
                 else if (!double.TryParse(((string)value).Trim(), NumberStyles.Float, Invariant, out d))
                     throw new TSqlError("Error converting data type varchar to " + type.Name + ".");
                 if (type.Name == "money" || type.Name == "smallmoney") return Math.Round(d, 4);
-                return type.Name == "decimal" || type.Name == "numeric" ? Math.Round(d, type.Length > 0 ? type.Scale : 0) : d;
+                return (type.Name == "decimal" || type.Name == "numeric") && type.Length > 0 ? Math.Round(d, type.Scale) : d;
             }
             if (type.IsDate)
             {
@@ -181,7 +181,7 @@ namespace COSystemLib.SqlServer
             }
         }
 
-        /// <summary>A stored value as the .NET type of a result column.</summary>
+        /// <summary>A stored value as the .NET type of a result column; a decimal with the column's scale, as SqlClient gives it.</summary>
         public static object ToClr(object value, Type type, int scale)
         {
             if (value == null || value is DBNull) return DBNull.Value;
@@ -189,7 +189,7 @@ namespace COSystemLib.SqlServer
             if (type == typeof(decimal))
             {
                 decimal d = value is string ? decimal.Parse((string)value, NumberStyles.Float, Invariant) : System.Convert.ToDecimal(value, Invariant);
-                return scale > 0 ? Math.Round(d, scale) : d;
+                return scale > 0 ? Math.Round(d, scale) + new decimal(0, 0, 0, false, (byte)scale) : d;
             }
             if (type == typeof(DateTime)) return ToDate(value);
             if (type == typeof(bool)) return System.Convert.ToInt64(value, Invariant) != 0;

@@ -721,7 +721,7 @@ namespace COSystemLib.SqlServer
                         for (int k = 1; dt.Columns.Contains(name); k++) name = names[i] + k;
                         DataColumn column = dt.Columns.Add(name, type.ClrType);
                         column.ExtendedProperties["type"] = type.ToSqlite() + (type.IsText ? " COLLATE TSQL" : "");
-                        column.ExtendedProperties["scale"] = type.IsReal && type.Name != "float" && type.Name != "real" ? (type.Length > 0 ? type.Scale : 10) : 0;
+                        column.ExtendedProperties["scale"] = type.IsReal && type.Name != "float" && type.Name != "real" ? type.Scale : 0;
                     }
                     foreach (object[] values in rows)
                     {
@@ -746,7 +746,7 @@ namespace COSystemLib.SqlServer
         static SqlType TypeFromValues(List<object[]> rows, int i)
         {
             IEnumerable<object> values = rows.Select(r => r[i]).Where(v => v != null && !(v is DBNull));
-            if (values.Any(v => v is double)) return new SqlType("decimal", 38, 10);
+            if (values.Any(v => v is double)) return new SqlType("decimal");
             if (values.Any(v => v is string)) return new SqlType("nvarchar", -1);
             if (values.Any(v => v is long)) return new SqlType("int");
             return new SqlType("nvarchar", -1);

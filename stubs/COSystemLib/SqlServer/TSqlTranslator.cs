@@ -529,7 +529,7 @@ namespace COSystemLib.SqlServer
         public SqlType TypeOf(ScalarExpression e)
         {
             if (e is IntegerLiteral) return new SqlType("int");
-            if (e is NumericLiteral || e is MoneyLiteral || e is RealLiteral) return new SqlType("decimal", 38, 10);
+            if (e is NumericLiteral || e is MoneyLiteral || e is RealLiteral) return new SqlType("decimal");
             if (e is StringLiteral) return new SqlType("varchar", -1);
             ColumnReferenceExpression column = e as ColumnReferenceExpression;
             if (column != null) return column.ColumnType == ColumnType.Regular ? engine.ColumnType(column.MultiPartIdentifier.Identifiers.Last().Value) : null;
