@@ -424,7 +424,7 @@ namespace BudgetManageLib
         /// <returns></returns>
         public override string Reject(bool fromBPM)
         {
-            string str = ExpenseReportCancel(fromBPM);
+            string str = ExpenseReportReject(fromBPM);
             CGSendBPMStep(base.TaskID.ToString(), base.StepID.ToString(), "2");
             return str;
         }

@@ -425,7 +425,7 @@ namespace BudgetManageLib
 
         public override string Reject(bool fromBPM)
         {
-            string retMsg = ExpenseReportCancel(fromBPM);
+            string retMsg = ExpenseReportReject(fromBPM);
             CGSendBPMStep(this.TaskID.ToString(), this.StepID.ToString(), "2");
             return retMsg;
         }
