@@ -16,20 +16,6 @@ namespace COSystemLib
     {
         static string connectionString;
 
-        /// <summary>
-        /// The platform runs in an ASP.NET application. Once a web request exists (the host's sign-in), mono reads
-        /// every .config section (the connection string below, System.Net's for an HTTP post) through System.Web,
-        /// which needs the application's virtual and physical path: the host's folder, as an application at "/".
-        /// </summary>
-        static DataSource()
-        {
-            if (AppDomain.CurrentDomain.GetData(".appVPath") == null)
-            {
-                AppDomain.CurrentDomain.SetData(".appVPath", "/");
-                AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            }
-        }
-
         /// <summary>The database: "Data Source=&lt;file&gt;"; from the .config unless the host sets it.</summary>
         public static string ConnectionString
         {
