@@ -137,15 +137,9 @@ namespace COSystemLib
             {
                 case SqlDbType.Int: return new SqlType("int");
                 case SqlDbType.BigInt: return new SqlType("bigint");
-                case SqlDbType.SmallInt: return new SqlType("smallint");
                 case SqlDbType.TinyInt: return new SqlType("tinyint");
-                case SqlDbType.Bit: return new SqlType("bit");
                 case SqlDbType.Decimal: return new SqlType("decimal");
-                case SqlDbType.Money: case SqlDbType.SmallMoney: return new SqlType("money");
-                case SqlDbType.Float: return new SqlType("float");
-                case SqlDbType.Real: return new SqlType("real");
-                case SqlDbType.DateTime: case SqlDbType.SmallDateTime: case SqlDbType.DateTime2: return new SqlType("datetime");
-                case SqlDbType.Date: return new SqlType("date");
+                case SqlDbType.DateTime: return new SqlType("datetime");
                 default: return new SqlType("nvarchar", size > 0 ? size : -1);
             }
         }

@@ -135,7 +135,6 @@ namespace COSystemLib.SqlServer
                 else if (value is double) d = (double)value;
                 else if (!double.TryParse(((string)value).Trim(), NumberStyles.Float, Invariant, out d))
                     throw new TSqlError("Error converting data type varchar to " + type.Name + ".");
-                if (type.Name == "money" || type.Name == "smallmoney") return Math.Round(d, 4);
                 return (type.Name == "decimal" || type.Name == "numeric") && type.Length > 0 ? Math.Round(d, type.Scale) : d;
             }
             if (type.IsDate)
@@ -169,16 +168,7 @@ namespace COSystemLib.SqlServer
 
         static string FormatDate(DateTime date, int style)
         {
-            switch (style)
-            {
-                case 23: return date.ToString("yyyy-MM-dd", Invariant);
-                case 111: return date.ToString("yyyy/MM/dd", Invariant);
-                case 112: return date.ToString("yyyyMMdd", Invariant);
-                case 102: return date.ToString("yyyy.MM.dd", Invariant);
-                case 108: case 8: return date.ToString("HH:mm:ss", Invariant);
-                case 120: case 20: return date.ToString("yyyy-MM-dd HH:mm:ss", Invariant);
-                default: return date.ToString(DateFormat, Invariant);
-            }
+            return date.ToString(style == 23 ? "yyyy-MM-dd" : style == 120 ? "yyyy-MM-dd HH:mm:ss" : DateFormat, Invariant);
         }
 
         /// <summary>A stored value as the .NET type of a result column; a decimal with the column's scale, as SqlClient gives it.</summary>
@@ -310,7 +300,7 @@ namespace COSystemLib.SqlServer
         }
     }
 
-    /// <summary>year / month / day / datepart(part, date).</summary>
+    /// <summary>year / month / day (date).</summary>
     [SqliteFunction(Name = "tsql_datepart", Arguments = 2, FuncType = FunctionType.Scalar)]
     internal class TSqlDatePart : TSqlFunction
     {
@@ -318,19 +308,8 @@ namespace COSystemLib.SqlServer
         {
             if (a[1] == null) return null;
             DateTime d = SqlValues.ToDate(a[1]);
-            switch (((string)a[0]).ToLowerInvariant())
-            {
-                case "year": case "yy": case "yyyy": return (long)d.Year;
-                case "quarter": case "qq": case "q": return (long)((d.Month + 2) / 3);
-                case "month": case "mm": case "m": return (long)d.Month;
-                case "day": case "dd": case "d": return (long)d.Day;
-                case "hour": case "hh": return (long)d.Hour;
-                case "minute": case "mi": case "n": return (long)d.Minute;
-                case "second": case "ss": case "s": return (long)d.Second;
-                case "weekday": case "dw": return (long)d.DayOfWeek + 1;
-                case "dayofyear": case "dy": case "y": return (long)d.DayOfYear;
-                default: throw new TSqlError("datepart " + a[0] + " is not supported.");
-            }
+            string part = (string)a[0];
+            return (long)(part == "year" ? d.Year : part == "month" ? d.Month : d.Day);
         }
     }
 
@@ -345,12 +324,8 @@ namespace COSystemLib.SqlServer
             switch (((string)a[0]).ToLowerInvariant())
             {
                 case "year": case "yy": case "yyyy": return (long)(y.Year - x.Year);
-                case "quarter": case "qq": case "q": return (long)((y.Year - x.Year) * 4 + (y.Month - 1) / 3 - (x.Month - 1) / 3);
                 case "month": case "mm": case "m": return (long)((y.Year - x.Year) * 12 + y.Month - x.Month);
                 case "day": case "dd": case "d": return (long)(y.Date - x.Date).TotalDays;
-                case "hour": case "hh": return (long)Math.Floor((y - x).TotalHours);
-                case "minute": case "mi": case "n": return (long)Math.Floor((y - x).TotalMinutes);
-                case "second": case "ss": case "s": return (long)Math.Floor((y - x).TotalSeconds);
                 default: throw new TSqlError("datediff " + a[0] + " is not supported.");
             }
         }
@@ -368,13 +343,8 @@ namespace COSystemLib.SqlServer
             switch (((string)a[0]).ToLowerInvariant())
             {
                 case "year": case "yy": case "yyyy": d = d.AddYears(n); break;
-                case "quarter": case "qq": case "q": d = d.AddMonths(3 * n); break;
                 case "month": case "mm": case "m": d = d.AddMonths(n); break;
-                case "day": case "dd": case "d": case "dayofyear": case "dy": case "y": d = d.AddDays(n); break;
-                case "week": case "wk": case "ww": d = d.AddDays(7 * n); break;
-                case "hour": case "hh": d = d.AddHours(n); break;
-                case "minute": case "mi": case "n": d = d.AddMinutes(n); break;
-                case "second": case "ss": case "s": d = d.AddSeconds(n); break;
+                case "day": case "dd": case "d": d = d.AddDays(n); break;
                 default: throw new TSqlError("dateadd " + a[0] + " is not supported.");
             }
             return d.ToString(SqlValues.DateFormat, CultureInfo.InvariantCulture);
@@ -390,30 +360,6 @@ namespace COSystemLib.SqlServer
             object[] args = new object[a.Length - 1];
             Array.Copy(a, 1, args, 0, args.Length);
             return TSqlEngine.Current.CallScalarFunction((string)a[0], args);
-        }
-    }
-
-    /// <summary>isnumeric(x).</summary>
-    [SqliteFunction(Name = "tsql_isnumeric", Arguments = 1, FuncType = FunctionType.Scalar)]
-    internal class TSqlIsNumeric : TSqlFunction
-    {
-        protected override object Call(object[] a)
-        {
-            double d;
-            return a[0] != null && (SqlValues.IsNumber(a[0]) || double.TryParse(a[0].ToString().Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d)) ? 1L : 0L;
-        }
-    }
-
-    /// <summary>replicate(text, n) and space(n).</summary>
-    [SqliteFunction(Name = "tsql_replicate", Arguments = 2, FuncType = FunctionType.Scalar)]
-    internal class TSqlReplicate : TSqlFunction
-    {
-        protected override object Call(object[] a)
-        {
-            if (a[0] == null || a[1] == null) return null;
-            StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < (int)SqlValues.ToDouble(a[1]); i++) sb.Append(a[0]);
-            return sb.ToString();
         }
     }
 }

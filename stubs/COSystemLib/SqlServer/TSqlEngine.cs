@@ -28,7 +28,7 @@ namespace COSystemLib.SqlServer
     }
 
     internal class GotoSignal : Exception { public string Label; public GotoSignal(string label) { Label = label; } }
-    internal class LoopSignal : Exception { public bool Break; public LoopSignal(bool isBreak) { Break = isBreak; } }
+    internal class LoopSignal : Exception { }
 
     /// <summary>One DataSource call: a SQLite connection, its transaction count and the result sets it returned.</summary>
     internal partial class TSqlEngine : IDisposable
@@ -46,7 +46,6 @@ namespace COSystemLib.SqlServer
         int tempCount;
         Dictionary<string, SqlType> columnTypes;
         public readonly List<DataTable> Results = new List<DataTable>();
-        public string LastError = "";
 
         public static TSqlEngine Current { get { return current; } }
 
@@ -151,8 +150,6 @@ namespace COSystemLib.SqlServer
             if (statement is SelectStatement) { RunSelect((SelectStatement)statement, scope); return; }
             if (statement is InsertStatement || statement is UpdateStatement || statement is DeleteStatement)
             {
-                InsertStatement insert = statement as InsertStatement;
-                if (insert != null && insert.InsertSpecification.InsertSource is ExecuteInsertSource) { RunInsertExec(insert, scope); return; }
                 Execute(statement, scope);
                 return;
             }
@@ -163,12 +160,6 @@ namespace COSystemLib.SqlServer
                     SqlType type = TypeOf(e.DataType);
                     scope.Variables[e.VariableName.Value] = new Variable { Type = type, Value = e.Value == null ? null : SqlValues.Convert(Evaluate(e.Value, scope), type) };
                 }
-                return;
-            }
-            if (statement is DeclareTableVariableStatement)
-            {
-                DeclareTableVariableBody body = ((DeclareTableVariableStatement)statement).Body;
-                scope.Tables[body.VariableName.Value] = CreateTable("@" + (++tempCount) + body.VariableName.Value, body.Definition, true, scope);
                 return;
             }
             if (statement is SetVariableStatement)
@@ -190,16 +181,14 @@ namespace COSystemLib.SqlServer
                 while (!scope.Returned && Test(s.Predicate, scope))
                 {
                     try { Run(s.Statement, scope); }
-                    catch (LoopSignal signal) { if (signal.Break) break; }
+                    catch (LoopSignal) { break; }
                 }
                 return;
             }
-            if (statement is BreakStatement) throw new LoopSignal(true);
-            if (statement is ContinueStatement) throw new LoopSignal(false);
+            if (statement is BreakStatement) throw new LoopSignal();
             if (statement is BeginEndBlockStatement) { RunList(((BeginEndBlockStatement)statement).StatementList.Statements, scope); return; }
             if (statement is GoToStatement) throw new GotoSignal(((GoToStatement)statement).LabelName.Value);
-            if (statement is LabelStatement || statement is PrintStatement || statement is PredicateSetStatement
-                || statement is SetTransactionIsolationLevelStatement || statement is SetRowCountStatement || statement is CreateIndexStatement) return;
+            if (statement is LabelStatement) return;
             if (statement is ReturnStatement)
             {
                 ReturnStatement r = (ReturnStatement)statement;
@@ -207,7 +196,7 @@ namespace COSystemLib.SqlServer
                 scope.Returned = true;
                 return;
             }
-            if (statement is ExecuteStatement) { RunExecute(((ExecuteStatement)statement).ExecuteSpecification, scope, true); return; }
+            if (statement is ExecuteStatement) { RunExecute(((ExecuteStatement)statement).ExecuteSpecification, scope); return; }
             if (statement is BeginTransactionStatement)
             {
                 if (tranCount++ == 0) RunSqlite("BEGIN", null);
@@ -246,43 +235,13 @@ namespace COSystemLib.SqlServer
                 DropObjectsStatement s = (DropObjectsStatement)statement;
                 foreach (SchemaObjectName name in s.Objects)
                 {
-                    if (statement is DropTableStatement || statement is DropViewStatement)
-                        RunSqlite("DROP " + (statement is DropViewStatement ? "VIEW" : "TABLE") + (s.IsIfExists ? " IF EXISTS " : " ") + TSqlTranslator.Quote(name.BaseIdentifier.Value), null);
+                    if (statement is DropTableStatement)
+                        RunSqlite("DROP TABLE" + (s.IsIfExists ? " IF EXISTS " : " ") + TSqlTranslator.Quote(name.BaseIdentifier.Value), null);
                     else if (ModuleText(name.BaseIdentifier.Value) != null)
                         RunSqlite("DELETE FROM __tsql_modules WHERE name=@name", new Dictionary<string, object> { { "@name", name.BaseIdentifier.Value } });
                     else if (!s.IsIfExists) throw new TSqlError("Cannot drop '" + name.BaseIdentifier.Value + "', because it does not exist.");
                 }
                 columnTypes = null;
-                return;
-            }
-            if (statement is ViewStatementBody)
-            {
-                ViewStatementBody s = (ViewStatementBody)statement;
-                TSqlTranslator t = new TSqlTranslator(this, scope);
-                RunSqlite("CREATE VIEW " + TSqlTranslator.Quote(s.SchemaObjectName.BaseIdentifier.Value) + " AS " + t.Select(s.SelectStatement.QueryExpression, false), null);
-                return;
-            }
-            if (statement is TruncateTableStatement)
-            {
-                RunSqlite("DELETE FROM " + TSqlTranslator.Quote(((TruncateTableStatement)statement).TableName.BaseIdentifier.Value), null);
-                return;
-            }
-            if (statement is RaiseErrorStatement)
-            {
-                RaiseErrorStatement s = (RaiseErrorStatement)statement;
-                if (SqlValues.ToDouble(Evaluate(s.SecondParameter, scope)) > 10) throw new TSqlError(Convert.ToString(Evaluate(s.FirstParameter, scope)));
-                return;
-            }
-            if (statement is ThrowStatement) throw new TSqlError(Convert.ToString(Evaluate(((ThrowStatement)statement).Message, scope)));
-            if (statement is TryCatchStatement)
-            {
-                TryCatchStatement s = (TryCatchStatement)statement;
-                try { RunList(s.TryStatements.Statements, scope); }
-                catch (TSqlError ex)
-                {
-                    LastError = ex.Message;
-                    RunList(s.CatchStatements.Statements, scope);
-                }
                 return;
             }
             throw new TSqlError("Statement not supported by the SQL Server stand-in: " + statement.GetType().Name);
@@ -351,24 +310,6 @@ namespace COSystemLib.SqlServer
             RunSqlite(sql, t.Parameters, t);
         }
 
-        void RunInsertExec(InsertStatement insert, Scope scope)
-        {
-            int before = Results.Count;
-            RunExecute(((ExecuteInsertSource)insert.InsertSpecification.InsertSource).Execute, scope, false);
-            List<DataTable> rows = Results.Skip(before).ToList();
-            Results.RemoveRange(before, Results.Count - before);
-            TSqlTranslator t = new TSqlTranslator(this, scope);
-            string target = t.TargetName(insert.InsertSpecification.Target);
-            string columns = insert.InsertSpecification.Columns.Count == 0 ? "" : "(" + string.Join(", ", insert.InsertSpecification.Columns.Select(c => TSqlTranslator.Quote(c.MultiPartIdentifier.Identifiers.Last().Value))) + ") ";
-            foreach (DataTable table in rows)
-                foreach (DataRow row in table.Rows)
-                {
-                    Dictionary<string, object> values = new Dictionary<string, object>();
-                    for (int i = 0; i < table.Columns.Count; i++) values["@c" + i] = SqlValues.ToStorage(row[i]);
-                    RunSqlite("INSERT INTO " + target + " " + columns + "VALUES (" + string.Join(", ", values.Keys) + ")", values);
-                }
-        }
-
         // ---------------------------------------------------------------- procedures and functions
 
         string ModuleText(string name)
@@ -415,7 +356,7 @@ namespace COSystemLib.SqlServer
             return scope.ReturnValue;
         }
 
-        void RunExecute(ExecuteSpecification spec, Scope scope, bool keepResults)
+        void RunExecute(ExecuteSpecification spec, Scope scope)
         {
             ExecutableStringList strings = spec.ExecutableEntity as ExecutableStringList;
             if (strings != null)
@@ -426,11 +367,6 @@ namespace COSystemLib.SqlServer
             }
             ExecutableProcedureReference proc = (ExecutableProcedureReference)spec.ExecutableEntity;
             string name = proc.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value;
-            if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-            {
-                RunScript(Convert.ToString(Evaluate(proc.Parameters[0].ParameterValue, scope)), new Scope());
-                return;
-            }
             ProcedureStatementBody body = Module(name) as ProcedureStatementBody;
             Dictionary<string, object> arguments = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < proc.Parameters.Count; i++)

@@ -57,14 +57,14 @@ namespace COSystemLib.SqlServer
             if (parenthesis != null)
             {
                 string inner = Select(parenthesis.QueryExpression, assign);
-                return query.OrderByClause == null && query.OffsetClause == null ? inner : "SELECT * FROM (" + inner + ")" + OrderAndLimit(query, null, true);
+                return query.OrderByClause == null ? inner : "SELECT * FROM (" + inner + ")" + OrderAndLimit(query, null, true);
             }
             BinaryQueryExpression binary = query as BinaryQueryExpression;
             if (binary != null)
             {
                 string op = binary.BinaryQueryExpressionType == BinaryQueryExpressionType.Union ? "UNION" : binary.BinaryQueryExpressionType == BinaryQueryExpressionType.Except ? "EXCEPT" : "INTERSECT";
                 string text = Member(binary.FirstQueryExpression) + " " + op + (binary.All ? " ALL " : " ") + Member(binary.SecondQueryExpression);
-                return query.OrderByClause == null && query.OffsetClause == null ? text : "SELECT * FROM (" + text + ")" + OrderAndLimit(query, null, true);
+                return query.OrderByClause == null ? text : "SELECT * FROM (" + text + ")" + OrderAndLimit(query, null, true);
             }
             QuerySpecification spec = (QuerySpecification)query;
             StringBuilder sb = new StringBuilder("SELECT ");
@@ -105,7 +105,7 @@ namespace COSystemLib.SqlServer
         {
             string text = Select(query, false);
             QuerySpecification spec = query as QuerySpecification;
-            bool limited = query.OrderByClause != null || query.OffsetClause != null || spec != null && spec.TopRowFilter != null;
+            bool limited = query.OrderByClause != null || spec != null && spec.TopRowFilter != null;
             return limited || query is BinaryQueryExpression ? "SELECT * FROM (" + text + ")" : text;
         }
 
@@ -116,10 +116,7 @@ namespace COSystemLib.SqlServer
                 sb.Append(" ORDER BY ").Append(string.Join(", ", query.OrderByClause.OrderByElements.Select(o =>
                     (outer && o.Expression is ColumnReferenceExpression ? Quote(((ColumnReferenceExpression)o.Expression).MultiPartIdentifier.Identifiers.Last().Value) : Expression(o.Expression))
                     + (o.SortOrder == SortOrder.Descending ? " DESC" : ""))));
-            if (top != null && !top.Percent) sb.Append(" LIMIT ").Append(Expression(top.Expression));
-            if (query.OffsetClause != null)
-                sb.Append(" LIMIT ").Append(query.OffsetClause.FetchExpression == null ? "-1" : Expression(query.OffsetClause.FetchExpression))
-                  .Append(" OFFSET ").Append(Expression(query.OffsetClause.OffsetExpression));
+            if (top != null) sb.Append(" LIMIT ").Append(Expression(top.Expression));
             return sb.ToString();
         }
 
@@ -340,17 +337,6 @@ namespace COSystemLib.SqlServer
             if (e is Literal) return ((Literal)e).Value;
             VariableReference variable = e as VariableReference;
             if (variable != null) return Parameter(variable.Name);
-            GlobalVariableExpression global = e as GlobalVariableExpression;
-            if (global != null)
-            {
-                switch (global.Name.ToUpperInvariant())
-                {
-                    case "@@ROWCOUNT": return "changes()";
-                    case "@@IDENTITY": return "last_insert_rowid()";
-                    case "@@ERROR": return "0";
-                    default: throw new TSqlError(global.Name + " is not supported by the SQL Server stand-in.");
-                }
-            }
             ParenthesisExpression parenthesis = e as ParenthesisExpression;
             if (parenthesis != null) return "(" + Expression(parenthesis.Expression) + ")";
             UnaryExpression unary = e as UnaryExpression;
@@ -391,16 +377,10 @@ namespace COSystemLib.SqlServer
             if (simple != null)
                 return "CASE " + Expression(simple.InputExpression) + string.Concat(simple.WhenClauses.Select(w => " WHEN " + Expression(w.WhenExpression) + " THEN " + Expression(w.ThenExpression)))
                     + (simple.ElseExpression != null ? " ELSE " + Expression(simple.ElseExpression) : "") + " END";
-            CoalesceExpression coalesce = e as CoalesceExpression;
-            if (coalesce != null) return "coalesce(" + string.Join(", ", coalesce.Expressions.Select(Expression)) + ")";
             NullIfExpression nullif = e as NullIfExpression;
             if (nullif != null) return "nullif(" + Expression(nullif.FirstExpression) + ", " + Expression(nullif.SecondExpression) + ")";
-            IIfCall iif = e as IIfCall;
-            if (iif != null) return "CASE WHEN " + Boolean(iif.Predicate) + " THEN " + Expression(iif.ThenExpression) + " ELSE " + Expression(iif.ElseExpression) + " END";
             ScalarSubquery subquery = e as ScalarSubquery;
             if (subquery != null) return "(" + Select(subquery.QueryExpression, false) + ")";
-            ParameterlessCall parameterless = e as ParameterlessCall;
-            if (parameterless != null && parameterless.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp) return Now;
             throw new TSqlError("Expression not supported by the SQL Server stand-in: " + e.GetType().Name);
         }
 
@@ -433,25 +413,15 @@ namespace COSystemLib.SqlServer
             switch (name)
             {
                 case "isnull": return "ifnull(" + args[0] + ", " + args[1] + ")";
-                case "getdate": case "sysdatetime": case "getutcdate": return Now;
+                case "getdate": return Now;
                 case "len": return "length(rtrim(" + args[0] + "))";
-                case "datalength": return "length(" + args[0] + ")";
                 case "charindex": return "tsql_charindex(" + string.Join(", ", args) + ")";
                 case "substring": return "tsql_substring(" + string.Join(", ", args) + ")";
                 case "year": case "month": case "day": return "tsql_datepart(" + Literal(name) + ", " + args[0] + ")";
-                case "datepart": return "tsql_datepart(" + Literal(Part(call.Parameters[0])) + ", " + args[1] + ")";
                 case "datediff": return "tsql_datediff(" + Literal(Part(call.Parameters[0])) + ", " + args[1] + ", " + args[2] + ")";
                 case "dateadd": return "tsql_dateadd(" + Literal(Part(call.Parameters[0])) + ", " + args[1] + ", " + args[2] + ")";
-                case "ceiling": return "ceil(" + args[0] + ")";
                 case "round": return "round(" + args[0] + ", " + args[1] + ")";
-                case "newid": return "lower(hex(randomblob(16)))";
-                case "scope_identity": case "ident_current": return "last_insert_rowid()";
-                case "isnumeric": return "tsql_isnumeric(" + args[0] + ")";
-                case "replicate": return "tsql_replicate(" + args[0] + ", " + args[1] + ")";
-                case "space": return "tsql_replicate(' ', " + args[0] + ")";
-                case "error_message": return Literal(engine.LastError);
-                case "count_big": name = "count"; break;
-                case "str": return "tsql_convert('T_VARCHAR(10)', round(" + args[0] + ", " + (args.Count > 2 ? args[2] : "0") + "))";
+                case "scope_identity": return "last_insert_rowid()";
             }
             return name + "(" + distinct + string.Join(", ", args) + ")" + over;
         }
@@ -564,19 +534,17 @@ namespace COSystemLib.SqlServer
                 IList<SqlType> types = ResultTypes(subquery.QueryExpression);
                 return types != null && types.Count > 0 ? types[0] : null;
             }
-            CoalesceExpression coalesce = e as CoalesceExpression;
-            if (coalesce != null) return coalesce.Expressions.Select(TypeOf).FirstOrDefault(t => t != null);
             FunctionCall call = e as FunctionCall;
             if (call == null) return null;
             switch (call.FunctionName.Value.ToLowerInvariant())
             {
-                case "count": case "len": case "charindex": case "datediff": case "year": case "month": case "day": case "datepart": case "isnumeric": case "datalength":
+                case "count": case "len": case "charindex": case "datediff": case "year": case "month": case "day":
                     return new SqlType("int");
-                case "row_number": case "rank": case "dense_rank": case "count_big": return new SqlType("bigint");
-                case "getdate": case "dateadd": case "sysdatetime": return new SqlType("datetime");
-                case "substring": case "replace": case "ltrim": case "rtrim": case "upper": case "lower": case "replicate": case "space": case "newid": case "str":
+                case "row_number": return new SqlType("bigint");
+                case "getdate": case "dateadd": return new SqlType("datetime");
+                case "substring": case "replace": case "ltrim": case "rtrim": case "upper": case "lower":
                     return new SqlType("nvarchar", -1);
-                case "sum": case "min": case "max": case "isnull": case "abs": case "round": case "floor": case "ceiling": case "avg":
+                case "sum": case "min": case "max": case "isnull": case "abs": case "round": case "avg":
                     return call.Parameters.Count > 0 ? TypeOf(call.Parameters[0]) : null;
                 default: return null;
             }
