@@ -78,7 +78,7 @@ namespace COSystemLib
             {
                 Dictionary<string, object> arguments = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (KeyValuePair<string, Variable> v in scope.Variables) arguments[v.Key] = v.Value.Value;
-                returned = engine.CallProcedure(procName.Trim(), arguments, scope);
+                returned = engine.CallProcedure(procName.Trim(), arguments);
             }, table, set);
             if (rc.Code == 100 && returned != null) rc.Code = (int)SqlValues.ToDouble(returned);
             return rc;

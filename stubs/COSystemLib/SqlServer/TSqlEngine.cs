@@ -18,7 +18,7 @@ namespace COSystemLib.SqlServer
         public object Value;
     }
 
-    /// <summary>The variables and table variables of one batch, procedure or function call.</summary>
+    /// <summary>The variables of one batch, procedure or function call, and the table that a table-valued function fills.</summary>
     internal class Scope
     {
         public readonly Dictionary<string, Variable> Variables = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
@@ -31,7 +31,7 @@ namespace COSystemLib.SqlServer
     internal class LoopSignal : Exception { }
 
     /// <summary>One DataSource call: a SQLite connection, its transaction count and the result sets it returned.</summary>
-    internal partial class TSqlEngine : IDisposable
+    internal class TSqlEngine : IDisposable
     {
         [ThreadStatic] static TSqlEngine current;
         [ThreadStatic] static Exception functionError;
@@ -102,22 +102,15 @@ namespace COSystemLib.SqlServer
             }
         }
 
-        /// <summary>Runs a T-SQL script: its batches (split by GO) in order, each with its own variables.</summary>
+        /// <summary>Runs a T-SQL script: its batches (split by GO) in order, each with its own variables. An error ends it,
+        /// and Dispose rolls back the transaction it left open.</summary>
         public void RunScript(string text, Scope scope)
         {
             TSqlScript script = (TSqlScript)Parse(text);
             foreach (TSqlBatch batch in script.Batches)
             {
-                try
-                {
-                    RunList(batch.Statements, scope);
-                }
-                catch (TSqlError)
-                {
-                    if (tranCount > 0) { RunSqlite("ROLLBACK", null); tranCount = 0; }
-                    throw;
-                }
-                scope = new Scope { };
+                RunList(batch.Statements, scope);
+                scope = new Scope();
             }
         }
 
@@ -251,15 +244,11 @@ namespace COSystemLib.SqlServer
         {
             Variable variable = FindVariable(name, scope);
             object value = Evaluate(expression, scope);
-            if (kind != AssignmentKind.Equals)
-            {
-                if (kind == AssignmentKind.AddEquals)
-                    value = variable.Value is string || value is string ? (object)(Convert.ToString(variable.Value) + Convert.ToString(value)) : SqlValues.ToDouble(variable.Value) + SqlValues.ToDouble(value);
-                else if (kind == AssignmentKind.SubtractEquals) value = SqlValues.ToDouble(variable.Value) - SqlValues.ToDouble(value);
-                else if (kind == AssignmentKind.MultiplyEquals) value = SqlValues.ToDouble(variable.Value) * SqlValues.ToDouble(value);
-                else throw new TSqlError("Assignment not supported: " + kind);
-                if (variable.Value == null || SqlValues.ToStorage(Evaluate(expression, scope)) == null) value = null;
-            }
+            if (kind != AssignmentKind.Equals && (variable.Value == null || value == null)) value = null;
+            else if (kind == AssignmentKind.AddEquals)
+                value = variable.Value is string || value is string ? (object)(Convert.ToString(variable.Value) + Convert.ToString(value)) : SqlValues.ToDouble(variable.Value) + SqlValues.ToDouble(value);
+            else if (kind == AssignmentKind.SubtractEquals) value = SqlValues.ToDouble(variable.Value) - SqlValues.ToDouble(value);
+            else if (kind != AssignmentKind.Equals) throw new TSqlError("Assignment not supported: " + kind);
             variable.Value = SqlValues.Convert(value, variable.Type);
         }
 
@@ -289,18 +278,20 @@ namespace COSystemLib.SqlServer
                 }
                 return;
             }
-            if (select.Into != null)
-            {
-                string name = select.Into.BaseIdentifier.Value;
-                string sql = t.Select(select, false);
-                DataTable shape = Query("SELECT * FROM (" + sql + ") LIMIT 0", t, t.ResultTypes(select.QueryExpression));
-                string columns = string.Join(", ", shape.Columns.Cast<DataColumn>().Select(c => TSqlTranslator.Quote(c.ColumnName) + " " + (c.ExtendedProperties["type"] as string ?? "")));
-                RunSqlite("CREATE " + (name.StartsWith("#") ? "TEMP " : "") + "TABLE " + TSqlTranslator.Quote(name) + " (" + columns + ")", null);
-                columnTypes = null;
-                RunSqlite("INSERT INTO " + TSqlTranslator.Quote(name) + " " + sql, t.Parameters, t);
-                return;
-            }
-            Results.Add(Query(t.Select(select, false), t, t.ResultTypes(select.QueryExpression)));
+            if (select.Into != null) SelectInto(select.Into.BaseIdentifier.Value, select, scope);
+            else Results.Add(Query(t.Select(select, false), t, t.ResultTypes(select.QueryExpression)));
+        }
+
+        /// <summary>SELECT ... INTO: a new table with the query's columns and their types, filled from it.</summary>
+        void SelectInto(string name, SelectStatement select, Scope scope)
+        {
+            TSqlTranslator t = new TSqlTranslator(this, scope);
+            string sql = t.Select(select, false);
+            DataTable shape = Query("SELECT * FROM (" + sql + ") LIMIT 0", t, t.ResultTypes(select.QueryExpression));
+            string columns = string.Join(", ", shape.Columns.Cast<DataColumn>().Select(c => TSqlTranslator.Quote(c.ColumnName) + " " + c.ExtendedProperties["type"]));
+            RunSqlite("CREATE " + (name.StartsWith("#") ? "TEMP " : "") + "TABLE " + TSqlTranslator.Quote(name) + " (" + columns + ")", null);
+            columnTypes = null;
+            RunSqlite("INSERT INTO " + TSqlTranslator.Quote(name) + " " + sql, t.Parameters, t);
         }
 
         void Execute(TSqlStatement statement, Scope scope)
@@ -314,8 +305,9 @@ namespace COSystemLib.SqlServer
 
         string ModuleText(string name)
         {
-            DataTable dt = QueryRaw("SELECT definition FROM sqlite_master m, __tsql_modules WHERE m.name='__tsql_modules' AND __tsql_modules.name=@name", new Dictionary<string, object> { { "@name", name } }, true);
-            return dt == null || dt.Rows.Count == 0 ? null : (string)dt.Rows[0][0];
+            if (QueryRaw("SELECT 1 FROM sqlite_master WHERE name='__tsql_modules'", null).Rows.Count == 0) return null;
+            DataTable dt = QueryRaw("SELECT definition FROM __tsql_modules WHERE name=@name", new Dictionary<string, object> { { "@name", name } });
+            return dt.Rows.Count == 0 ? null : (string)dt.Rows[0][0];
         }
 
         TSqlStatement Module(string name)
@@ -326,7 +318,7 @@ namespace COSystemLib.SqlServer
         }
 
         /// <summary>Runs a procedure with its arguments by name; returns its RETURN value, or null.</summary>
-        public object CallProcedure(string name, IDictionary<string, object> arguments, Scope caller)
+        public object CallProcedure(string name, IDictionary<string, object> arguments)
         {
             ProcedureStatementBody proc = Module(name) as ProcedureStatementBody;
             if (proc == null) throw new TSqlError("'" + name + "' is not a procedure.");
@@ -345,14 +337,7 @@ namespace COSystemLib.SqlServer
             foreach (string argument in arguments.Keys)
                 if (!scope.Variables.ContainsKey(argument))
                     throw new TSqlError("Procedure or function " + name + " has too many arguments specified.");
-            try
-            {
-                RunList(proc.StatementList.Statements, scope);
-            }
-            finally
-            {
-                DropScopeTables(scope);
-            }
+            RunList(proc.StatementList.Statements, scope);
             return scope.ReturnValue;
         }
 
@@ -375,7 +360,7 @@ namespace COSystemLib.SqlServer
                 string parameter = p.Variable != null ? p.Variable.Name : body.Parameters[i].VariableName.Value;
                 arguments[parameter] = Evaluate(p.ParameterValue, scope);
             }
-            object result = CallProcedure(name, arguments, scope);
+            object result = CallProcedure(name, arguments);
             if (spec.Variable != null) FindVariable(spec.Variable.Name, scope).Value = SqlValues.Convert(result ?? 0L, new SqlType("int"));
         }
 
@@ -402,19 +387,11 @@ namespace COSystemLib.SqlServer
                 string temp = CreateTable("@" + (++tempCount) + table.DeclareTableVariableBody.VariableName.Value, table.DeclareTableVariableBody.Definition, true, scope);
                 scope.Tables[table.DeclareTableVariableBody.VariableName.Value] = temp;
                 RunList(f.StatementList.Statements, scope);
-                scope.Tables.Remove(table.DeclareTableVariableBody.VariableName.Value);
-                DropScopeTables(scope);
                 return temp;
             }
-            SelectFunctionReturnType inline = (SelectFunctionReturnType)f.ReturnType;
-            string name2 = "#tvf" + (++tempCount);
-            SelectStatement select = inline.SelectStatement;
-            TSqlTranslator t = new TSqlTranslator(this, scope);
-            string sql = t.Select(select, false);
-            DataTable shape = Query("SELECT * FROM (" + sql + ") LIMIT 0", t, t.ResultTypes(select.QueryExpression));
-            RunSqlite("CREATE TEMP TABLE " + TSqlTranslator.Quote(name2) + " (" + string.Join(", ", shape.Columns.Cast<DataColumn>().Select(c => TSqlTranslator.Quote(c.ColumnName) + " " + (c.ExtendedProperties["type"] as string ?? ""))) + ")", null);
-            RunSqlite("INSERT INTO " + TSqlTranslator.Quote(name2) + " " + sql, t.Parameters, t);
-            return name2;
+            string inline = "#tvf" + (++tempCount);
+            SelectInto(inline, ((SelectFunctionReturnType)f.ReturnType).SelectStatement, scope);
+            return inline;
         }
 
         Scope FunctionScope(FunctionStatementBody f, object[] args)
@@ -426,12 +403,6 @@ namespace COSystemLib.SqlServer
                 scope.Variables[f.Parameters[i].VariableName.Value] = new Variable { Type = type, Value = SqlValues.Convert(i < args.Length ? args[i] : null, type) };
             }
             return scope;
-        }
-
-        void DropScopeTables(Scope scope)
-        {
-            foreach (string table in scope.Tables.Values) RunSqlite("DROP TABLE IF EXISTS " + TSqlTranslator.Quote(table), null);
-            scope.Tables.Clear();
         }
 
         public void DropTemp(string table)
@@ -493,8 +464,8 @@ namespace COSystemLib.SqlServer
         {
             if (columnTypes == null)
             {
-                bool temp = QueryRaw("SELECT name FROM sqlite_temp_master WHERE type='table'", null, false).Rows.Count > 0;
-                string key = file + "|" + QueryRaw("PRAGMA schema_version", null, false).Rows[0][0];
+                bool temp = QueryRaw("SELECT name FROM sqlite_temp_master WHERE type='table'", null).Rows.Count > 0;
+                string key = file + "|" + QueryRaw("PRAGMA schema_version", null).Rows[0][0];
                 lock (schemas)
                 {
                     if (temp || !schemas.TryGetValue(key, out columnTypes)) columnTypes = ReadColumnTypes(temp);
@@ -511,10 +482,10 @@ namespace COSystemLib.SqlServer
             HashSet<string> ambiguous = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string master in temp ? new[] { "sqlite_master", "sqlite_temp_master" } : new[] { "sqlite_master" })
             {
-                DataTable tables = QueryRaw("SELECT name FROM " + master + " WHERE type='table'", null, false);
+                DataTable tables = QueryRaw("SELECT name FROM " + master + " WHERE type='table'", null);
                 foreach (DataRow table in tables.Rows)
                 {
-                    DataTable info = QueryRaw("PRAGMA " + (master == "sqlite_temp_master" ? "temp." : "main.") + "table_info(" + TSqlTranslator.Quote((string)table[0]) + ")", null, false);
+                    DataTable info = QueryRaw("PRAGMA " + (master == "sqlite_temp_master" ? "temp." : "main.") + "table_info(" + TSqlTranslator.Quote((string)table[0]) + ")", null);
                     foreach (DataRow column in info.Rows)
                     {
                         SqlType type = SqlType.FromSqlite(column["type"] as string);
@@ -542,7 +513,7 @@ namespace COSystemLib.SqlServer
             if (variable != null) return FindVariable(variable.Name, scope).Value;
             TSqlTranslator t = new TSqlTranslator(this, scope);
             string sql = "SELECT " + t.Expression(expression);
-            DataTable dt = QueryRaw(sql, t.Parameters, false, t);
+            DataTable dt = QueryRaw(sql, t.Parameters, t);
             return dt.Rows.Count == 0 || dt.Rows[0].IsNull(0) ? null : dt.Rows[0][0];
         }
 
@@ -550,7 +521,7 @@ namespace COSystemLib.SqlServer
         {
             TSqlTranslator t = new TSqlTranslator(this, scope);
             string sql = "SELECT CASE WHEN " + t.Boolean(predicate) + " THEN 1 ELSE 0 END";
-            DataTable dt = QueryRaw(sql, t.Parameters, false, t);
+            DataTable dt = QueryRaw(sql, t.Parameters, t);
             return Convert.ToInt64(dt.Rows[0][0]) == 1;
         }
 
@@ -566,40 +537,40 @@ namespace COSystemLib.SqlServer
             return cmd;
         }
 
-        static void CheckFunctionError()
-        {
-            Exception ex = functionError;
-            functionError = null;
-            if (ex != null) throw ex as TSqlError ?? new TSqlError(ex.Message);
-        }
-
-        public int RunSqlite(string sql, IDictionary<string, object> parameters, TSqlTranslator translation = null)
+        /// <summary>Runs a command: SQLite's errors, and those of the T-SQL functions it called, as T-SQL errors.</summary>
+        T Sqlite<T>(string sql, IDictionary<string, object> parameters, TSqlTranslator translation, Func<SqliteCommand, T> work)
         {
             try
             {
                 using (SqliteCommand cmd = Command(sql, parameters))
                 {
-                    int n = cmd.ExecuteNonQuery();
-                    CheckFunctionError();
-                    return n;
+                    T result = work(cmd);
+                    Exception ex = functionError;
+                    if (ex != null) throw ex as TSqlError ?? new TSqlError(ex.Message);
+                    return result;
                 }
             }
             catch (SqliteException ex)
             {
-                functionError = null;
                 throw new TSqlError(ex.Message.Replace("SQLite error\r\n", "").Replace("SQLite error\n", ""));
             }
             finally
             {
+                functionError = null;
                 if (translation != null) translation.Cleanup();
             }
         }
 
-        DataTable QueryRaw(string sql, IDictionary<string, object> parameters, bool quiet, TSqlTranslator translation = null)
+        public int RunSqlite(string sql, IDictionary<string, object> parameters, TSqlTranslator translation = null)
         {
-            try
+            return Sqlite(sql, parameters, translation, cmd => cmd.ExecuteNonQuery());
+        }
+
+        /// <summary>The rows as SQLite stores them: long, double, string or DBNull.</summary>
+        DataTable QueryRaw(string sql, IDictionary<string, object> parameters, TSqlTranslator translation = null)
+        {
+            return Sqlite(sql, parameters, translation, cmd =>
             {
-                using (SqliteCommand cmd = Command(sql, parameters))
                 using (SqliteDataReader reader = cmd.ExecuteReader())
                 {
                     DataTable dt = new DataTable();
@@ -611,28 +582,16 @@ namespace COSystemLib.SqlServer
                         dt.Rows.Add(values);
                     }
                     for (int i = 0; i < dt.Columns.Count; i++) dt.Columns[i].ColumnName = dt.Columns[i].Caption;
-                    CheckFunctionError();
                     return dt;
                 }
-            }
-            catch (SqliteException ex)
-            {
-                functionError = null;
-                if (quiet) return null;
-                throw new TSqlError(ex.Message.Replace("SQLite error\r\n", "").Replace("SQLite error\n", ""));
-            }
-            finally
-            {
-                if (translation != null) translation.Cleanup();
-            }
+            });
         }
 
         /// <summary>A result set as SqlClient gives it: typed columns, duplicate names as Name1, unnamed as Column1.</summary>
         DataTable Query(string sql, TSqlTranslator translation, IList<SqlType> inferred)
         {
-            try
+            return Sqlite(sql, translation.Parameters, translation, cmd =>
             {
-                using (SqliteCommand cmd = Command(sql, translation.Parameters))
                 using (SqliteDataReader reader = cmd.ExecuteReader())
                 {
                     int n = reader.FieldCount;
@@ -647,7 +606,6 @@ namespace COSystemLib.SqlServer
                         reader.GetValues(values);
                         rows.Add(values);
                     }
-                    CheckFunctionError();
                     DataTable dt = new DataTable();
                     for (int i = 0; i < n; i++)
                     {
@@ -667,16 +625,7 @@ namespace COSystemLib.SqlServer
                     }
                     return dt;
                 }
-            }
-            catch (SqliteException ex)
-            {
-                functionError = null;
-                throw new TSqlError(ex.Message.Replace("SQLite error\r\n", "").Replace("SQLite error\n", ""));
-            }
-            finally
-            {
-                translation.Cleanup();
-            }
+            });
         }
 
         static SqlType TypeFromValues(List<object[]> rows, int i)
