@@ -184,17 +184,14 @@ namespace COSystemLib.SqlServer
             }
         }
 
-        /// <summary>The alias (or name) under which an update's or delete's target appears in its FROM clause.</summary>
-        string TargetInFrom(TableReference target, FromClause from)
+        /// <summary>The table of the FROM clause that an update's or delete's target names, by alias or by name; null without a FROM clause.</summary>
+        static NamedTableReference InFrom(TableReference target, FromClause from)
         {
+            if (from == null) return null;
             string name = ((NamedTableReference)target).SchemaObject.BaseIdentifier.Value;
-            foreach (NamedTableReference table in Tables(from.TableReferences))
-            {
-                if (table.Alias != null && table.Alias.Value.Equals(name, StringComparison.OrdinalIgnoreCase)) return Quote(table.Alias.Value);
-                if (table.SchemaObject.BaseIdentifier.Value.Equals(name, StringComparison.OrdinalIgnoreCase))
-                    return Quote(table.Alias != null ? table.Alias.Value : name);
-            }
-            return null;
+            NamedTableReference table = Tables(from.TableReferences).FirstOrDefault(t => name.Equals(t.Alias != null ? t.Alias.Value : t.SchemaObject.BaseIdentifier.Value, StringComparison.OrdinalIgnoreCase));
+            if (table == null) throw new TSqlError("The target of an UPDATE or DELETE with FROM must be one of its tables: " + name);
+            return table;
         }
 
         static IEnumerable<NamedTableReference> Tables(IEnumerable<TableReference> references)
@@ -209,57 +206,39 @@ namespace COSystemLib.SqlServer
             }
         }
 
-        string RealName(TableReference target, FromClause from)
-        {
-            string name = ((NamedTableReference)target).SchemaObject.BaseIdentifier.Value;
-            if (from != null)
-                foreach (NamedTableReference table in Tables(from.TableReferences))
-                    if (table.Alias != null && table.Alias.Value.Equals(name, StringComparison.OrdinalIgnoreCase)) return Quote(table.SchemaObject.BaseIdentifier.Value);
-            return target is VariableTableReference ? TargetName(target) : Quote(name);
-        }
-
         string Update(UpdateSpecification spec)
         {
-            string table = RealName(spec.Target, spec.FromClause);
-            string alias = spec.FromClause == null ? null : TargetInFrom(spec.Target, spec.FromClause);
+            NamedTableReference source = InFrom(spec.Target, spec.FromClause);
+            string table = source == null ? TargetName(spec.Target) : Quote(source.SchemaObject.BaseIdentifier.Value);
             StringBuilder sb = new StringBuilder("UPDATE ").Append(table).Append(" SET ");
             List<AssignmentSetClause> sets = spec.SetClauses.Cast<AssignmentSetClause>().ToList();
             if (sets.Any(s => s.Variable != null)) throw new TSqlError("UPDATE ... SET @variable is not supported by the SQL Server stand-in.");
-            if (spec.FromClause == null && spec.TopRowFilter == null)
+            if (source == null)
             {
                 sb.Append(string.Join(", ", sets.Select(s => Quote(s.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = " + SetValue(s, null))));
                 if (spec.WhereClause != null) sb.Append(" WHERE ").Append(Boolean(spec.WhereClause.SearchCondition));
                 return sb.ToString();
             }
-            if (alias == null && spec.FromClause != null)
-            {
-                sb.Append(string.Join(", ", sets.Select(s => Quote(s.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = " + SetValue(s, null))));
-                sb.Append(" FROM ").Append(string.Join(", ", spec.FromClause.TableReferences.Select(Table)));
-                if (spec.WhereClause != null) sb.Append(" WHERE ").Append(Boolean(spec.WhereClause.SearchCondition));
-                return sb.ToString();
-            }
-            string source = alias ?? table;
+            // UPDATE a SET ... FROM T a JOIN ...: the new values are worked out over the FROM clause, row by row of the target
+            string alias = Quote(source.Alias != null ? source.Alias.Value : source.SchemaObject.BaseIdentifier.Value);
             List<string> values = new List<string>();
-            for (int i = 0; i < sets.Count; i++) values.Add(SetValue(sets[i], source) + " AS " + Quote("__v" + i));
+            for (int i = 0; i < sets.Count; i++) values.Add(SetValue(sets[i], alias) + " AS " + Quote("__v" + i));
             sb.Append(string.Join(", ", sets.Select((s, i) => Quote(s.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = __u." + Quote("__v" + i))));
-            sb.Append(" FROM (SELECT ").Append(source).Append(".rowid AS __rid, ").Append(string.Join(", ", values));
-            sb.Append(" FROM ").Append(spec.FromClause == null ? table : string.Join(", ", spec.FromClause.TableReferences.Select(Table)));
+            sb.Append(" FROM (SELECT ").Append(alias).Append(".rowid AS __rid, ").Append(string.Join(", ", values));
+            sb.Append(" FROM ").Append(string.Join(", ", spec.FromClause.TableReferences.Select(Table)));
             if (spec.WhereClause != null) sb.Append(" WHERE ").Append(Boolean(spec.WhereClause.SearchCondition));
-            if (spec.TopRowFilter != null) sb.Append(" LIMIT ").Append(Expression(spec.TopRowFilter.Expression));
             sb.Append(") AS __u WHERE ").Append(table).Append(".rowid = __u.__rid");
             return sb.ToString();
         }
 
         string Delete(DeleteSpecification spec)
         {
-            string table = RealName(spec.Target, spec.FromClause);
-            if (spec.FromClause == null && spec.TopRowFilter == null)
-                return "DELETE FROM " + table + (spec.WhereClause == null ? "" : " WHERE " + Boolean(spec.WhereClause.SearchCondition));
-            string source = (spec.FromClause == null ? null : TargetInFrom(spec.Target, spec.FromClause)) ?? table;
-            return "DELETE FROM " + table + " WHERE rowid IN (SELECT " + source + ".rowid FROM "
-                + (spec.FromClause == null ? table : string.Join(", ", spec.FromClause.TableReferences.Select(Table)))
-                + (spec.WhereClause == null ? "" : " WHERE " + Boolean(spec.WhereClause.SearchCondition))
-                + (spec.TopRowFilter == null ? "" : " LIMIT " + Expression(spec.TopRowFilter.Expression)) + ")";
+            NamedTableReference source = InFrom(spec.Target, spec.FromClause);
+            if (source == null)
+                return "DELETE FROM " + TargetName(spec.Target) + (spec.WhereClause == null ? "" : " WHERE " + Boolean(spec.WhereClause.SearchCondition));
+            return "DELETE FROM " + Quote(source.SchemaObject.BaseIdentifier.Value) + " WHERE rowid IN (SELECT "
+                + Quote(source.Alias != null ? source.Alias.Value : source.SchemaObject.BaseIdentifier.Value) + ".rowid FROM "
+                + string.Join(", ", spec.FromClause.TableReferences.Select(Table)) + (spec.WhereClause == null ? "" : " WHERE " + Boolean(spec.WhereClause.SearchCondition)) + ")";
         }
 
         // ---------------------------------------------------------------- tables
@@ -276,20 +255,8 @@ namespace COSystemLib.SqlServer
                     : join.QualifiedJoinType == QualifiedJoinType.RightOuter ? " RIGHT JOIN " : " FULL JOIN ";
                 return Table(join.FirstTableReference) + type + Table(join.SecondTableReference) + " ON " + Boolean(join.SearchCondition);
             }
-            UnqualifiedJoin cross = reference as UnqualifiedJoin;
-            if (cross != null)
-            {
-                if (cross.UnqualifiedJoinType != UnqualifiedJoinType.CrossJoin) throw new TSqlError("APPLY is not supported by the SQL Server stand-in.");
-                return Table(cross.FirstTableReference) + " CROSS JOIN " + Table(cross.SecondTableReference);
-            }
             QueryDerivedTable derived = reference as QueryDerivedTable;
-            if (derived != null)
-            {
-                string inner = Select(derived.QueryExpression, false);
-                if (derived.Columns.Count > 0)
-                    inner = "SELECT * FROM (" + inner + ")";
-                return "(" + inner + ") AS " + Quote(derived.Alias.Value);
-            }
+            if (derived != null) return "(" + Select(derived.QueryExpression, false) + ") AS " + Quote(derived.Alias.Value);
             JoinParenthesisTableReference parenthesis = reference as JoinParenthesisTableReference;
             if (parenthesis != null) return "(" + Table(parenthesis.Join) + ")";
             VariableTableReference variable = reference as VariableTableReference;
@@ -332,16 +299,13 @@ namespace COSystemLib.SqlServer
             }
             if (e is StringLiteral) return Literal(((StringLiteral)e).Value);
             if (e is NullLiteral) return "NULL";
-            if (e is MoneyLiteral) return ((Literal)e).Value.TrimStart('$');
-            if (e is BinaryLiteral) return "X'" + ((Literal)e).Value.Substring(2) + "'";
             if (e is Literal) return ((Literal)e).Value;
             VariableReference variable = e as VariableReference;
             if (variable != null) return Parameter(variable.Name);
             ParenthesisExpression parenthesis = e as ParenthesisExpression;
             if (parenthesis != null) return "(" + Expression(parenthesis.Expression) + ")";
             UnaryExpression unary = e as UnaryExpression;
-            if (unary != null)
-                return (unary.UnaryExpressionType == UnaryExpressionType.Negative ? "-" : unary.UnaryExpressionType == UnaryExpressionType.BitwiseNot ? "~" : "+") + "(" + Expression(unary.Expression) + ")";
+            if (unary != null) return (unary.UnaryExpressionType == UnaryExpressionType.Negative ? "-" : "+") + "(" + Expression(unary.Expression) + ")";
             BinaryExpression binary = e as BinaryExpression;
             if (binary != null)
             {
@@ -352,10 +316,7 @@ namespace COSystemLib.SqlServer
                     case BinaryExpressionType.Subtract: return "(" + a + " - " + b + ")";
                     case BinaryExpressionType.Multiply: return "(" + a + " * " + b + ")";
                     case BinaryExpressionType.Divide: return "(" + a + " / " + b + ")";
-                    case BinaryExpressionType.Modulo: return "(" + a + " % " + b + ")";
-                    case BinaryExpressionType.BitwiseAnd: return "(" + a + " & " + b + ")";
-                    case BinaryExpressionType.BitwiseOr: return "(" + a + " | " + b + ")";
-                    default: return "((" + a + " | " + b + ") - (" + a + " & " + b + "))";
+                    default: throw new TSqlError("Operator not supported by the SQL Server stand-in: " + binary.BinaryExpressionType);
                 }
             }
             FunctionCall call = e as FunctionCall;
@@ -499,7 +460,7 @@ namespace COSystemLib.SqlServer
         public SqlType TypeOf(ScalarExpression e)
         {
             if (e is IntegerLiteral) return new SqlType("int");
-            if (e is NumericLiteral || e is MoneyLiteral || e is RealLiteral) return new SqlType("decimal");
+            if (e is NumericLiteral || e is RealLiteral) return new SqlType("decimal");
             if (e is StringLiteral) return new SqlType("varchar", -1);
             ColumnReferenceExpression column = e as ColumnReferenceExpression;
             if (column != null) return column.ColumnType == ColumnType.Regular ? engine.ColumnType(column.MultiPartIdentifier.Identifiers.Last().Value) : null;
