@@ -21,9 +21,9 @@ insert into Budget_BudgetPlan(TaskID, BudgetYear, DepartmentName) values(100, 20
 insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre, M3RetainedMoney, MonthAllPre, MonthAllRetained) values(100, '6601', 1000, 1000, 1000, 1000)
 insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre, M3RetainedMoney, MonthAllPre, MonthAllRetained, M3ApplyedMoney, M3ApplyFreeze) values(100, '660101', 1000, 1000, 1000, 1000, 300, 100)
 insert into BPMInstTasks(TaskID, ProcessName, State, OwnerAccount) values(200, '预算调整审批流程', 'Running', 'zhang')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, HandlerAccount, Memo) values(201, 200, '预算调整审批流程', '提交申请', 1, 'zhang', 'Approved')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, HandlerAccount, Memo) values(202, 200, '预算调整审批流程', '部门审批', 1, 'li', 'Running')
 insert into BPM_OtherMatterFlow(TaskID, BudgetTaskID) values(300, 0)");
+            db.Step(200, 201, "提交申请", "zhang", "Approved");
+            db.Step(200, 202, "部门审批", "li", "Running");
             db.Sql("insert into Budget_BudgetAdjust(TaskID, BudgetPlanID, BudgetAdjustNum, ApplyAccount, NSDepartmentID, PrecinctID, ModifyData, DetailData, LastCommitDateTime) values(200, 100, 'TZ001', 'zhang', 5, 7, '"
                 + modifyData.Replace("'", "''") + "', '660101∝办公费∝3∝1000∝200∝1200∝调增∝-1§660101∝办公费∝4∝0∝50∝50∝调增∝-1', getdate())");
         }

@@ -28,14 +28,8 @@ insert into BPMInstTasks(TaskID, ProcessName, State, OwnerAccount, Description) 
 insert into Budget_ExpenseReport(TaskID, BudgetPlanID, DepartmentID, NSDepartmentID, DepartmentName, ExpenseReportNum, HandleAccount, ReportAccount, ReportDate, ReportType, ReportData, TotalMoney, Payee, BankAccount, BankName, LastCommitDateTime)
  values(200, 100, 'ObtelixOU://12-财务部', 12, '财务部', 'BX001', 'zhang', 'zhang', '2024-03-05', 1, '{SubjectCode:''660101'',M3ReportMoney:300}※{SubjectCode:''660101'',BudgetPlanID:101,M3ReportMoney:50}', 350, '王五', '6222001', '工商银行', '2024-03-05')
 insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, SubjectName, ReportMoney, ExpenseDetail) values(200, 0, '660101', '办公费', 350, '纸张')");
-            Step(db, 2001, "提交申请", "zhang", "Approved");
-            Step(db, 2002, "部门审批", "li", "Running");
-        }
-
-        static void Step(TestDatabase db, int stepID, string node, string handler, string memo)
-        {
-            db.Sql("insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, OwnerAccount, HandlerAccount, Memo) values("
-                + stepID + ", 200, '费用报销审批流程', '" + node + "', " + (handler == null ? 0 : 1) + ", 'zhang', '" + handler + "', '" + memo + "')");
+            db.Step(200, 2001, "提交申请", "zhang", "Approved");
+            db.Step(200, 2002, "部门审批", "li", "Running");
         }
 
         /// <summary>March's ReportingFreeze/MoneyReal of plan 100 and plan 101.</summary>
@@ -73,7 +67,7 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
                 Assert.Equal("300/0 50/0", Ledger(db));
                 Assert.Equal("", new BudgetExpenseReport(200).Reject(false));
                 Assert.Equal("0/0 0/0", Ledger(db));
-                Step(db, 2003, "提交申请", "zhang", "Rejected");
+                db.Step(200, 2003, "提交申请", "zhang", "Rejected");
                 Assert.Equal("", new BudgetExpenseReport(200).Reject(false));
                 Assert.Equal("0/0 0/0", Ledger(db));
             }
@@ -187,7 +181,7 @@ insert into System_UserDepartmentRight(UserID, DepartmentID) values(2, 13)");
             using (var db = new TestDatabase())
             {
                 Load(db, "0");
-                Step(db, 2003, "结束", null, "Approved");
+                db.Step(200, 2003, "结束", null, "Approved");
                 db.Sql(@"update BPMInstProcSteps set Memo = 'Approved', FinishAt = '2024-03-10', Comments = '同意' where StepID = 2002 update BPMInstTasks set State = 'Approved', FinishAt = '2024-03-10' where TaskID = 200
 update Budget_BudgetDetail set M3MoneyReal = 300 where BudgetPlanID = 100 update Budget_ExpenseReport set ReportData = '{SubjectCode:''660101'',M3ReportMoney:300}'");
                 var er = new BudgetExpenseReport(200);

@@ -24,9 +24,9 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyReal, M4MoneyR
         // A flow whose last step (结束) is Approved.
         static void LoadApprovedSteps(TestDatabase db, int taskID, string process)
         {
-            db.Sql(string.Format(@"insert into BPMInstTasks(TaskID, ProcessName, State) values({0}, '{1}', 'Approved')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, Memo) values({0}1, {0}, '{1}', '提交申请', 1, 'Approved')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, Memo) values({0}2, {0}, '{1}', '结束', 0, 'Approved')", taskID, process));
+            db.Sql("insert into BPMInstTasks(TaskID, ProcessName, State) values(" + taskID + ", '" + process + "', 'Approved')");
+            db.Step(taskID, taskID * 10 + 1, "提交申请", null, "Approved");
+            db.Step(taskID, taskID * 10 + 2, "结束", null, "Approved");
         }
 
         static void LoadApply(TestDatabase db, int taskID, string detailData, string lastCommit)

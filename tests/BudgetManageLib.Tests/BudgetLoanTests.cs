@@ -22,15 +22,8 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, SubjectCodeName, M3Mo
 insert into BPMInstTasks(TaskID, ProcessName, State, OwnerAccount) values(900, '费用借款审批流程', 'Running', 'zhang')
 insert into Budget_Loan(TaskID, BudgetPlanID, DepartmentID, NSDepartmentID, DepartmentName, ExpenseReportNum, ReportAccount, HandleAccount, ReportDate, ReportData, TotalMoney, Payee, BankAccount, BankName, LastCommitDateTime)
  values(900, 500, 'ObtelixOU://101-财务部', 101, '财务部', 'JK001', 'zhang', 'zhang', '2026-03-15', 'SubjectCode=660101,M3ReportMoney=" + money + @"', " + money + @", '张三', '6222001', '工商银行', '2026-03-15')
-insert into Budget_LoanDetail(TaskID, TermID, BudgetPlanID, SubjectCode, SubjectName, ReportMoney, ExpenseDetail) values(900, 1, 0, '660101', '办公费', " + money + @", '差旅')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, OwnerAccount, HandlerAccount, Memo) values(9001, 900, '费用借款审批流程', '提交申请', 1, 'zhang', 'zhang', 'Approved')");
-        }
-
-        /// <summary>A human step of loan 900, handled by admin.</summary>
-        static void Step(TestDatabase db, int stepID, string node, string memo)
-        {
-            db.Sql("insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, OwnerAccount, HandlerAccount, Memo) values("
-                + stepID + ", 900, '费用借款审批流程', '" + node + "', 1, 'zhang', 'admin', '" + memo + "')");
+insert into Budget_LoanDetail(TaskID, TermID, BudgetPlanID, SubjectCode, SubjectName, ReportMoney, ExpenseDetail) values(900, 1, 0, '660101', '办公费', " + money + @", '差旅')");
+            db.Step(900, 9001, "提交申请", "zhang", "Approved");
         }
 
         /// <summary>March's frozen and used money of 660101 in plan 500.</summary>
@@ -43,8 +36,8 @@ insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, O
         static void Approve(TestDatabase db)
         {
             db.Sql(@"update BPMInstTasks set State='Approved' where TaskID=900
-update BPMInstProcSteps set Memo='Approved' where StepID=9002
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, Memo) values(9003, 900, '费用借款审批流程', '结束', 0, 'Approved')");
+update BPMInstProcSteps set Memo='Approved' where StepID=9002");
+            db.Step(900, 9003, "结束", null, "Approved");
         }
 
         [Fact]
@@ -61,7 +54,7 @@ insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, M
 
                 Assert.Equal("", loan.Reject(false)); // back at 提交申请: the freeze stays
                 Assert.Equal(new[] { 300M, 0M }, Ledger(db));
-                Step(db, 9002, "部门审批", "Running");
+                db.Step(900, 9002, "部门审批", "admin", "Running");
                 Assert.Equal("", loan.Reject(false));
                 Assert.Equal(new[] { 0M, 0M }, Ledger(db));
                 Assert.Equal("", loan.StepApproved(9001));
@@ -94,7 +87,7 @@ insert into Budget_Loan(TaskID, BudgetPlanID, DepartmentID, ReportDate) values(9
                 var loan = new BudgetLoan(900);
                 var ex = Assert.Throws<NSBPMException>(() => loan.BeforeJump(false, new[] { 9001 }, "部门审批"));
                 Assert.Equal("该流程的科目:[660101]办公费,借款金额超出可借款金额。", ex.Message);
-                Step(db, 9002, "部门审批", "Running");
+                db.Step(900, 9002, "部门审批", "admin", "Running");
                 Assert.Throws<NSBPMException>(() => loan.BeforeContinue(false));
                 db.Sql("update Budget_LoanDetail set ReportMoney=1000 update Budget_Loan set ReportData='SubjectCode=660101,M3ReportMoney=1000'");
                 Assert.True(loan.BeforeJump(false, new[] { 9001 }, "部门审批"));
@@ -139,7 +132,7 @@ insert into System_UserDepartmentRight(UserID, DepartmentID) values(1, 101)");
             using (var db = new TestDatabase())
             {
                 Loan(db, 300);
-                Step(db, 9002, "部门审批", "Running");
+                db.Step(900, 9002, "部门审批", "admin", "Running");
                 var loan = new BudgetLoan(900);
                 loan.DoCustomBusiness("900", "", "post", "0", null, "0");
                 Approve(db);

@@ -18,11 +18,6 @@ namespace BudgetManageLib.Tests
                 + taskID + ", " + year + ", '" + dept + "', '部门', '计划" + taskID + "', 0)");
         }
 
-        static void Step(TestDatabase db, int stepID, int taskID, string node, string memo)
-        {
-            db.Sql("insert into BPMInstProcSteps(StepID, TaskID, NodeName, HumanStep, Memo) values(" + stepID + ", " + taskID + ", '" + node + "', 1, '" + memo + "')");
-        }
-
         static object FRStatus(TestDatabase db, int taskID)
         {
             return db.Value("select 制作情况 from BPM_FR_预算制作情况 where TaskID=" + taskID);
@@ -34,8 +29,8 @@ namespace BudgetManageLib.Tests
             using (var db = new TestDatabase())
             {
                 Plan(db, 100, "Running", Dept12);
-                Step(db, 1001, 100, "提交申请", "Approved");
-                Step(db, 1002, 100, "部门审核", "Running");
+                db.Step(100, 1001, "提交申请", null, "Approved");
+                db.Step(100, 1002, "部门审核", null, "Running");
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml("<XForm><FormData><Budget_BudgetPlan><TaskID>100</TaskID><NeedUpdate>1</NeedUpdate><BudgetDetailData>"
                     + "660101∝办公 费∝100∝100∝100∝100∝100∝100∝100∝100∝100∝100∝100∝100∝1200∝笔?墨∝1000∝20§660102∝差旅费∝50∝∝∝∝∝∝∝∝∝∝∝∝50∝∝∝"
@@ -169,8 +164,8 @@ namespace BudgetManageLib.Tests
                 Plan(db, 120, "Approved", Dept12);
                 Plan(db, 121, "Approved", "ObtelixOU://13-市场部");
                 db.Sql("insert into BPMInstTasks(TaskID, ProcessName, State) values(400, '预算计划汇总审批流程', 'Running')");
-                Step(db, 4001, 400, "提交申请", "Approved");
-                Step(db, 4002, 400, "财务审核", "Running");
+                db.Step(400, 4001, "提交申请", null, "Approved");
+                db.Step(400, 4002, "财务审核", null, "Running");
                 db.Sql("insert into Budget_BudgetPlanSum(TaskID, BudgetYear, SumTitle, BudgetPlanIDs) values(400, 2024, '汇总', '120,121')");
                 db.Sql("insert into BPMInstTasks(TaskID, ProcessName, State) values(401, '预算计划汇总审批流程', 'Running')");
                 db.Sql("insert into Budget_BudgetPlanSum(TaskID, BudgetYear, SumTitle, BudgetPlanIDs) values(401, 2024, '重复', '120')");

@@ -24,9 +24,9 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
         /// <summary>A running task whose first step 提交申请 is done and whose last human step is lastNode.</summary>
         static void Task(TestDatabase db, int taskID, string process, string lastNode)
         {
-            db.Sql(string.Format(@"insert into BPMInstTasks(TaskID, ProcessName, State) values({0}, '{1}', 'Running')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, HandlerAccount, Memo) values({0}1, {0}, '{1}', '提交申请', 1, 'zhang', 'Approved')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, HandlerAccount, Memo) values({0}2, {0}, '{1}', '{2}', 1, 'li', 'Running')", taskID, process, lastNode));
+            db.Sql("insert into BPMInstTasks(TaskID, ProcessName, State) values(" + taskID + ", '" + process + "', 'Running')");
+            db.Step(taskID, taskID * 10 + 1, "提交申请", "zhang", "Approved");
+            db.Step(taskID, taskID * 10 + 2, lastNode, "li", "Running");
         }
 
         /// <summary>Fund application 200 for March: 300 on 660101, 100 on 660102.</summary>

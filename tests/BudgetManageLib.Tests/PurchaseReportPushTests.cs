@@ -36,14 +36,15 @@ insert into BPMInstTasks(TaskID, ProcessName, State, OwnerAccount) values(300, '
 insert into Budget_ExpenseReport(TaskID, BudgetPlanID, DepartmentID, ReportAccount, ReportDate, ReportType, ReportData, CGSn, OrderSn)
  values(300, 100, 'ObtelixOU://12-财务部', 'zhang', '2024-03-05', 1, '{SubjectCode:''660101'',M3ReportMoney:300}', 880001, 990002)
 insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, SubjectName, ReportMoney) values(300, 0, '660101', '办公费', 300)");
-            Step(db, process, 3001, "提交申请", "zhang", "Approved", "提交", "请审批", "2024-03-05 09:10:11");
-            Step(db, process, 3002, "部门审批", "li", "Approved", "同意", "同意 报销", "2024-03-06 10:20:30");
+            Step(db, 3001, "提交申请", "zhang", "Approved", "提交", "请审批", "2024-03-05 09:10:11");
+            Step(db, 3002, "部门审批", "li", "Approved", "同意", "同意 报销", "2024-03-06 10:20:30");
         }
 
-        static void Step(TestDatabase db, string process, int stepID, string node, string handler, string memo, string action, string comments, string finish)
+        /// <summary>A step of report 300 with what the push sends of it: its action, comments and finish time.</summary>
+        static void Step(TestDatabase db, int stepID, string node, string handler, string memo, string action, string comments, string finish)
         {
-            db.Sql(string.Format(@"insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, OwnerAccount, HandlerAccount, Memo, SelAction, Comments, FinishAt)
- values({0}, 300, '{1}', '{2}', 1, 'zhang', '{3}', '{4}', '{5}', '{6}', '{7}')", stepID, process, node, handler, memo, action, comments, finish));
+            db.Step(300, stepID, node, handler, memo);
+            db.Sql(string.Format("update BPMInstProcSteps set SelAction = '{1}', Comments = '{2}', FinishAt = '{3}' where StepID = {0}", stepID, action, comments, finish));
         }
 
         static string Ledger(TestDatabase db)
@@ -108,7 +109,7 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
                 handler.StepID = 3002;
                 Assert.Equal("", handler.Reject(false));
                 Assert.Equal("0/0", Ledger(db));
-                Step(db, process, 3003, "提交申请", "zhang", "Rejected", "驳回", "撤回", "2024-03-07 08:00:00");
+                Step(db, 3003, "提交申请", "zhang", "Rejected", "驳回", "撤回", "2024-03-07 08:00:00");
                 handler = Handler(type);
                 handler.StepID = 3003;
                 Assert.Equal("", handler.Reject(false));

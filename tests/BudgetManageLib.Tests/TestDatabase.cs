@@ -54,6 +54,14 @@ namespace BudgetManageLib.Tests
             return dt.Rows.Count == 0 ? null : dt.Rows[0][0];
         }
 
+        /// <summary>A step of a task, in the task's process and of its owner; 结束 is the engine's step, the others are human steps.</summary>
+        public void Step(int taskID, int stepID, string node, string handler, string memo)
+        {
+            Sql("insert into BPMInstProcSteps(StepID, TaskID, ProcessName, OwnerAccount, NodeName, HumanStep, HandlerAccount, Memo) select " + stepID
+                + ", TaskID, ProcessName, OwnerAccount, '" + node + "', " + (node == "结束" ? 0 : 1) + ", " + (handler == null ? "null" : "'" + handler + "'")
+                + ", '" + memo + "' from BPMInstTasks where TaskID = " + taskID);
+        }
+
         public void Dispose()
         {
             File.Delete(file);
