@@ -28,12 +28,9 @@ insert into BPM_OtherMatterFlow(TaskID, BudgetTaskID) values(300, 0)");
                 + modifyData.Replace("'", "''") + "', '660101∝办公费∝3∝1000∝200∝1200∝调增∝-1§660101∝办公费∝4∝0∝50∝50∝调增∝-1', getdate())");
         }
 
-        static XmlDocument Form(string otherMatterTaskID, string needUpdate)
+        static XmlDocument Form(TestDatabase db, string otherMatterTaskID, string needUpdate)
         {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<XForm><FormData><Budget_BudgetAdjust><OtherMatterTaskID>" + otherMatterTaskID + "</OtherMatterTaskID><NeedUpdate>"
-                + needUpdate + "</NeedUpdate></Budget_BudgetAdjust></FormData></XForm>");
-            return doc;
+            return db.Form("Budget_BudgetAdjust", "<OtherMatterTaskID>" + otherMatterTaskID + "</OtherMatterTaskID><NeedUpdate>" + needUpdate + "</NeedUpdate>");
         }
 
         /// <summary>M3 budget, M3 retained, M3 adjustment, M3 freeze flag, M4 adjustment and MonthAllPre of a subject of plan 100.</summary>
@@ -56,7 +53,7 @@ insert into BPM_OtherMatterFlow(TaskID, BudgetTaskID) values(300, 0)");
                 LoadPlanAndAdjustment(db);
                 var flow = new BudgetAdjust(200);
 
-                Assert.Equal("", flow.DoCustomBusiness("200", "201", "post", "0", Form("300", ""), "0"));
+                Assert.Equal("", flow.DoCustomBusiness("200", "201", "post", "0", Form(db, "300", ""), "0"));
                 Assert.Equal(new[] { 1000M, 1000M, 200M, 1M, 50M, 1000M }, Ledger(db, "660101"));
                 Assert.Equal(200, Number(db, "select BudgetTaskID from BPM_OtherMatterFlow where TaskID=300"));
                 Assert.Equal(2, Number(db, "select FRStatus from Budget_BudgetAdjust where TaskID=200"));
@@ -126,7 +123,7 @@ insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, B
                 Assert.Equal(-4, flow.AdjustDataCheck("100", "660101", "3", "-636.37"));
                 Assert.Equal(-4, new BudgetSimulateAdjust(200).AdjustDataCheck("100", "660101", "3", "-800"));
 
-                string refusal = flow.DoCustomBusiness("200", "201", "post", "0", Form("", ""), "0");
+                string refusal = flow.DoCustomBusiness("200", "201", "post", "0", Form(db, "", ""), "0");
                 Assert.Contains("=636.36", refusal);
                 Assert.Equal(new[] { 1000M, 1000M, 0M, 0M, 0M, 1000M }, Ledger(db, "660101"));
                 var ex = Assert.Throws<NSBPMException>(() => new BudgetSimulateAdjust(200).BeforeContinue(false));
@@ -147,11 +144,11 @@ insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, B
                 Assert.Equal("", flow.Abort(false));
                 Assert.Equal(new[] { 1000M, 1000M, 0M, 0M, 0M, 1000M }, Ledger(db, "660101"));
 
-                Assert.Equal("", flow.DoCustomBusiness("200", "201", "post", "0", Form("300", "1"), "0"));
+                Assert.Equal("", flow.DoCustomBusiness("200", "201", "post", "0", Form(db, "300", "1"), "0"));
                 Assert.Equal(200M, Ledger(db, "660101")[2]);
                 Assert.Equal(200, Number(db, "select BudgetTaskID from BPM_OtherMatterFlow where TaskID=300"));
                 flow.ActionType = BPMActionType.Complete;
-                Assert.Equal("", flow.DoCustomBusiness("200", "202", "process", "1", Form("", "0"), "0"));
+                Assert.Equal("", flow.DoCustomBusiness("200", "202", "process", "1", Form(db, "", "0"), "0"));
                 Assert.Equal(new[] { 1200M, 1200M, 0M, 0M, 0M, 1250M }, Ledger(db, "660101"));
                 Assert.Equal(1000M, Ledger(db, "6601")[0]);
                 Assert.Equal(1250, Number(db, "select MonthAllRetained from Budget_BudgetDetail where SubjectCode='660101'"));

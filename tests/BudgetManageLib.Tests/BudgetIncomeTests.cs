@@ -1,5 +1,4 @@
 using System;
-using System.Xml;
 using BudgetManageLib;
 using Xunit;
 
@@ -35,13 +34,6 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyReal, M4MoneyR
 values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCode:''699901'',M3:10}}', '{1}', '{2}')", taskID, detailData, lastCommit));
         }
 
-        static XmlDocument Form(string updateFlag)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<XForm><FormData><Budget_IncomeApply><UpdateFlag>" + updateFlag + "</UpdateFlag></Budget_IncomeApply></FormData></XForm>");
-            return doc;
-        }
-
         static decimal Real(TestDatabase db, string code, int month)
         {
             return Convert.ToDecimal(db.Value("select M" + month + "MoneyReal from Budget_BudgetDetail where BudgetPlanID=100 and SubjectCode='" + code + "'"));
@@ -57,14 +49,14 @@ values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCo
                 LoadApply(db, 200, "60010101∝物业服务收入∝1000∝250.5∝0∝§699901∝自定义∝0∝10∝1∝", "2024-03-02");
                 var apply = new BudgetIncomeApply(200);
 
-                Assert.Equal("", apply.DoCustomBusiness("200", "2001", "post", "0", Form("1"), "1"));
+                Assert.Equal("", apply.DoCustomBusiness("200", "2001", "post", "0", db.Form("Budget_IncomeApply", "<UpdateFlag>1</UpdateFlag>"), "1"));
                 var detail = db.Rows("select SubjectCode, ApplyMoney, IsOtherSubject from Budget_IncomeApplyDetail where TaskID=200 order by SubjectCode");
                 Assert.Equal(2, detail.Rows.Count);
                 Assert.Equal(250.5M, Convert.ToDecimal(detail.Rows[0]["ApplyMoney"]));
                 Assert.Equal(1, Convert.ToInt32(detail.Rows[1]["IsOtherSubject"]));
                 Assert.Equal(60M, Real(db, "60010101", 3));
 
-                Assert.Equal("", apply.DoCustomBusiness("200", "2001", "process", "0", Form("2"), "1"));
+                Assert.Equal("", apply.DoCustomBusiness("200", "2001", "process", "0", db.Form("Budget_IncomeApply", "<UpdateFlag>2</UpdateFlag>"), "1"));
                 Assert.Equal(310.5M, Real(db, "60010101", 3));
                 Assert.Equal("", new BudgetIncomeApply(200).Approved());
                 Assert.Equal(561M, Real(db, "60010101", 3));
@@ -83,7 +75,8 @@ values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCo
                 db.Sql("insert into Wygl_Charge_UfidaSubject(SubjectCode, SubjectName, ParentCode, OnYear) values('600199', '旧科目', '6001', '2023')");
                 LoadApply(db, 200, "600199∝旧科目∝0∝5∝0∝", "2024-03-02");
 
-                Assert.Equal("预算计划中找不到申请科目:600199", new BudgetIncomeApply(200).DoCustomBusiness("200", "2001", "post", "0", Form("1"), "1"));
+                Assert.Equal("预算计划中找不到申请科目:600199",
+                    new BudgetIncomeApply(200).DoCustomBusiness("200", "2001", "post", "0", db.Form("Budget_IncomeApply", "<UpdateFlag>1</UpdateFlag>"), "1"));
                 Assert.Equal(0L, Convert.ToInt64(db.Value("select count(*) from Budget_IncomeApplyDetail")));
             }
         }

@@ -31,10 +31,8 @@ namespace BudgetManageLib.Tests
                 Plan(db, 100, "Running", Dept12);
                 db.Step(100, 1001, "提交申请", null, "Approved");
                 db.Step(100, 1002, "部门审核", null, "Running");
-                XmlDocument doc = new XmlDocument();
-                doc.LoadXml("<XForm><FormData><Budget_BudgetPlan><TaskID>100</TaskID><NeedUpdate>1</NeedUpdate><BudgetDetailData>"
-                    + "660101∝办公 费∝100∝100∝100∝100∝100∝100∝100∝100∝100∝100∝100∝100∝1200∝笔?墨∝1000∝20§660102∝差旅费∝50∝∝∝∝∝∝∝∝∝∝∝∝50∝∝∝"
-                    + "</BudgetDetailData></Budget_BudgetPlan></FormData></XForm>");
+                XmlDocument doc = db.Form("Budget_BudgetPlan", "<TaskID>100</TaskID><NeedUpdate>1</NeedUpdate><BudgetDetailData>"
+                    + "660101∝办公 费∝100∝100∝100∝100∝100∝100∝100∝100∝100∝100∝100∝100∝1200∝笔?墨∝1000∝20§660102∝差旅费∝50∝∝∝∝∝∝∝∝∝∝∝∝50∝∝∝</BudgetDetailData>");
                 BudgetPlan plan = new BudgetPlan(100) { StepID = 1002 };
 
                 Assert.Equal("", plan.DoCustomBusiness("100", "1001", "post", "0", doc, "1"));

@@ -52,13 +52,6 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
             return string.Format("{0:0.##}", db.Value("select " + column + " from Budget_BudgetDetail where BudgetPlanID=100 and SubjectCode='" + subject + "'"));
         }
 
-        static XmlDocument Form(string table, string fields)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<XForm><FormData><" + table + ">" + fields + "</" + table + "></FormData></XForm>");
-            return doc;
-        }
-
         [Fact]
         public void ExpenseApplyFreezesOnPostAndIsAppliedOnApproval()
         {
@@ -103,7 +96,7 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
             {
                 BudgetExpenseApply flow = Apply(db);
                 flow.StepID = 2001;
-                XmlDocument over = Form("Budget_ExpenseApply", "<BudgetPlanID>100</BudgetPlanID><ApplyMonth>2024-03-01</ApplyMonth>"
+                XmlDocument over = db.Form("Budget_ExpenseApply", "<BudgetPlanID>100</BudgetPlanID><ApplyMonth>2024-03-01</ApplyMonth>"
                     + "<ApplyData>{SubjectCode:'660101',M3:1200}</ApplyData><DetailData>660101∝办公费∝1000∝1000∝1200∝0∝笔§</DetailData>");
                 NSBPMException ex = Assert.Throws<NSBPMException>(() => flow.BeforeStepApproved(false, "Post", over));
                 Assert.Contains("可申请金额:1000", ex.Message);
@@ -172,7 +165,7 @@ insert into Budget_ExpenseReportDetail(TaskID, SubjectCode, ReportMoney) values(
             {
                 BudgetPurchasePlan flow = Purchase(db);
                 flow.StepID = 3001;
-                XmlDocument over = Form("Budget_PurchasePlan", "<TaskID>300</TaskID><BudgetPlanID>100</BudgetPlanID><ApplyMonth>2024-04-01</ApplyMonth>"
+                XmlDocument over = db.Form("Budget_PurchasePlan", "<TaskID>300</TaskID><BudgetPlanID>100</BudgetPlanID><ApplyMonth>2024-04-01</ApplyMonth>"
                     + "<ApplyData>{SubjectCode:'660101',M4:1600}</ApplyData><DetailData>660101∝办公费∝500∝500∝纸∝箱∝50∝18∝900∝§660101∝办公费∝500∝500∝墨盒∝个∝350∝2∝700∝§</DetailData>");
                 Assert.Equal(450M, flow.GetSameSubjectApplyMoney("660101", flow.FindByTaskID()));
                 NSBPMException ex = Assert.Throws<NSBPMException>(() => flow.BeforeStepApproved(false, "Post", over));

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Xml;
 using COSystemLib;
 using COSystemLib.Base;
 using Xunit;
@@ -60,6 +61,14 @@ namespace BudgetManageLib.Tests
             Sql("insert into BPMInstProcSteps(StepID, TaskID, ProcessName, OwnerAccount, NodeName, HumanStep, HandlerAccount, Memo) select " + stepID
                 + ", TaskID, ProcessName, OwnerAccount, '" + node + "', " + (node == "结束" ? 0 : 1) + ", " + (handler == null ? "null" : "'" + handler + "'")
                 + ", '" + memo + "' from BPMInstTasks where TaskID = " + taskID);
+        }
+
+        /// <summary>The engine's form XML with one table's fields: XForm/FormData/table/fields.</summary>
+        public XmlDocument Form(string table, string fields)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<XForm><FormData><" + table + ">" + fields + "</" + table + "></FormData></XForm>");
+            return doc;
         }
 
         public void Dispose()
