@@ -145,13 +145,13 @@ insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, B
                 Assert.Equal(new[] { 1000M, 1000M, 0M, 0M, 0M, 1000M }, Ledger(db, "660101"));
 
                 Assert.Equal("", flow.DoCustomBusiness("200", "201", "post", "0", Form(db, "300", "1"), "0"));
-                Assert.Equal(200M, Ledger(db, "660101")[2]);
+                Assert.Equal(200M, db.Money(100, "660101", "M3AdjustMoney"));
                 Assert.Equal(200, Number(db, "select BudgetTaskID from BPM_OtherMatterFlow where TaskID=300"));
                 flow.ActionType = BPMActionType.Complete;
                 Assert.Equal("", flow.DoCustomBusiness("200", "202", "process", "1", Form(db, "", "0"), "0"));
                 Assert.Equal(new[] { 1200M, 1200M, 0M, 0M, 0M, 1250M }, Ledger(db, "660101"));
-                Assert.Equal(1000M, Ledger(db, "6601")[0]);
-                Assert.Equal(1250, Number(db, "select MonthAllRetained from Budget_BudgetDetail where SubjectCode='660101'"));
+                Assert.Equal(1000M, db.Money(100, "6601", "M3MoneyPre"));
+                Assert.Equal(1250M, db.Money(100, "660101", "MonthAllRetained"));
 
                 Assert.Equal("TZ001", flow.QueryWithPermission("", 1, "admin").Single().BudgetAdjustNum);
                 Assert.Equal(2, flow.GetAdjustDetailList().Count);

@@ -32,13 +32,6 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
             db.Step(200, 2002, "部门审批", "li", "Running");
         }
 
-        /// <summary>March's ReportingFreeze/MoneyReal of plan 100 and plan 101.</summary>
-        static string Ledger(TestDatabase db)
-        {
-            return string.Join(" ", db.Rows("select M3ReportingFreeze, M3MoneyReal from Budget_BudgetDetail order by BudgetPlanID").Rows.Cast<DataRow>()
-                .Select(r => Convert.ToDecimal(r[0]).ToString("0") + "/" + Convert.ToDecimal(r[1]).ToString("0")));
-        }
-
         [Theory]
         [InlineData("0")]
         [InlineData("1")]
@@ -48,28 +41,28 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
             {
                 Load(db, viaPlan);
                 Assert.Equal("", new BudgetExpenseReport(200).DoCustomBusiness("200", "2001", "post", "0", null, "0"));
-                Assert.Equal("300/0 50/0", Ledger(db));
+                Assert.Equal("300/0 50/0", db.MarchFreezeAndReal());
                 Assert.Equal(100, Convert.ToInt32(db.Value("select BudgetPlanID from " + Detail)));
                 db.Sql("update Budget_ExpenseReport set ReportData = '{SubjectCode:''660101'',M3ReportMoney:250}' where TaskID = 200");
                 new BudgetExpenseReport(200).DoCustomBusiness("200", "2002", "post", "0", null, "0");
-                Assert.Equal(viaPlan == "1" ? "250/0 0/0" : "300/0 50/0", Ledger(db));
+                Assert.Equal(viaPlan == "1" ? "250/0 0/0" : "300/0 50/0", db.MarchFreezeAndReal());
                 db.Sql("update Budget_ExpenseReport set ReportData = '{SubjectCode:''660101'',M3ReportMoney:300}※{SubjectCode:''660101'',BudgetPlanID:101,M3ReportMoney:50}' where TaskID = 200");
                 new BudgetExpenseReport(200).DoCustomBusiness("200", "2002", "post", "0", null, "0");
-                Assert.Equal("300/0 50/0", Ledger(db));
+                Assert.Equal("300/0 50/0", db.MarchFreezeAndReal());
                 Assert.Equal("", new BudgetExpenseReport(200).Approved());
-                Assert.Equal("0/300 0/50", Ledger(db));
+                Assert.Equal("0/300 0/50", db.MarchFreezeAndReal());
                 db.Sql("update BPMInstProcSteps set Memo = 'Approved' where StepID = 2002");
                 Assert.Equal("", new BudgetExpenseReport(200).RecedeRestart(false));
-                Assert.Equal("0/0 0/0", Ledger(db));
+                Assert.Equal("0/0 0/0", db.MarchFreezeAndReal());
 
                 db.Sql("update BPMInstProcSteps set Memo = 'Running' where StepID = 2002");
                 Assert.Equal("", new BudgetExpenseReport(200).StepApproved(2001));
-                Assert.Equal("300/0 50/0", Ledger(db));
+                Assert.Equal("300/0 50/0", db.MarchFreezeAndReal());
                 Assert.Equal("", new BudgetExpenseReport(200).Reject(false));
-                Assert.Equal("0/0 0/0", Ledger(db));
+                Assert.Equal("0/0 0/0", db.MarchFreezeAndReal());
                 db.Step(200, 2003, "提交申请", "zhang", "Rejected");
                 Assert.Equal("", new BudgetExpenseReport(200).Reject(false));
-                Assert.Equal("0/0 0/0", Ledger(db));
+                Assert.Equal("0/0 0/0", db.MarchFreezeAndReal());
             }
         }
 
@@ -92,11 +85,11 @@ insert into Budget_PurchasePlanDetail(TaskID, SubjectCode, Name, CountNum, Apply
                     .Select(r => r[0] + "|" + Convert.ToDecimal(r[1]).ToString("0") + "|" + r[2]).Single());
                 Assert.Equal("", new BudgetExpenseReport(200).DoCustomBusiness("200", "2002", "process", "1", null, "0"));
                 Assert.Equal("0/0/200/2", plan());
-                Assert.Equal("0/200 0/0", Ledger(db));
+                Assert.Equal("0/200 0/0", db.MarchFreezeAndReal());
                 db.Sql("update BPMInstProcSteps set Memo = 'Approved' where StepID = 2002");
                 Assert.Equal("", new BudgetExpenseReport(200).TaskDelete(false));
                 Assert.Equal("0/0/0/0", plan());
-                Assert.Equal("0/0 0/0", Ledger(db));
+                Assert.Equal("0/0 0/0", db.MarchFreezeAndReal());
             }
         }
 
@@ -110,10 +103,10 @@ insert into Budget_PurchasePlanDetail(TaskID, SubjectCode, Name, CountNum, Apply
                 db.Sql(@"insert into BPMInstTasks(TaskID, ProcessName, State) values(201, '费用报销审批流程', 'Running')
 insert into Budget_ExpenseReport(TaskID, BudgetPlanID, DepartmentID, ReportDate, ReportData) values(201, 100, 'ObtelixOU://12-财务部', '2025-01-10', '')");
                 new BudgetExpenseReport(200).TaskDelete(false);
-                Assert.Equal("300/0 50/0", Ledger(db));
+                Assert.Equal("300/0 50/0", db.MarchFreezeAndReal());
                 db.Sql("update BPMInstTasks set State = 'Deleted' where TaskID = 201");
                 new BudgetExpenseReport(200).TaskDelete(false);
-                Assert.Equal("0/0 0/0", Ledger(db));
+                Assert.Equal("0/0 0/0", db.MarchFreezeAndReal());
             }
         }
 
@@ -188,7 +181,7 @@ update Budget_BudgetDetail set M3MoneyReal = 300 where BudgetPlanID = 100 update
                 Assert.Equal("True True False", string.Join(" ", new[] { "zhang", "li", "wang" }.Select(a => er.CanCancel(a))));
                 Assert.Equal("撤销失败:条件不满足,不能撤销!", er.CancelProcessToLastStep("wang"));
                 Assert.Equal("", er.CancelProcessToLastStep("li"));
-                Assert.Equal("300/0 0/0", Ledger(db));
+                Assert.Equal("300/0 0/0", db.MarchFreezeAndReal());
                 Assert.Equal("Running", db.Value("select State from BPMInstTasks where TaskID = 200").ToString().Trim());
                 Assert.Equal("2001 提交申请 zhang|2002 部门审批 ", string.Join("|", db.Rows("select StepID, NodeName, HandlerAccount from BPMInstProcSteps order by StepID").Rows.Cast<DataRow>().Select(r => r[0] + " " + r[1] + " " + r[2])));
             }
@@ -205,9 +198,9 @@ update Budget_BudgetDetail set M3MoneyReal = 300 where BudgetPlanID = 100 update
                 Assert.Equal("100|1", er.BudgetPlanSearch("BudgetYear=2024§BudgetTitle=%E8%B4%A2%E5%8A%A1§ReportType=1§NSDepartmentID=12").Rows.Cast<DataRow>()
                     .Select(r => r["TaskID"] + "|" + r["DepartmentKind"]).Single());
                 Assert.Equal("", er.UpdateJtReportingFreeze(200, "{SubjectCode:'660101',BudgetPlanID:101,M3ReportMoney:120}"));
-                Assert.Equal("0/0 120/0", Ledger(db));
+                Assert.Equal("0/0 120/0", db.MarchFreezeAndReal());
                 Assert.Equal("", er.UpdateJtReportingFreeze(200, "{SubjectCode:'660101',BudgetPlanID:101,M3ReportMoney:100}"));
-                Assert.Equal("0/0 100/0", Ledger(db));
+                Assert.Equal("0/0 100/0", db.MarchFreezeAndReal());
                 Assert.Equal("费用报销单不存在,taskid=999", er.UpdateJtReportingFreeze(999, ""));
             }
         }

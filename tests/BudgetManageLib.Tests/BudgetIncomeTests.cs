@@ -34,11 +34,6 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyReal, M4MoneyR
 values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCode:''699901'',M3:10}}', '{1}', '{2}')", taskID, detailData, lastCommit));
         }
 
-        static decimal Real(TestDatabase db, string code, int month)
-        {
-            return Convert.ToDecimal(db.Value("select M" + month + "MoneyReal from Budget_BudgetDetail where BudgetPlanID=100 and SubjectCode='" + code + "'"));
-        }
-
         [Fact]
         public void IncomeApplyRewritesDetailAddsMoneyRealAndTaskDeleteTakesItBack()
         {
@@ -54,15 +49,15 @@ values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCo
                 Assert.Equal(2, detail.Rows.Count);
                 Assert.Equal(250.5M, Convert.ToDecimal(detail.Rows[0]["ApplyMoney"]));
                 Assert.Equal(1, Convert.ToInt32(detail.Rows[1]["IsOtherSubject"]));
-                Assert.Equal(60M, Real(db, "60010101", 3));
+                Assert.Equal(60M, db.Money(100, "60010101", "M3MoneyReal"));
 
                 Assert.Equal("", apply.DoCustomBusiness("200", "2001", "process", "0", db.Form("Budget_IncomeApply", "<UpdateFlag>2</UpdateFlag>"), "1"));
-                Assert.Equal(310.5M, Real(db, "60010101", 3));
+                Assert.Equal(310.5M, db.Money(100, "60010101", "M3MoneyReal"));
                 Assert.Equal("", new BudgetIncomeApply(200).Approved());
-                Assert.Equal(561M, Real(db, "60010101", 3));
+                Assert.Equal(561M, db.Money(100, "60010101", "M3MoneyReal"));
 
                 Assert.Equal("", new BudgetIncomeApply(200).TaskDelete(true));
-                Assert.Equal(310.5M, Real(db, "60010101", 3));
+                Assert.Equal(310.5M, db.Money(100, "60010101", "M3MoneyReal"));
             }
         }
 
@@ -117,17 +112,17 @@ insert into BPM_服务收入流程子表(TaskID, 科目编码, 科目名称, 收
                 Assert.Equal(2, report.findByCondition("a.BudgetPlanID=100", null).Rows.Count);
 
                 Assert.Equal("", report.Approved());
-                Assert.Equal(1260M, Real(db, "60010101", 3));
-                Assert.Equal(307.5M, Real(db, "60010102", 4));
-                Assert.Equal(1300M, Real(db, "600101", 3));
-                Assert.Equal(1300M, Real(db, "6001", 3));
-                Assert.Equal(307.5M, Real(db, "6001", 4));
+                Assert.Equal(1260M, db.Money(100, "60010101", "M3MoneyReal"));
+                Assert.Equal(307.5M, db.Money(100, "60010102", "M4MoneyReal"));
+                Assert.Equal(1300M, db.Money(100, "600101", "M3MoneyReal"));
+                Assert.Equal(1300M, db.Money(100, "6001", "M3MoneyReal"));
+                Assert.Equal(307.5M, db.Money(100, "6001", "M4MoneyReal"));
                 Assert.NotNull(db.Value("select ID from System_OperationLog where UserID=1 and Summary like '进入服务收入确认流程400%'"));
 
                 Assert.Equal("", new BudgetIncomeReport(400).TaskDelete(true));
-                Assert.Equal(60M, Real(db, "60010101", 3));
-                Assert.Equal(100M, Real(db, "6001", 3));
-                Assert.Equal(7M, Real(db, "6001", 4));
+                Assert.Equal(60M, db.Money(100, "60010101", "M3MoneyReal"));
+                Assert.Equal(100M, db.Money(100, "6001", "M3MoneyReal"));
+                Assert.Equal(7M, db.Money(100, "6001", "M4MoneyReal"));
             }
         }
     }

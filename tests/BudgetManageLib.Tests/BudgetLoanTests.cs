@@ -26,13 +26,6 @@ insert into Budget_LoanDetail(TaskID, TermID, BudgetPlanID, SubjectCode, Subject
             db.Step(900, 9001, "提交申请", "zhang", "Approved");
         }
 
-        /// <summary>March's frozen and used money of 660101 in plan 500.</summary>
-        static decimal[] Ledger(TestDatabase db)
-        {
-            var row = db.Rows("select M3ReportingFreeze, M3MoneyReal from Budget_BudgetDetail where BudgetPlanID=500 and SubjectCode='660101'").Rows[0];
-            return new[] { Convert.ToDecimal(row[0]), Convert.ToDecimal(row[1]) };
-        }
-
         static void Approve(TestDatabase db)
         {
             db.Sql(@"update BPMInstTasks set State='Approved' where TaskID=900
@@ -48,21 +41,21 @@ update BPMInstProcSteps set Memo='Approved' where StepID=9002");
                 Loan(db, 300);
                 var loan = new BudgetLoan(900);
                 Assert.Equal("", loan.DoCustomBusiness("900", "", "post", "0", null, "0"));
-                Assert.Equal(new[] { 300M, 0M }, Ledger(db));
+                Assert.Equal("300/0", db.MarchFreezeAndReal());
                 Assert.Equal(500, Convert.ToInt32(db.Value("select BudgetPlanID from Budget_LoanDetail where TaskID=900")));
                 Assert.Equal("M3ReportMoney", db.Value("select ReportMonth from Budget_LoanMonthDetail where TaskID=900"));
 
                 Assert.Equal("", loan.Reject(false)); // back at 提交申请: the freeze stays
-                Assert.Equal(new[] { 300M, 0M }, Ledger(db));
+                Assert.Equal("300/0", db.MarchFreezeAndReal());
                 db.Step(900, 9002, "部门审批", "admin", "Running");
                 Assert.Equal("", loan.Reject(false));
-                Assert.Equal(new[] { 0M, 0M }, Ledger(db));
+                Assert.Equal("0/0", db.MarchFreezeAndReal());
                 Assert.Equal("", loan.StepApproved(9001));
-                Assert.Equal(new[] { 300M, 0M }, Ledger(db));
+                Assert.Equal("300/0", db.MarchFreezeAndReal());
 
                 Approve(db);
                 Assert.Equal("", new BudgetLoan(900).Approved());
-                Assert.Equal(new[] { 0M, 300M }, Ledger(db));
+                Assert.Equal("0/300", db.MarchFreezeAndReal());
                 Assert.Equal("300.00", new BudgetLoanDao().QueryLoanMoney("660101", 900, 3));
                 Assert.Equal("300.00", new BudgetLoanDao().QueryLoanMoney("660101", 900, 0));
 
@@ -70,10 +63,10 @@ update BPMInstProcSteps set Memo='Approved' where StepID=9002");
                 db.Sql(@"insert into BPMInstTasks(TaskID, ProcessName, State) values(901, '费用借款审批流程', 'Running')
 insert into Budget_Loan(TaskID, BudgetPlanID, DepartmentID, ReportDate) values(901, 500, 'ObtelixOU://101-财务部', '2027-01-10')");
                 Assert.Equal("", loan.TaskDelete(false));
-                Assert.Equal(new[] { 0M, 300M }, Ledger(db));
+                Assert.Equal("0/300", db.MarchFreezeAndReal());
                 db.Sql("delete from Budget_Loan where TaskID=901");
                 Assert.Equal("", loan.TaskDelete(false));
-                Assert.Equal(new[] { 0M, 0M }, Ledger(db));
+                Assert.Equal("0/0", db.MarchFreezeAndReal());
                 Assert.Equal(0, Convert.ToInt32(db.Value("select count(*) from Budget_LoanMonthDetail")));
             }
         }
@@ -141,7 +134,7 @@ insert into System_UserDepartmentRight(UserID, DepartmentID) values(1, 101)");
                 Assert.Equal("撤销失败:条件不满足,不能撤销!", loan.CancelProcessToLastStep("wang"));
                 Assert.True(loan.CanCancel("zhang"));
                 Assert.Equal("", loan.CancelProcessToLastStep("zhang"));
-                Assert.Equal(new[] { 300M, 0M }, Ledger(db));
+                Assert.Equal("300/0", db.MarchFreezeAndReal());
                 Assert.Equal("Running", db.Value("select State from BPMInstTasks where TaskID=900").ToString().Trim());
                 Assert.Equal(0, Convert.ToInt32(db.Value("select count(*) from BPMInstProcSteps where NodeName='结束'")));
                 Assert.Equal(DBNull.Value, db.Value("select HandlerAccount from BPMInstProcSteps where StepID=9002"));

@@ -47,11 +47,6 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
             return new BudgetPurchasePlan(300);
         }
 
-        static string Money(TestDatabase db, string subject, string column)
-        {
-            return string.Format("{0:0.##}", db.Value("select " + column + " from Budget_BudgetDetail where BudgetPlanID=100 and SubjectCode='" + subject + "'"));
-        }
-
         [Fact]
         public void ExpenseApplyFreezesOnPostAndIsAppliedOnApproval()
         {
@@ -60,13 +55,13 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
                 BudgetExpenseApply flow = Apply(db);
                 Assert.Equal("", flow.DoCustomBusiness("200", "2001", "Post", "0", null, "false"));
                 Assert.Equal(2, System.Convert.ToInt32(db.Value("select count(*) from Budget_ExpenseApplyDetail where TaskID=200")));
-                Assert.Equal("300", Money(db, "660101", "M3ApplyFreeze"));
-                Assert.Equal("100", Money(db, "660102", "M3ApplyFreeze"));
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyFreeze"));
+                Assert.Equal(100M, db.Money(100, "660102", "M3ApplyFreeze"));
 
                 Assert.Equal("", flow.Approved());
-                Assert.Equal("0", Money(db, "660101", "M3ApplyFreeze"));
-                Assert.Equal("300", Money(db, "660101", "M3ApplyedMoney"));
-                Assert.Equal("100", Money(db, "660102", "M3ApplyedMoney"));
+                Assert.Equal(0M, db.Money(100, "660101", "M3ApplyFreeze"));
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyedMoney"));
+                Assert.Equal(100M, db.Money(100, "660102", "M3ApplyedMoney"));
             }
         }
 
@@ -77,15 +72,15 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
             {
                 BudgetExpenseApply flow = Apply(db);
                 Assert.Equal("", flow.StepApproved(2001));
-                Assert.Equal("300", Money(db, "660101", "M3ApplyFreeze"));
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyFreeze"));
                 Assert.Equal("", flow.Reject(true));
-                Assert.Equal("0", Money(db, "660101", "M3ApplyFreeze"));
-                Assert.Equal("0", Money(db, "660102", "M3ApplyFreeze"));
+                Assert.Equal(0M, db.Money(100, "660101", "M3ApplyFreeze"));
+                Assert.Equal(0M, db.Money(100, "660102", "M3ApplyFreeze"));
 
                 db.Sql("update Budget_BudgetDetail set M3ApplyFreeze=300 where SubjectCode='660101'");
                 db.Sql("update BPMInstProcSteps set NodeName='提交申请' where StepID=2002");
                 Assert.Equal("", flow.Reject(true));
-                Assert.Equal("300", Money(db, "660101", "M3ApplyFreeze"));
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyFreeze"));
             }
         }
 
@@ -150,11 +145,11 @@ insert into Budget_ExpenseReportDetail(TaskID, SubjectCode, ReportMoney) values(
                 BudgetPurchasePlan flow = Purchase(db);
                 Assert.Equal("", flow.DoCustomBusiness("300", "3001", "Post", "0", null, "false"));
                 Assert.Equal(2, System.Convert.ToInt32(db.Value("select count(*) from Budget_PurchasePlanDetail where TaskID=300")));
-                Assert.Equal("450", Money(db, "660101", "M4ApplyFreeze"));
+                Assert.Equal(450M, db.Money(100, "660101", "M4ApplyFreeze"));
 
                 Assert.Equal("", flow.Approved());
-                Assert.Equal("0", Money(db, "660101", "M4ApplyFreeze"));
-                Assert.Equal("450", Money(db, "660101", "M4ApplyedMoney"));
+                Assert.Equal(0M, db.Money(100, "660101", "M4ApplyFreeze"));
+                Assert.Equal(450M, db.Money(100, "660101", "M4ApplyedMoney"));
             }
         }
 

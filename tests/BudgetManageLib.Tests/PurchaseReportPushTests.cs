@@ -47,12 +47,6 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
             db.Sql(string.Format("update BPMInstProcSteps set SelAction = '{1}', Comments = '{2}', FinishAt = '{3}' where StepID = {0}", stepID, action, comments, finish));
         }
 
-        static string Ledger(TestDatabase db)
-        {
-            var row = db.Rows("select M3ReportingFreeze, M3MoneyReal from Budget_BudgetDetail").Rows[0];
-            return Convert.ToDecimal(row[0]).ToString("0") + "/" + Convert.ToDecimal(row[1]).ToString("0");
-        }
-
         static string Md5(string text)
         {
             return string.Concat(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
@@ -81,9 +75,9 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
             {
                 Load(db, process, platform.Url + "cg/step");
                 Assert.Equal("", Handler(type).DoCustomBusiness("300", "3001", "post", "0", null, "0"));
-                Assert.Equal("300/0", Ledger(db));
+                Assert.Equal("300/0", db.MarchFreezeAndReal());
                 Assert.Equal("", Handler(type).DoCustomBusiness("300", "3002", "process", "1", null, "0"));
-                Assert.Equal("0/300", Ledger(db));
+                Assert.Equal("0/300", db.MarchFreezeAndReal());
                 Assert.Equal(new[] { "POST /cg/step  text/xml", "POST /cg/step  text/xml" }, platform.Received.Select(r => r.Method + " " + r.Path + " " + r.Body + " " + r.ContentType));
                 Assert.Equal("1234|880001|1|990002|cg_order|0|20240305091011|请审批|张三|0|提交申请", Step(platform.Received[0].Query));
                 Assert.Equal("1234|880001|1|990002|cg_order|1|20240306102030|同意 报销|李四|1|部门审批", Step(platform.Received[1].Query));
@@ -108,12 +102,12 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
                 var handler = Handler(type);
                 handler.StepID = 3002;
                 Assert.Equal("", handler.Reject(false));
-                Assert.Equal("0/0", Ledger(db));
+                Assert.Equal("0/0", db.MarchFreezeAndReal());
                 Step(db, 3003, "提交申请", "zhang", "Rejected", "驳回", "撤回", "2024-03-07 08:00:00");
                 handler = Handler(type);
                 handler.StepID = 3003;
                 Assert.Equal("", handler.Reject(false));
-                Assert.Equal("0/0", Ledger(db));
+                Assert.Equal("0/0", db.MarchFreezeAndReal());
                 Assert.Equal(new[] { "1234|880001|1|990002|cg_order|2|20240306102030|金额不对|李四|0|部门审批", "1234|880001|1|990002|cg_order|2|20240307080000|撤回|张三|0|提交申请" },
                     platform.Received.Select(r => Step(r.Query)));
             }
@@ -132,7 +126,7 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
                 string error = DoPostHttp.DoHttpPost("", url);
                 Assert.NotEqual("", error);
                 Assert.Equal("", new BudgetExpenseReportForCG(300).DoCustomBusiness("300", "3001", "post", "0", null, "0"));
-                Assert.Equal("300/0", Ledger(db));
+                Assert.Equal("300/0", db.MarchFreezeAndReal());
                 Assert.Equal("采购报销审批流程TaskID=300 步骤信息发送结果：" + error, db.Value("select Summary from System_OperationLog where ID = (select max(ID) from System_OperationLog)"));
             }
         }
@@ -164,7 +158,7 @@ insert into BPM_2018_流程表单步骤汇总表(TaskID, 自定义字段03_500, 
                 var bid = new BudgetExpenseReportForBid(300) { StepID = 3001 };
                 Assert.Equal("", bid.DoCustomBusiness("300", "3001", "post", "0", null, "0") + bid.StepApproved(3001) + bid.Approved() + bid.Reject(false) + bid.TaskDelete(false));
                 Assert.True(bid.BeforeJump(false, new[] { 3001 }, "部门审批"));
-                Assert.Equal("0/0", Ledger(db));
+                Assert.Equal("0/0", db.MarchFreezeAndReal());
                 Assert.Empty(platform.Received);
             }
         }

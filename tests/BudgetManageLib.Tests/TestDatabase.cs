@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using System.IO;
 using System.Xml;
 using COSystemLib;
@@ -53,6 +54,19 @@ namespace BudgetManageLib.Tests
         {
             DataTable dt = Rows(query);
             return dt.Rows.Count == 0 ? null : dt.Rows[0][0];
+        }
+
+        /// <summary>One money column of a subject's ledger row (Budget_BudgetDetail) in a plan.</summary>
+        public decimal Money(int planID, string subjectCode, string column)
+        {
+            return Convert.ToDecimal(Value("select " + column + " from Budget_BudgetDetail where BudgetPlanID = " + planID + " and SubjectCode = '" + subjectCode + "'"));
+        }
+
+        /// <summary>March's ReportingFreeze/MoneyReal of each ledger row, in plan order: "300/0 50/0".</summary>
+        public string MarchFreezeAndReal()
+        {
+            return string.Join(" ", Rows("select M3ReportingFreeze, M3MoneyReal from Budget_BudgetDetail order by BudgetPlanID").Rows.Cast<DataRow>()
+                .Select(r => Convert.ToDecimal(r[0]).ToString("0") + "/" + Convert.ToDecimal(r[1]).ToString("0")));
         }
 
         /// <summary>A step of a task, in the task's process and of its owner; 结束 is the engine's step, the others are human steps.</summary>
