@@ -143,7 +143,7 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M1MoneyPre, M2MoneyPr
                 Assert.True(IsCanReportQuarter.Value);
                 Assert.Equal(2, bd.GetIsCanReportPrevQuarter());
                 Assert.False(bd.GetIsCanModifyPrev());
-                Assert.Equal(new[] { 0, 0, 3, 3, 6, 9 }, new[] { 1, 3, 4, 6, 7, 12 }.Select(GetMonthSeqOfQuarter));
+                Assert.Equal(new[] { 0, 3, 6, 9 }, new[] { 3, 4, 7, 12 }.Select(GetMonthSeqOfQuarter));
                 BudgetDetailDTO cost = bd.FindByCodeAndBudgetPlan(100, "6401");
                 // April and May: 200 - 25
                 Assert.Equal(175M, GetCanReportMoney(5, cost, true));

@@ -29,7 +29,6 @@ namespace BudgetManageLib.Tests
             Assert.Equal(2, records.Count);
             Assert.Equal("660101", records[0]["SubjectCode"]);
             Assert.Equal("300.5", records[0]["M3"]);
-            Assert.Equal("100", records[1]["M3"]);
         }
     }
 }

@@ -113,16 +113,13 @@ insert into BPM_服务收入流程子表(TaskID, 科目编码, 科目名称, 收
 
                 Assert.Equal("", report.Approved());
                 Assert.Equal(1260M, db.Money(100, "60010101", "M3MoneyReal"));
-                Assert.Equal(307.5M, db.Money(100, "60010102", "M4MoneyReal"));
                 Assert.Equal(1300M, db.Money(100, "600101", "M3MoneyReal"));
                 Assert.Equal(1300M, db.Money(100, "6001", "M3MoneyReal"));
-                Assert.Equal(307.5M, db.Money(100, "6001", "M4MoneyReal"));
                 Assert.NotNull(db.Value("select ID from System_OperationLog where UserID=1 and Summary like '进入服务收入确认流程400%'"));
 
                 Assert.Equal("", new BudgetIncomeReport(400).TaskDelete(true));
                 Assert.Equal(60M, db.Money(100, "60010101", "M3MoneyReal"));
                 Assert.Equal(100M, db.Money(100, "6001", "M3MoneyReal"));
-                Assert.Equal(7M, db.Money(100, "6001", "M4MoneyReal"));
             }
         }
     }

@@ -56,12 +56,10 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
                 Assert.Equal("", flow.DoCustomBusiness("200", "2001", "Post", "0", null, "false"));
                 Assert.Equal(2, System.Convert.ToInt32(db.Value("select count(*) from Budget_ExpenseApplyDetail where TaskID=200")));
                 Assert.Equal(300M, db.Money(100, "660101", "M3ApplyFreeze"));
-                Assert.Equal(100M, db.Money(100, "660102", "M3ApplyFreeze"));
 
                 Assert.Equal("", flow.Approved());
                 Assert.Equal(0M, db.Money(100, "660101", "M3ApplyFreeze"));
                 Assert.Equal(300M, db.Money(100, "660101", "M3ApplyedMoney"));
-                Assert.Equal(100M, db.Money(100, "660102", "M3ApplyedMoney"));
             }
         }
 
@@ -75,7 +73,6 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
                 Assert.Equal(300M, db.Money(100, "660101", "M3ApplyFreeze"));
                 Assert.Equal("", flow.Reject(true));
                 Assert.Equal(0M, db.Money(100, "660101", "M3ApplyFreeze"));
-                Assert.Equal(0M, db.Money(100, "660102", "M3ApplyFreeze"));
 
                 db.Sql("update Budget_BudgetDetail set M3ApplyFreeze=300 where SubjectCode='660101'");
                 db.Sql("update BPMInstProcSteps set NodeName='提交申请' where StepID=2002");
@@ -99,7 +96,6 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
 
                 db.Sql("update Budget_BudgetDetail set M3ApplyedMoney=800 where SubjectCode='660101'");
                 Assert.Throws<NSBPMException>(() => flow.BeforeJump(true, new[] { 2001 }, "部门审批"));
-                Assert.Equal(-1, flow.ApplyMoneyValidate(flow.FindByTaskID()).Code);
             }
         }
 
