@@ -9,8 +9,6 @@ namespace BudgetManageLib.Tests
     /// <summary>Expense reimbursement (BudgetExpenseReport) as the BPM engine and the pages call it, user 1 (admin) signed in.</summary>
     public class BudgetExpenseReportTests
     {
-        const string Detail = "Budget_ExpenseReportDetail";
-
         /// <summary>Department 12's approved 2024 plan 100 and the group plan 101 with subject 660101 (March budget 1000), and the
         /// running report 200 of zhang (March: 300 on plan 100, 50 on plan 101) with its steps 提交申请 2001 and 部门审批 2002.</summary>
         static void Load(TestDatabase db, string viaPlan)
@@ -42,7 +40,7 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
                 Load(db, viaPlan);
                 Assert.Equal("", new BudgetExpenseReport(200).DoCustomBusiness("200", "2001", "post", "0", null, "0"));
                 Assert.Equal("300/0 50/0", db.MarchFreezeAndReal());
-                Assert.Equal(100, Convert.ToInt32(db.Value("select BudgetPlanID from " + Detail)));
+                Assert.Equal(100, Convert.ToInt32(db.Value("select BudgetPlanID from Budget_ExpenseReportDetail")));
                 db.Sql("update Budget_ExpenseReport set ReportData = '{SubjectCode:''660101'',M3ReportMoney:250}' where TaskID = 200");
                 new BudgetExpenseReport(200).DoCustomBusiness("200", "2002", "post", "0", null, "0");
                 Assert.Equal(viaPlan == "1" ? "250/0 0/0" : "300/0 50/0", db.MarchFreezeAndReal());
@@ -81,7 +79,7 @@ insert into Budget_PurchasePlanDetail(TaskID, SubjectCode, Name, CountNum, Apply
                     .Rows[0].ItemArray.Select(v => Convert.ToDecimal(v).ToString("0")));
                 Assert.Equal("", new BudgetExpenseReport(200).StepApproved(2001));
                 Assert.Equal("200/2/0/0", plan());
-                Assert.Equal("打印纸|2|A4", db.Rows("select Name, ReportCountNum, ExpenseDetail from " + Detail).Rows.Cast<DataRow>()
+                Assert.Equal("打印纸|2|A4", db.Rows("select Name, ReportCountNum, ExpenseDetail from Budget_ExpenseReportDetail").Rows.Cast<DataRow>()
                     .Select(r => r[0] + "|" + Convert.ToDecimal(r[1]).ToString("0") + "|" + r[2]).Single());
                 Assert.Equal("", new BudgetExpenseReport(200).DoCustomBusiness("200", "2002", "process", "1", null, "0"));
                 Assert.Equal("0/0/200/2", plan());

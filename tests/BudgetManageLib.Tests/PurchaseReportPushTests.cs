@@ -118,10 +118,7 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
         {
             using (var db = new TestDatabase())
             {
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/cg/step";
-                free.Stop();
+                string url = Listener.FreeUrl() + "cg/step";
                 Load(db, "采购报销审批流程", url);
                 string error = DoPostHttp.DoHttpPost("", url);
                 Assert.NotEqual("", error);
@@ -174,13 +171,20 @@ insert into BPM_2018_流程表单步骤汇总表(TaskID, 自定义字段03_500, 
 
             public Listener()
             {
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-                free.Stop();
+                Url = FreeUrl();
                 listener.Prefixes.Add(Url);
                 listener.Start();
                 new Thread(Serve) { IsBackground = true }.Start();
+            }
+
+            /// <summary>A URL on a free port of 127.0.0.1, where nothing listens yet.</summary>
+            public static string FreeUrl()
+            {
+                var free = new TcpListener(IPAddress.Loopback, 0);
+                free.Start();
+                string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+                free.Stop();
+                return url;
             }
 
             public List<Request> Received
