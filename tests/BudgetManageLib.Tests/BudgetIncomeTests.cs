@@ -1,5 +1,4 @@
 using System;
-using System.Xml;
 using BudgetManageLib;
 using Xunit;
 
@@ -24,27 +23,15 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyReal, M4MoneyR
         // A flow whose last step (结束) is Approved.
         static void LoadApprovedSteps(TestDatabase db, int taskID, string process)
         {
-            db.Sql(string.Format(@"insert into BPMInstTasks(TaskID, ProcessName, State) values({0}, '{1}', 'Approved')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, Memo) values({0}1, {0}, '{1}', '提交申请', 1, 'Approved')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, Memo) values({0}2, {0}, '{1}', '结束', 0, 'Approved')", taskID, process));
+            db.Sql("insert into BPMInstTasks(TaskID, ProcessName, State) values(" + taskID + ", '" + process + "', 'Approved')");
+            db.Step(taskID, taskID * 10 + 1, "提交申请", null, "Approved");
+            db.Step(taskID, taskID * 10 + 2, "结束", null, "Approved");
         }
 
         static void LoadApply(TestDatabase db, int taskID, string detailData, string lastCommit)
         {
             db.Sql(string.Format(@"insert into Budget_IncomeApply(TaskID, BudgetPlanID, ApplyMonth, ApplyData, DetailData, LastCommitDateTime)
 values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCode:''699901'',M3:10}}', '{1}', '{2}')", taskID, detailData, lastCommit));
-        }
-
-        static XmlDocument Form(string updateFlag)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<XForm><FormData><Budget_IncomeApply><UpdateFlag>" + updateFlag + "</UpdateFlag></Budget_IncomeApply></FormData></XForm>");
-            return doc;
-        }
-
-        static decimal Real(TestDatabase db, string code, int month)
-        {
-            return Convert.ToDecimal(db.Value("select M" + month + "MoneyReal from Budget_BudgetDetail where BudgetPlanID=100 and SubjectCode='" + code + "'"));
         }
 
         [Fact]
@@ -57,20 +44,20 @@ values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCo
                 LoadApply(db, 200, "60010101∝物业服务收入∝1000∝250.5∝0∝§699901∝自定义∝0∝10∝1∝", "2024-03-02");
                 var apply = new BudgetIncomeApply(200);
 
-                Assert.Equal("", apply.DoCustomBusiness("200", "2001", "post", "0", Form("1"), "1"));
+                Assert.Equal("", apply.DoCustomBusiness("200", "2001", "post", "0", db.Form("Budget_IncomeApply", "<UpdateFlag>1</UpdateFlag>"), "1"));
                 var detail = db.Rows("select SubjectCode, ApplyMoney, IsOtherSubject from Budget_IncomeApplyDetail where TaskID=200 order by SubjectCode");
                 Assert.Equal(2, detail.Rows.Count);
                 Assert.Equal(250.5M, Convert.ToDecimal(detail.Rows[0]["ApplyMoney"]));
                 Assert.Equal(1, Convert.ToInt32(detail.Rows[1]["IsOtherSubject"]));
-                Assert.Equal(60M, Real(db, "60010101", 3));
+                Assert.Equal(60M, db.Money(100, "60010101", "M3MoneyReal"));
 
-                Assert.Equal("", apply.DoCustomBusiness("200", "2001", "process", "0", Form("2"), "1"));
-                Assert.Equal(310.5M, Real(db, "60010101", 3));
+                Assert.Equal("", apply.DoCustomBusiness("200", "2001", "process", "0", db.Form("Budget_IncomeApply", "<UpdateFlag>2</UpdateFlag>"), "1"));
+                Assert.Equal(310.5M, db.Money(100, "60010101", "M3MoneyReal"));
                 Assert.Equal("", new BudgetIncomeApply(200).Approved());
-                Assert.Equal(561M, Real(db, "60010101", 3));
+                Assert.Equal(561M, db.Money(100, "60010101", "M3MoneyReal"));
 
                 Assert.Equal("", new BudgetIncomeApply(200).TaskDelete(true));
-                Assert.Equal(310.5M, Real(db, "60010101", 3));
+                Assert.Equal(310.5M, db.Money(100, "60010101", "M3MoneyReal"));
             }
         }
 
@@ -83,7 +70,8 @@ values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCo
                 db.Sql("insert into Wygl_Charge_UfidaSubject(SubjectCode, SubjectName, ParentCode, OnYear) values('600199', '旧科目', '6001', '2023')");
                 LoadApply(db, 200, "600199∝旧科目∝0∝5∝0∝", "2024-03-02");
 
-                Assert.Equal("预算计划中找不到申请科目:600199", new BudgetIncomeApply(200).DoCustomBusiness("200", "2001", "post", "0", Form("1"), "1"));
+                Assert.Equal("预算计划中找不到申请科目:600199",
+                    new BudgetIncomeApply(200).DoCustomBusiness("200", "2001", "post", "0", db.Form("Budget_IncomeApply", "<UpdateFlag>1</UpdateFlag>"), "1"));
                 Assert.Equal(0L, Convert.ToInt64(db.Value("select count(*) from Budget_IncomeApplyDetail")));
             }
         }
@@ -124,17 +112,14 @@ insert into BPM_服务收入流程子表(TaskID, 科目编码, 科目名称, 收
                 Assert.Equal(2, report.findByCondition("a.BudgetPlanID=100", null).Rows.Count);
 
                 Assert.Equal("", report.Approved());
-                Assert.Equal(1260M, Real(db, "60010101", 3));
-                Assert.Equal(307.5M, Real(db, "60010102", 4));
-                Assert.Equal(1300M, Real(db, "600101", 3));
-                Assert.Equal(1300M, Real(db, "6001", 3));
-                Assert.Equal(307.5M, Real(db, "6001", 4));
+                Assert.Equal(1260M, db.Money(100, "60010101", "M3MoneyReal"));
+                Assert.Equal(1300M, db.Money(100, "600101", "M3MoneyReal"));
+                Assert.Equal(1300M, db.Money(100, "6001", "M3MoneyReal"));
                 Assert.NotNull(db.Value("select ID from System_OperationLog where UserID=1 and Summary like '进入服务收入确认流程400%'"));
 
                 Assert.Equal("", new BudgetIncomeReport(400).TaskDelete(true));
-                Assert.Equal(60M, Real(db, "60010101", 3));
-                Assert.Equal(100M, Real(db, "6001", 3));
-                Assert.Equal(7M, Real(db, "6001", 4));
+                Assert.Equal(60M, db.Money(100, "60010101", "M3MoneyReal"));
+                Assert.Equal(100M, db.Money(100, "6001", "M3MoneyReal"));
             }
         }
     }

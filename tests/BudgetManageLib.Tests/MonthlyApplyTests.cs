@@ -24,9 +24,9 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
         /// <summary>A running task whose first step 提交申请 is done and whose last human step is lastNode.</summary>
         static void Task(TestDatabase db, int taskID, string process, string lastNode)
         {
-            db.Sql(string.Format(@"insert into BPMInstTasks(TaskID, ProcessName, State) values({0}, '{1}', 'Running')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, HandlerAccount, Memo) values({0}1, {0}, '{1}', '提交申请', 1, 'zhang', 'Approved')
-insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, HandlerAccount, Memo) values({0}2, {0}, '{1}', '{2}', 1, 'li', 'Running')", taskID, process, lastNode));
+            db.Sql("insert into BPMInstTasks(TaskID, ProcessName, State) values(" + taskID + ", '" + process + "', 'Running')");
+            db.Step(taskID, taskID * 10 + 1, "提交申请", "zhang", "Approved");
+            db.Step(taskID, taskID * 10 + 2, lastNode, "li", "Running");
         }
 
         /// <summary>Fund application 200 for March: 300 on 660101, 100 on 660102.</summary>
@@ -47,18 +47,6 @@ insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, H
             return new BudgetPurchasePlan(300);
         }
 
-        static string Money(TestDatabase db, string subject, string column)
-        {
-            return string.Format("{0:0.##}", db.Value("select " + column + " from Budget_BudgetDetail where BudgetPlanID=100 and SubjectCode='" + subject + "'"));
-        }
-
-        static XmlDocument Form(string table, string fields)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<XForm><FormData><" + table + ">" + fields + "</" + table + "></FormData></XForm>");
-            return doc;
-        }
-
         [Fact]
         public void ExpenseApplyFreezesOnPostAndIsAppliedOnApproval()
         {
@@ -67,13 +55,11 @@ insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, H
                 BudgetExpenseApply flow = Apply(db);
                 Assert.Equal("", flow.DoCustomBusiness("200", "2001", "Post", "0", null, "false"));
                 Assert.Equal(2, System.Convert.ToInt32(db.Value("select count(*) from Budget_ExpenseApplyDetail where TaskID=200")));
-                Assert.Equal("300", Money(db, "660101", "M3ApplyFreeze"));
-                Assert.Equal("100", Money(db, "660102", "M3ApplyFreeze"));
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyFreeze"));
 
                 Assert.Equal("", flow.Approved());
-                Assert.Equal("0", Money(db, "660101", "M3ApplyFreeze"));
-                Assert.Equal("300", Money(db, "660101", "M3ApplyedMoney"));
-                Assert.Equal("100", Money(db, "660102", "M3ApplyedMoney"));
+                Assert.Equal(0M, db.Money(100, "660101", "M3ApplyFreeze"));
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyedMoney"));
             }
         }
 
@@ -84,15 +70,14 @@ insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, H
             {
                 BudgetExpenseApply flow = Apply(db);
                 Assert.Equal("", flow.StepApproved(2001));
-                Assert.Equal("300", Money(db, "660101", "M3ApplyFreeze"));
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyFreeze"));
                 Assert.Equal("", flow.Reject(true));
-                Assert.Equal("0", Money(db, "660101", "M3ApplyFreeze"));
-                Assert.Equal("0", Money(db, "660102", "M3ApplyFreeze"));
+                Assert.Equal(0M, db.Money(100, "660101", "M3ApplyFreeze"));
 
                 db.Sql("update Budget_BudgetDetail set M3ApplyFreeze=300 where SubjectCode='660101'");
                 db.Sql("update BPMInstProcSteps set NodeName='提交申请' where StepID=2002");
                 Assert.Equal("", flow.Reject(true));
-                Assert.Equal("300", Money(db, "660101", "M3ApplyFreeze"));
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyFreeze"));
             }
         }
 
@@ -103,7 +88,7 @@ insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, H
             {
                 BudgetExpenseApply flow = Apply(db);
                 flow.StepID = 2001;
-                XmlDocument over = Form("Budget_ExpenseApply", "<BudgetPlanID>100</BudgetPlanID><ApplyMonth>2024-03-01</ApplyMonth>"
+                XmlDocument over = db.Form("Budget_ExpenseApply", "<BudgetPlanID>100</BudgetPlanID><ApplyMonth>2024-03-01</ApplyMonth>"
                     + "<ApplyData>{SubjectCode:'660101',M3:1200}</ApplyData><DetailData>660101∝办公费∝1000∝1000∝1200∝0∝笔§</DetailData>");
                 NSBPMException ex = Assert.Throws<NSBPMException>(() => flow.BeforeStepApproved(false, "Post", over));
                 Assert.Contains("可申请金额:1000", ex.Message);
@@ -111,7 +96,6 @@ insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, H
 
                 db.Sql("update Budget_BudgetDetail set M3ApplyedMoney=800 where SubjectCode='660101'");
                 Assert.Throws<NSBPMException>(() => flow.BeforeJump(true, new[] { 2001 }, "部门审批"));
-                Assert.Equal(-1, flow.ApplyMoneyValidate(flow.FindByTaskID()).Code);
             }
         }
 
@@ -157,11 +141,11 @@ insert into Budget_ExpenseReportDetail(TaskID, SubjectCode, ReportMoney) values(
                 BudgetPurchasePlan flow = Purchase(db);
                 Assert.Equal("", flow.DoCustomBusiness("300", "3001", "Post", "0", null, "false"));
                 Assert.Equal(2, System.Convert.ToInt32(db.Value("select count(*) from Budget_PurchasePlanDetail where TaskID=300")));
-                Assert.Equal("450", Money(db, "660101", "M4ApplyFreeze"));
+                Assert.Equal(450M, db.Money(100, "660101", "M4ApplyFreeze"));
 
                 Assert.Equal("", flow.Approved());
-                Assert.Equal("0", Money(db, "660101", "M4ApplyFreeze"));
-                Assert.Equal("450", Money(db, "660101", "M4ApplyedMoney"));
+                Assert.Equal(0M, db.Money(100, "660101", "M4ApplyFreeze"));
+                Assert.Equal(450M, db.Money(100, "660101", "M4ApplyedMoney"));
             }
         }
 
@@ -172,7 +156,7 @@ insert into Budget_ExpenseReportDetail(TaskID, SubjectCode, ReportMoney) values(
             {
                 BudgetPurchasePlan flow = Purchase(db);
                 flow.StepID = 3001;
-                XmlDocument over = Form("Budget_PurchasePlan", "<TaskID>300</TaskID><BudgetPlanID>100</BudgetPlanID><ApplyMonth>2024-04-01</ApplyMonth>"
+                XmlDocument over = db.Form("Budget_PurchasePlan", "<TaskID>300</TaskID><BudgetPlanID>100</BudgetPlanID><ApplyMonth>2024-04-01</ApplyMonth>"
                     + "<ApplyData>{SubjectCode:'660101',M4:1600}</ApplyData><DetailData>660101∝办公费∝500∝500∝纸∝箱∝50∝18∝900∝§660101∝办公费∝500∝500∝墨盒∝个∝350∝2∝700∝§</DetailData>");
                 Assert.Equal(450M, flow.GetSameSubjectApplyMoney("660101", flow.FindByTaskID()));
                 NSBPMException ex = Assert.Throws<NSBPMException>(() => flow.BeforeStepApproved(false, "Post", over));

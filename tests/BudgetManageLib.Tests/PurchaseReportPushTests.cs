@@ -36,20 +36,15 @@ insert into BPMInstTasks(TaskID, ProcessName, State, OwnerAccount) values(300, '
 insert into Budget_ExpenseReport(TaskID, BudgetPlanID, DepartmentID, ReportAccount, ReportDate, ReportType, ReportData, CGSn, OrderSn)
  values(300, 100, 'ObtelixOU://12-财务部', 'zhang', '2024-03-05', 1, '{SubjectCode:''660101'',M3ReportMoney:300}', 880001, 990002)
 insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, SubjectName, ReportMoney) values(300, 0, '660101', '办公费', 300)");
-            Step(db, process, 3001, "提交申请", "zhang", "Approved", "提交", "请审批", "2024-03-05 09:10:11");
-            Step(db, process, 3002, "部门审批", "li", "Approved", "同意", "同意 报销", "2024-03-06 10:20:30");
+            Step(db, 3001, "提交申请", "zhang", "Approved", "提交", "请审批", "2024-03-05 09:10:11");
+            Step(db, 3002, "部门审批", "li", "Approved", "同意", "同意 报销", "2024-03-06 10:20:30");
         }
 
-        static void Step(TestDatabase db, string process, int stepID, string node, string handler, string memo, string action, string comments, string finish)
+        /// <summary>A step of report 300 with what the push sends of it: its action, comments and finish time.</summary>
+        static void Step(TestDatabase db, int stepID, string node, string handler, string memo, string action, string comments, string finish)
         {
-            db.Sql(string.Format(@"insert into BPMInstProcSteps(StepID, TaskID, ProcessName, NodeName, HumanStep, OwnerAccount, HandlerAccount, Memo, SelAction, Comments, FinishAt)
- values({0}, 300, '{1}', '{2}', 1, 'zhang', '{3}', '{4}', '{5}', '{6}', '{7}')", stepID, process, node, handler, memo, action, comments, finish));
-        }
-
-        static string Ledger(TestDatabase db)
-        {
-            var row = db.Rows("select M3ReportingFreeze, M3MoneyReal from Budget_BudgetDetail").Rows[0];
-            return Convert.ToDecimal(row[0]).ToString("0") + "/" + Convert.ToDecimal(row[1]).ToString("0");
+            db.Step(300, stepID, node, handler, memo);
+            db.Sql(string.Format("update BPMInstProcSteps set SelAction = '{1}', Comments = '{2}', FinishAt = '{3}' where StepID = {0}", stepID, action, comments, finish));
         }
 
         static string Md5(string text)
@@ -80,9 +75,9 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
             {
                 Load(db, process, platform.Url + "cg/step");
                 Assert.Equal("", Handler(type).DoCustomBusiness("300", "3001", "post", "0", null, "0"));
-                Assert.Equal("300/0", Ledger(db));
+                Assert.Equal("300/0", db.MarchFreezeAndReal());
                 Assert.Equal("", Handler(type).DoCustomBusiness("300", "3002", "process", "1", null, "0"));
-                Assert.Equal("0/300", Ledger(db));
+                Assert.Equal("0/300", db.MarchFreezeAndReal());
                 Assert.Equal(new[] { "POST /cg/step  text/xml", "POST /cg/step  text/xml" }, platform.Received.Select(r => r.Method + " " + r.Path + " " + r.Body + " " + r.ContentType));
                 Assert.Equal("1234|880001|1|990002|cg_order|0|20240305091011|请审批|张三|0|提交申请", Step(platform.Received[0].Query));
                 Assert.Equal("1234|880001|1|990002|cg_order|1|20240306102030|同意 报销|李四|1|部门审批", Step(platform.Received[1].Query));
@@ -107,12 +102,12 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
                 var handler = Handler(type);
                 handler.StepID = 3002;
                 Assert.Equal("", handler.Reject(false));
-                Assert.Equal("0/0", Ledger(db));
-                Step(db, process, 3003, "提交申请", "zhang", "Rejected", "驳回", "撤回", "2024-03-07 08:00:00");
+                Assert.Equal("0/0", db.MarchFreezeAndReal());
+                Step(db, 3003, "提交申请", "zhang", "Rejected", "驳回", "撤回", "2024-03-07 08:00:00");
                 handler = Handler(type);
                 handler.StepID = 3003;
                 Assert.Equal("", handler.Reject(false));
-                Assert.Equal("0/0", Ledger(db));
+                Assert.Equal("0/0", db.MarchFreezeAndReal());
                 Assert.Equal(new[] { "1234|880001|1|990002|cg_order|2|20240306102030|金额不对|李四|0|部门审批", "1234|880001|1|990002|cg_order|2|20240307080000|撤回|张三|0|提交申请" },
                     platform.Received.Select(r => Step(r.Query)));
             }
@@ -123,15 +118,12 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
         {
             using (var db = new TestDatabase())
             {
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/cg/step";
-                free.Stop();
+                string url = Listener.FreeUrl() + "cg/step";
                 Load(db, "采购报销审批流程", url);
                 string error = DoPostHttp.DoHttpPost("", url);
                 Assert.NotEqual("", error);
                 Assert.Equal("", new BudgetExpenseReportForCG(300).DoCustomBusiness("300", "3001", "post", "0", null, "0"));
-                Assert.Equal("300/0", Ledger(db));
+                Assert.Equal("300/0", db.MarchFreezeAndReal());
                 Assert.Equal("采购报销审批流程TaskID=300 步骤信息发送结果：" + error, db.Value("select Summary from System_OperationLog where ID = (select max(ID) from System_OperationLog)"));
             }
         }
@@ -163,7 +155,7 @@ insert into BPM_2018_流程表单步骤汇总表(TaskID, 自定义字段03_500, 
                 var bid = new BudgetExpenseReportForBid(300) { StepID = 3001 };
                 Assert.Equal("", bid.DoCustomBusiness("300", "3001", "post", "0", null, "0") + bid.StepApproved(3001) + bid.Approved() + bid.Reject(false) + bid.TaskDelete(false));
                 Assert.True(bid.BeforeJump(false, new[] { 3001 }, "部门审批"));
-                Assert.Equal("0/0", Ledger(db));
+                Assert.Equal("0/0", db.MarchFreezeAndReal());
                 Assert.Empty(platform.Received);
             }
         }
@@ -179,13 +171,20 @@ insert into BPM_2018_流程表单步骤汇总表(TaskID, 自定义字段03_500, 
 
             public Listener()
             {
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-                free.Stop();
+                Url = FreeUrl();
                 listener.Prefixes.Add(Url);
                 listener.Start();
                 new Thread(Serve) { IsBackground = true }.Start();
+            }
+
+            /// <summary>A URL on a free port of 127.0.0.1, where nothing listens yet.</summary>
+            public static string FreeUrl()
+            {
+                var free = new TcpListener(IPAddress.Loopback, 0);
+                free.Start();
+                string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+                free.Stop();
+                return url;
             }
 
             public List<Request> Received
