@@ -10,9 +10,7 @@ begin
     select @planID = BudgetPlanID from Budget_BudgetAdjust where TaskID = @task_id
     if @planID is null return
 
-    select @onYear = convert(varchar(4), BudgetYear) from Budget_BudgetPlan where TaskID = @planID
-    if not exists(select 1 from Wygl_Charge_UfidaSubject where OnYear = isnull(@onYear, '')) set @onYear = ''
-    set @onYear = isnull(@onYear, '')
+    set @onYear = dbo.Budget_SubjectChartYear((select BudgetYear from Budget_BudgetPlan where TaskID = @planID))
 
     create table #Parent (SubjectCode nvarchar(50), Layer int)
     insert into #Parent (SubjectCode, Layer)

@@ -27,10 +27,8 @@ begin
     from Budget_BudgetDetail
     where BudgetPlanID = @BudgetPlanID and SubjectCode = @SubjectCode
 
-    -- the subject chart of the plan's year, or the year-less one when that year has none
-    select @onYear = convert(varchar(4), BudgetYear) from Budget_BudgetPlan where TaskID = @BudgetPlanID
-    if not exists(select 1 from Wygl_Charge_UfidaSubject where OnYear = isnull(@onYear, '')) set @onYear = ''
-    select @sliding = ReportSlidingPercent from Wygl_Charge_UfidaSubject where SubjectCode = @SubjectCode and OnYear = isnull(@onYear, '')
+    set @onYear = dbo.Budget_SubjectChartYear((select BudgetYear from Budget_BudgetPlan where TaskID = @BudgetPlanID))
+    select @sliding = ReportSlidingPercent from Wygl_Charge_UfidaSubject where SubjectCode = @SubjectCode and OnYear = @onYear
 
     if isnull(@pre, 0) + @ModifyValue < round(isnull(@used, 0) / (1 + isnull(@sliding, 0) * 0.01), 2)
         return -4

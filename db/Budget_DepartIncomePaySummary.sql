@@ -3,10 +3,8 @@
 create procedure Budget_DepartIncomePaySummary @DepartmentID varchar(1000), @BudgetYear varchar(10)
 as
 begin
-    -- the subject chart of the year, else the year-less chart (as BudgetDetailDAO.GetOnYearByBudgetPlanID)
     declare @OnYear varchar(10)
-    set @OnYear = convert(varchar(10), @BudgetYear)
-    if not exists (select 1 from Wygl_Charge_UfidaSubject where OnYear = @OnYear) set @OnYear = ''
+    set @OnYear = dbo.Budget_SubjectChartYear(@BudgetYear)
     select p.DepartmentID, p.DepartmentName,
         sum(case when s.Direction = 1 then 0 else a.PreMoney end) as TotalIncomePre,
         sum(case when s.Direction = 1 then 0 else a.RealMoney end) as TotalIncomeReal,

@@ -8,10 +8,8 @@ begin
     declare @EndMonth int
     set @StartMonth = convert(int, isnull(nullif(@BudgetStartMonth, ''), '1'))
     set @EndMonth = convert(int, isnull(nullif(@BudgetEndMonth, ''), '12'))
-    -- the subject chart of the year, else the year-less chart (as BudgetDetailDAO.GetOnYearByBudgetPlanID)
     declare @OnYear varchar(10)
-    set @OnYear = convert(varchar(10), @Year)
-    if not exists (select 1 from Wygl_Charge_UfidaSubject where OnYear = @OnYear) set @OnYear = ''
+    set @OnYear = dbo.Budget_SubjectChartYear(@Year)
     ;with m as (
         select BudgetPlanID, SubjectCode, 1 as Month, M1MoneyPre as MoneyPre, M1MoneyReal as MoneyReal, M1ReportingFreeze as ReportingFreeze from Budget_BudgetDetail
         union all select BudgetPlanID, SubjectCode, 2, M2MoneyPre, M2MoneyReal, M2ReportingFreeze from Budget_BudgetDetail

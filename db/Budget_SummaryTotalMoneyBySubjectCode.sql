@@ -3,10 +3,8 @@
 create procedure Budget_SummaryTotalMoneyBySubjectCode @DepartmentID varchar(1000), @BudgetYear varchar(10), @BudgetPlanList varchar(4000) = ''
 as
 begin
-    -- the subject chart of the year, else the year-less chart (as BudgetDetailDAO.GetOnYearByBudgetPlanID)
     declare @OnYear varchar(10)
-    set @OnYear = convert(varchar(10), @BudgetYear)
-    if not exists (select 1 from Wygl_Charge_UfidaSubject where OnYear = @OnYear) set @OnYear = ''
+    set @OnYear = dbo.Budget_SubjectChartYear(@BudgetYear)
     select s.ID, s.SubjectCode, s.SubjectName, s.ParentCode, s.Layer, s.IsLeaf, s.Direction,
         sum(isnull(a.M1MoneyPre, 0) + isnull(a.M2MoneyPre, 0) + isnull(a.M3MoneyPre, 0) + isnull(a.M4MoneyPre, 0) + isnull(a.M5MoneyPre, 0) + isnull(a.M6MoneyPre, 0) + isnull(a.M7MoneyPre, 0) + isnull(a.M8MoneyPre, 0) + isnull(a.M9MoneyPre, 0) + isnull(a.M10MoneyPre, 0) + isnull(a.M11MoneyPre, 0) + isnull(a.M12MoneyPre, 0)) as TotalMoneyPre,
         sum(isnull(a.M1MoneyReal, 0) + isnull(a.M2MoneyReal, 0) + isnull(a.M3MoneyReal, 0) + isnull(a.M4MoneyReal, 0) + isnull(a.M5MoneyReal, 0) + isnull(a.M6MoneyReal, 0) + isnull(a.M7MoneyReal, 0) + isnull(a.M8MoneyReal, 0) + isnull(a.M9MoneyReal, 0) + isnull(a.M10MoneyReal, 0) + isnull(a.M11MoneyReal, 0) + isnull(a.M12MoneyReal, 0)) as TotalMoneyReal,

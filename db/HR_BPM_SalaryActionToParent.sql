@@ -5,9 +5,7 @@ begin
     declare @onYear nvarchar(10)
     declare @code nvarchar(50)
     declare @parent nvarchar(50)
-    -- the plan year's subjects, or the year-less ones when that year has none (as BudgetDetailDAO.GetOnYearByBudgetPlanID)
-    select @onYear = convert(nvarchar(10), BudgetYear) from Budget_BudgetPlan where TaskID = @BudgetPlanTaskID
-    if not exists (select 1 from Wygl_Charge_UfidaSubject where OnYear = isnull(@onYear, '')) set @onYear = ''
+    set @onYear = dbo.Budget_SubjectChartYear((select BudgetYear from Budget_BudgetPlan where TaskID = @BudgetPlanTaskID))
     set @code = @SubjectCode
     while 1 = 1
     begin

@@ -1,4 +1,4 @@
--- BudgetManageLib: the user functions the module's SQL calls (dbo.Get_StrArrayStrOfIndex, dbo.f_splitstr), T-SQL for SQL Server.
+-- BudgetManageLib: the user functions the module's SQL calls (dbo.Get_StrArrayStrOfIndex, dbo.f_splitstr) and those its procedures share, T-SQL for SQL Server.
 -- The @index-th (1-based) piece of @str split at @split; null when there are fewer pieces. len(x + 'x') - 1 counts trailing blanks.
 create function dbo.Get_StrArrayStrOfIndex(@str nvarchar(max), @split nvarchar(100), @index int)
 returns nvarchar(4000)
@@ -55,5 +55,15 @@ begin
     if @start < len(@str + 'x')
         insert into @t (F1) values (ltrim(rtrim(substring(@str, @start, len(@str + 'x') - @start))))
     return
+end
+GO
+-- The OnYear of the subject chart (Wygl_Charge_UfidaSubject) for budget year @year: the year when the chart has subjects of that year,
+-- else '' (the year-less chart), as BudgetDetailDAO.GetOnYearByBudgetPlanID chooses it.
+create function dbo.Budget_SubjectChartYear(@year nvarchar(10))
+returns nvarchar(10)
+as
+begin
+    if exists (select 1 from Wygl_Charge_UfidaSubject where OnYear = @year) return @year
+    return ''
 end
 GO
