@@ -10,11 +10,7 @@ begin
     declare @edition nvarchar(50)
     select @year = BudgetYear, @dept = dbo.Get_StrArrayStrOfIndex(replace(DepartmentID, 'ObtelixOU://', ''), '-', 1)
     from Budget_BudgetPlan where TaskID = @BudgetPlanID
-    select @edition = max(e.版本号) from (
-        select 版本号 from BPM_FR_预算明细表 where DepartmentID = @dept and 填报年份 = @year
-        union
-        select 版本号 from BPM_FR_城市公司预算明细表 where DepartmentID = @dept and 填报年份 = @year
-    ) e
+    set @edition = dbo.Budget_FREdition(@dept, @year)
 
     create table #fr (科目代码 nvarchar(50), JanMoney decimal(18,2), FebMoney decimal(18,2), MarMoney decimal(18,2), AprMoney decimal(18,2),
         MayMoney decimal(18,2), JunMoney decimal(18,2), JulMoney decimal(18,2), AugMoney decimal(18,2), SepMoney decimal(18,2),

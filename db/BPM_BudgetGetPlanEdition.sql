@@ -13,11 +13,7 @@ begin
     if not exists (select 1 from Budget_BudgetPlan where TaskID = @BudgetPlanID) return
     select @year = BudgetYear, @dept = dbo.Get_StrArrayStrOfIndex(replace(DepartmentID, 'ObtelixOU://', ''), '-', 1)
     from Budget_BudgetPlan where TaskID = @BudgetPlanID
-    select @edition = max(e.版本号) from (
-        select 版本号 from BPM_FR_预算明细表 where DepartmentID = @dept and 填报年份 = @year
-        union
-        select 版本号 from BPM_FR_城市公司预算明细表 where DepartmentID = @dept and 填报年份 = @year
-    ) e
+    set @edition = dbo.Budget_FREdition(@dept, @year)
     select @planTotal = sum(d.MonthAllPre) from Budget_BudgetDetail d
     inner join Wygl_Charge_UfidaSubject s on s.SubjectCode = d.SubjectCode and s.OnYear = convert(varchar(4), @year) and s.IsLeaf = 1
     where d.BudgetPlanID = @BudgetPlanID

@@ -9,11 +9,7 @@ begin
     declare @B121 decimal(18,2)
     declare @B122 decimal(18,2)
     set @dept = dbo.Get_StrArrayStrOfIndex(replace(@BudgetDepartID, 'ObtelixOU://', ''), '-', 1)
-    select @edition = max(e.版本号) from (
-        select 版本号 from BPM_FR_预算明细表 where DepartmentID = @dept and 填报年份 = @BudgetYear
-        union
-        select 版本号 from BPM_FR_城市公司预算明细表 where DepartmentID = @dept and 填报年份 = @BudgetYear
-    ) e
+    set @edition = dbo.Budget_FREdition(@dept, @BudgetYear)
     if exists (select 1 from BPM_FR_预算明细表 where DepartmentID = @dept and 填报年份 = @BudgetYear and (版本号 = @edition or @BudgetYear < 2022))
     begin
         select @B121 = sum(case when 科目代码 = '6001' then 预算合计 else 0 end), @B122 = sum(case when 科目代码 = '6051' then 预算合计 else 0 end)

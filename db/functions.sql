@@ -67,3 +67,18 @@ begin
     return ''
 end
 GO
+-- FR's latest edition (版本号) of a department's budget for a year, over the department table BPM_FR_预算明细表 and the city-company
+-- table BPM_FR_城市公司预算明细表; null when FR has none. @dept is FR's department id (the id without 'ObtelixOU://' and the name).
+create function dbo.Budget_FREdition(@dept nvarchar(50), @year int)
+returns nvarchar(50)
+as
+begin
+    declare @edition nvarchar(50)
+    select @edition = max(e.版本号) from (
+        select 版本号 from BPM_FR_预算明细表 where DepartmentID = @dept and 填报年份 = @year
+        union
+        select 版本号 from BPM_FR_城市公司预算明细表 where DepartmentID = @dept and 填报年份 = @year
+    ) e
+    return @edition
+end
+GO
