@@ -10,7 +10,6 @@ begin
     declare @edition nvarchar(50)
     declare @planTotal decimal(18,2)
     declare @frTotal decimal(18,2)
-    if not exists (select 1 from Budget_BudgetPlan where TaskID = @BudgetPlanID) return
     select @year = BudgetYear, @dept = dbo.Get_StrArrayStrOfIndex(replace(DepartmentID, 'ObtelixOU://', ''), '-', 1)
     from Budget_BudgetPlan where TaskID = @BudgetPlanID
     set @edition = dbo.Budget_FREdition(@dept, @year)
