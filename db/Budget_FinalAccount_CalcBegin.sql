@@ -20,7 +20,7 @@ begin
         return
     end
     update Budget_FinalAccountDetail set IsNeedAccount = 0 where ID = @FinalAccountDetailID
-    select @BudgetPlanID = BudgetPlanID, @NSDepartmentID = NSDepartmentID, @OnYear = left(FinalAccountMonth, 4)
+    select @BudgetPlanID = BudgetPlanID, @NSDepartmentID = NSDepartmentID, @OnYear = dbo.Budget_SubjectChartYear(left(FinalAccountMonth, 4))
     from Budget_FinalAccountDetail where ID = @FinalAccountDetailID
 
     create table #server (ServerID varchar(20), ServerName nvarchar(200), ConnectStr nvarchar(max), PrecinctIDList varchar(4000))
