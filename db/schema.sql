@@ -52,9 +52,6 @@ create table Budget_BudgetPlanSum (
     BudgetYear int,
     SumTitle nvarchar(200),
     BudgetPlanIDs nvarchar(max),
-    ApplyUserID bigint,
-    ApplyUserName nvarchar(50),
-    ApplyDate datetime,
     SumState int default 0,
     LastStepID int,
     LastUserID bigint,
@@ -105,10 +102,6 @@ create table Budget_BudgetAdjustDetail (
     AfterMoney decimal(18,2),
     Remark nvarchar(max),
     SubjectDiretion int
-)
-GO
-create table Budget_BudgetSimulateAdjust (
-    TaskID int primary key
 )
 GO
 create table Budget_ExpenseReport (
@@ -276,10 +269,6 @@ create table Budget_IncomeApplyDetail (
     CurrMonthMoneyPre decimal(18,2),
     ApplyMoney decimal(18,2),
     IsOtherSubject int
-)
-GO
-create table Budget_IncomeReport (
-    TaskID int primary key
 )
 GO
 create table Budget_PurchasePlan (

@@ -6,7 +6,6 @@ create table BPMInstTasks (
     State nvarchar(20),
     OwnerAccount nvarchar(50),
     Description nvarchar(max),
-    CreateAt datetime,
     FinishAt datetime
 )
 GO
