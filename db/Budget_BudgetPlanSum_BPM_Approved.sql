@@ -7,7 +7,7 @@ begin
         select '-1|预算计划汇总不存在!'
         return
     end
-    update Budget_BudgetPlanSum set SumState = 2, LastUserID = @UserID, FinishDate = getdate() where TaskID = @TaskID
+    update Budget_BudgetPlanSum set SumState = 2, LastUserID = @UserID where TaskID = @TaskID
     select '100|'
 end
 GO

@@ -34,9 +34,7 @@ begin
     insert into Budget_BudgetPlanSumDetail (TaskID, BudgetPlanID)
     select @id, p.TaskID from Budget_BudgetPlan p where convert(varchar(50), p.TaskID) in (select F1 from dbo.f_splitstr(@ids, ','))
     update Budget_BudgetPlanSum
-    set SumState = case when @IsFinished = '1' then 2 when isnull(@StepID, '') = '' then 0 else 1 end,
-        LastUserID = @UserID,
-        FinishDate = case when @IsFinished = '1' then getdate() else FinishDate end
+    set SumState = case when @IsFinished = '1' then 2 when isnull(@StepID, '') = '' then 0 else 1 end, LastUserID = @UserID
     where TaskID = @id
     select '100|'
 end

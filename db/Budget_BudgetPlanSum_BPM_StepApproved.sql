@@ -9,7 +9,7 @@ begin
         select '-1|预算计划汇总不存在!'
         return
     end
-    update Budget_BudgetPlanSum set SumState = 1, LastStepID = @StepID, LastUserID = @UserID where TaskID = @TaskID
+    update Budget_BudgetPlanSum set SumState = 1, LastUserID = @UserID where TaskID = @TaskID
     select '100|'
 end
 GO

@@ -53,9 +53,7 @@ create table Budget_BudgetPlanSum (
     SumTitle nvarchar(200),
     BudgetPlanIDs nvarchar(max),
     SumState int default 0,
-    LastStepID int,
-    LastUserID bigint,
-    FinishDate datetime
+    LastUserID bigint
 )
 GO
 -- the summary's business data: one row per member plan, cleared on reject, abort and delete, rebuilt on restart
