@@ -1,7 +1,7 @@
 -- BudgetManageLib: BPM_BudgetGetPlanEdition, a plan beside FR's latest edition of its department and year, T-SQL for SQL Server.
 -- One row: 版本号, DepartmentID (FR's id), DepartmentName, BudgetYear, BudgetTitle (text), then PlanTotal (the plan's
 -- year budget), FRTotal (FR's year total of that edition) and Difference (FRTotal - PlanTotal), summed over the leaf
--- subjects of the year's chart; FR's rows from the department table, else the city-company table. No row for no plan.
+-- subjects of the year's chart; FR's rows as dbo.Budget_FRRows chooses them. No row for no plan.
 create procedure BPM_BudgetGetPlanEdition @BudgetPlanID bigint
 as
 begin
@@ -16,13 +16,8 @@ begin
     select @planTotal = sum(d.MonthAllPre) from Budget_BudgetDetail d
     inner join Wygl_Charge_UfidaSubject s on s.SubjectCode = d.SubjectCode and s.OnYear = convert(varchar(4), @year) and s.IsLeaf = 1
     where d.BudgetPlanID = @BudgetPlanID
-    select @frTotal = sum(a.预算合计) from BPM_FR_预算明细表 a
+    select @frTotal = sum(a.预算合计) from dbo.Budget_FRRows(@dept, @year) a
     inner join Wygl_Charge_UfidaSubject s on s.SubjectCode = a.科目代码 and s.OnYear = convert(varchar(4), @year) and s.IsLeaf = 1
-    where a.DepartmentID = @dept and a.填报年份 = @year and (a.版本号 = @edition or @year < 2022)
-    if @frTotal is null
-        select @frTotal = sum(a.SumMoney) from BPM_FR_城市公司预算明细表 a
-        inner join Wygl_Charge_UfidaSubject s on s.SubjectCode = a.科目代码 and s.OnYear = convert(varchar(4), @year) and s.IsLeaf = 1
-        where a.DepartmentID = @dept and a.填报年份 = @year and (a.版本号 = @edition or @year < 2022)
     select isnull(@edition, '') as 版本号, @dept as DepartmentID, p.DepartmentName, convert(varchar(4), p.BudgetYear) as BudgetYear, p.BudgetTitle,
         isnull(@planTotal, 0) as PlanTotal, isnull(@frTotal, 0) as FRTotal, isnull(@frTotal, 0) - isnull(@planTotal, 0) as Difference
     from Budget_BudgetPlan p where p.TaskID = @BudgetPlanID

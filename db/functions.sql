@@ -82,3 +82,21 @@ begin
     return @edition
 end
 GO
+-- FR's budget rows of a department and year in its latest edition (all editions before 2022, when FR kept none): the department
+-- table's, else, when that has none, the city-company table's; 预算合计 is the year total (the city-company table's SumMoney).
+create function dbo.Budget_FRRows(@dept nvarchar(50), @year int)
+returns @t table (科目代码 nvarchar(50), JanMoney decimal(18,2), FebMoney decimal(18,2), MarMoney decimal(18,2), AprMoney decimal(18,2),
+    MayMoney decimal(18,2), JunMoney decimal(18,2), JulMoney decimal(18,2), AugMoney decimal(18,2), SepMoney decimal(18,2),
+    OctMoney decimal(18,2), NovMoney decimal(18,2), DecMoney decimal(18,2), 预算合计 decimal(18,2))
+as
+begin
+    declare @edition nvarchar(50)
+    set @edition = dbo.Budget_FREdition(@dept, @year)
+    insert into @t select 科目代码, JanMoney, FebMoney, MarMoney, AprMoney, MayMoney, JunMoney, JulMoney, AugMoney, SepMoney, OctMoney, NovMoney, DecMoney, 预算合计
+    from BPM_FR_预算明细表 where DepartmentID = @dept and 填报年份 = @year and (版本号 = @edition or @year < 2022)
+    if not exists (select 1 from @t)
+        insert into @t select 科目代码, JanMoney, FebMoney, MarMoney, AprMoney, MayMoney, JunMoney, JulMoney, AugMoney, SepMoney, OctMoney, NovMoney, DecMoney, SumMoney
+        from BPM_FR_城市公司预算明细表 where DepartmentID = @dept and 填报年份 = @year and (版本号 = @edition or @year < 2022)
+    return
+end
+GO
