@@ -1,11 +1,11 @@
--- BudgetManageLib: Budget_IncomeApply_GetByQuery, one page of income applications (1-based @PageIndex) matching the caller's "and ..." condition, then their total count.
+-- BudgetManageLib: Budget_IncomeApply_GetByQuery, one page of income applications (@PageIndex from 0, as the module's paged report lists count) matching the caller's "and ..." condition, then their total count.
 create procedure Budget_IncomeApply_GetByQuery @PageIndex int, @PageSize int, @Condition nvarchar(1000), @OrderBy nvarchar(250) = 'a.LastCommitDateTime desc'
 as
 begin
     declare @sql nvarchar(max)
     if isnull(@OrderBy, '') = '' set @OrderBy = 'a.LastCommitDateTime desc'
     set @sql = 'select * from (select row_number() over(order by ' + @OrderBy + ') as RowNum, a.* from Budget_IncomeApply a where 1=1 ' + isnull(@Condition, '')
-        + ') t where RowNum between ' + convert(varchar(20), (@PageIndex - 1) * @PageSize + 1) + ' and ' + convert(varchar(20), @PageIndex * @PageSize) + ' order by RowNum'
+        + ') t where RowNum between ' + convert(varchar(20), @PageIndex * @PageSize + 1) + ' and ' + convert(varchar(20), (@PageIndex + 1) * @PageSize) + ' order by RowNum'
     exec(@sql)
     set @sql = 'select count(*) as TotalCount from Budget_IncomeApply a where 1=1 ' + isnull(@Condition, '')
     exec(@sql)

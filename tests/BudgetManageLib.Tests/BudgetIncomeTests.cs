@@ -87,10 +87,10 @@ values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCo
                 LoadApply(db, 202, "", "2024-04-02");
                 db.Sql("update Budget_IncomeApply set BudgetPlanID=101 where TaskID=201");
 
-                var page = new BudgetIncomeApply().GetListByQuery(2, 1, "");
+                var page = new BudgetIncomeApply().GetListByQuery(2, 0, "");
                 Assert.Equal(new[] { 201, 202 }, page.ConvertAll(a => a.TaskID));
                 Assert.Equal(3, page.RecodeCount);
-                var filtered = new BudgetIncomeApply().GetListByQuery(1, 2, " and a.BudgetPlanID=100");
+                var filtered = new BudgetIncomeApply().GetListByQuery(1, 1, " and a.BudgetPlanID=100");
                 Assert.Equal(200, Assert.Single(filtered).TaskID);
                 Assert.Equal(2, filtered.RecodeCount);
                 Assert.Equal(201, new BudgetIncomeApply(201).FindByTaskID().TaskID);

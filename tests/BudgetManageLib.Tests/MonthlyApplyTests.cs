@@ -124,11 +124,11 @@ insert into Budget_ExpenseReportDetail(TaskID, SubjectCode, ReportMoney) values(
                 Apply(db);
                 BudgetExpenseApply pages = new BudgetExpenseApply();
                 int total;
-                Assert.Equal(200, pages.GetListByQuery(1, "admin", 10, 1, "", "a.TaskID desc", out total)[0].TaskID);
+                Assert.Equal(200, pages.GetListByQuery(1, "admin", 10, 0, "", "a.TaskID desc", out total)[0].TaskID);
                 Assert.Equal(1, total);
-                Assert.Single(pages.GetListByQuery(2, "zhang", 10, 1, " and a.ApplyMonth='2024-03-01'", "a.TaskID desc", out total));
-                Assert.Single(pages.GetListByQuery(3, "li", 10, 1, "", "a.TaskID desc", out total));
-                Assert.Empty(pages.GetListByQuery(9, "wang", 10, 1, "", "a.TaskID desc", out total));
+                Assert.Single(pages.GetListByQuery(2, "zhang", 10, 0, " and a.ApplyMonth='2024-03-01'", "a.TaskID desc", out total));
+                Assert.Single(pages.GetListByQuery(3, "li", 10, 0, "", "a.TaskID desc", out total));
+                Assert.Empty(pages.GetListByQuery(9, "wang", 10, 0, "", "a.TaskID desc", out total));
                 Assert.Equal(0, total);
             }
         }
@@ -184,11 +184,11 @@ insert into Budget_ExpenseReport(TaskID, BudgetPlanID, ExpenseReportNum, ReportT
                 BudgetPurchasePlan flow = Purchase(db);
                 flow.DoCustomBusiness("300", "3001", "Post", "0", null, "false");
                 int total;
-                var page = new BudgetPurchasePlan().GetListByQuery(10, 1, " and a.BudgetPlanID=100", "a.TaskID desc", out total);
+                var page = new BudgetPurchasePlan().GetListByQuery(10, 0, " and a.BudgetPlanID=100", "a.TaskID desc", out total);
                 Assert.Equal(1, total);
                 Assert.Equal(300, page[0].TaskID);
                 Assert.Equal("2024-04-01", page[0].ApplyMonth);
-                Assert.Empty(new BudgetPurchasePlan().GetListByQuery(10, 2, "", "a.TaskID desc", out total));
+                Assert.Empty(new BudgetPurchasePlan().GetListByQuery(10, 1, "", "a.TaskID desc", out total));
 
                 var items = new BudgetPurchasePlan().BudgetPurchasePlanDetail(300);
                 Assert.Equal(2, items.Rows.Count);
