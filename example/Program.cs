@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Web;
+using System.Web.Script.Serialization;
 using System.Web.SessionState;
 using System.Xml;
 using COSystemLib;
@@ -22,7 +23,8 @@ namespace Example
         const string Usage = @"Example [--db FILE] init
 Example [--db FILE] sql FILE.sql
 Example [--db FILE] [--user ID] [--step ID] [--action NAME] CLASS[:TASKID] METHOD [ARG ...]
-  ARG: a number, text, true/false, a comma list for int[], a file for an XmlDocument, an enum name; out arguments are printed.";
+  ARG: a number, text, true/false, a comma list for int[], a file for an XmlDocument, an enum name,
+       JSON for an object or a list ("" for none); out arguments are printed.";
 
         public static int Main(string[] args)
         {
@@ -139,6 +141,7 @@ Example [--db FILE] [--user ID] [--step ID] [--action NAME] CLASS[:TASKID] METHO
             }
             if (type == typeof(int[])) return text == "" ? new int[0] : text.Split(',').Select(int.Parse).ToArray();
             if (type.IsEnum) return Enum.Parse(type, text);
+            if (!type.IsValueType) return text == "" ? null : new JavaScriptSerializer().Deserialize(text, type);
             return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         }
 
@@ -156,6 +159,8 @@ Example [--db FILE] [--user ID] [--step ID] [--action NAME] CLASS[:TASKID] METHO
             if (result is IEnumerable)
             {
                 foreach (object item in (IEnumerable)result) Print(item);
+                foreach (PropertyInfo property in result.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                    if (property.GetIndexParameters().Length == 0) Console.WriteLine(property.Name + " = " + Value(property, result));
                 return;
             }
             Console.WriteLine(string.Join("; ", result.GetType().GetFields().Select(f => f.Name + "=" + f.GetValue(result)).Concat(result.GetType().GetProperties()
