@@ -62,6 +62,23 @@ values({0}, 100, '2024-03', '{{SubjectCode:''60010101'',M3:250.5}}※{{SubjectCo
         }
 
         [Fact]
+        public void IncomeApplyWithAMonthLeftEmptyIsBookedAndTakenBack()
+        {
+            using (var db = new TestDatabase())
+            {
+                LoadPlan(db);
+                LoadApprovedSteps(db, 200, "非预算控制科目审批流程");
+                LoadApply(db, 200, "", "2024-03-02");
+                db.Sql("update Budget_IncomeApply set ApplyData='{SubjectCode:''60010101'',M3:250.5,M4:}' where TaskID=200");
+
+                Assert.Equal("", new BudgetIncomeApply(200).Approved());
+                Assert.Equal(310.5M, db.Money(100, "60010101", "M3MoneyReal"));
+                Assert.Equal("", new BudgetIncomeApply(200).TaskDelete(true));
+                Assert.Equal(60M, db.Money(100, "60010101", "M3MoneyReal"));
+            }
+        }
+
+        [Fact]
         public void IncomeApplyRefusesSubjectNotInPlan()
         {
             using (var db = new TestDatabase())

@@ -75,11 +75,16 @@ namespace BudgetManageLib
                 row.Remove("SubjectCode");
                 System.Collections.IDictionaryEnumerator ienumrator = row.GetEnumerator();
                 sql.Append("update " + BPMDBSetting.DBName + "..Budget_BudgetDetail ").Append(" set");
+                int j = 0;
                 while (ienumrator.MoveNext())
                 {
-                    string coul = string.Format("{0}MoneyReal", ienumrator.Key);
+                    string coul = string.Format("{0}MoneyReal", ienumrator.Key).Replace("]", "]]");
+                    string valueName = "@V" + i + "_" + j++;
+                    decimal value;
+                    decimal.TryParse(ienumrator.Value.ToString(), out value);
+                    parameterList.addParameter(valueName, SqlDbType.Decimal, 0, value);
                     sql.Append("\n [" + coul + "]+=");
-                    sql.Append(ienumrator.Value.ToString() + ",");
+                    sql.Append(valueName + ",");
                 }
                 sql.Append(" [UpdateDate]=getdate() ");
                 sql.Append(" where BudgetPlanID=").Append(budgetPlanID);
@@ -126,11 +131,16 @@ namespace BudgetManageLib
                 row.Remove("SubjectCode");
                 System.Collections.IDictionaryEnumerator ienumrator = row.GetEnumerator();
                 sql.Append("update " + BPMDBSetting.DBName + "..Budget_BudgetDetail").Append(" set");
+                int j = 0;
                 while (ienumrator.MoveNext())
                 {
-                    string coul = string.Format("{0}MoneyReal", ienumrator.Key);
+                    string coul = string.Format("{0}MoneyReal", ienumrator.Key).Replace("]", "]]");
+                    string valueName = "@V" + i + "_" + j++;
+                    decimal value;
+                    decimal.TryParse(ienumrator.Value.ToString(), out value);
+                    parameterList.addParameter(valueName, SqlDbType.Decimal, 0, value);
                     sql.Append("\n [" + coul + "]-=");
-                    sql.Append(ienumrator.Value.ToString() + ",");
+                    sql.Append(valueName + ",");
                 }
                 sql.Append(" [UpdateDate]=getdate() ");
                 sql.Append(" where BudgetPlanID=").Append(budgetPlanID);
