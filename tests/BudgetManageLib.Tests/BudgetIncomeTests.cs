@@ -139,5 +139,20 @@ insert into BPM_服务收入流程子表(TaskID, 科目编码, 科目名称, 收
                 Assert.Equal(100M, db.Money(100, "6001", "M3MoneyReal"));
             }
         }
+
+        [Fact]
+        public void IncomeReportWithAnInvalidMonthIsRefused()
+        {
+            using (var db = new TestDatabase())
+            {
+                LoadPlan(db);
+                LoadApprovedSteps(db, 400, "服务收入确认流程");
+                db.Sql(@"insert into BPM_服务收入确认流程(TaskID, BudgetPlanID) values(400, 100)
+insert into BPM_服务收入流程子表(TaskID, 科目编码, 科目名称, 收入金额, 月份) values(400, '60010101', '物业服务收入', 1200, 13)");
+
+                Assert.Equal("月份数据无效", new BudgetIncomeReport(400).Approved());
+                Assert.Equal("月份数据无效", new BudgetIncomeReport(400).TaskDelete(true));
+            }
+        }
     }
 }

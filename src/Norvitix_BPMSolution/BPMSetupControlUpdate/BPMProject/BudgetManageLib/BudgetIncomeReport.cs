@@ -69,7 +69,7 @@ namespace BudgetManageLib
                 code.Code = -999;
                 string loginfo = string.Format("服务收入确认流程TaskID={0} DoCustomBusiness异常[{1}]", TaskID, code.Summary);
                 AddLog(loginfo);
-                return string.Empty;
+                return code.Summary;
             }
         }
 
@@ -83,8 +83,7 @@ namespace BudgetManageLib
                 switch (Memo)
                 {
                     case "Approved":
-                        IncomeReportComplete("2");
-                        break;
+                        return IncomeReportComplete("2");
                     default:
                         break;
                 }
@@ -112,13 +111,18 @@ namespace BudgetManageLib
                     dto.SubjectName = PublicFuction.CNullToStr(dt.Rows[i]["科目名称"]);
                     dto.ReportMoney = PublicFuction.CNullToDec(dt.Rows[i]["收入金额"]);
                     dto.CurrMonth = PublicFuction.CNullToStr(dt.Rows[i]["月份"]);
+                    ReturnCode code;
                     if (flag == "1")
                     {
-                        ADDModifyIncomeReportData(dto, base.TaskID);
+                        code = ADDModifyIncomeReportData(dto, base.TaskID);
                     }
                     else
                     {
-                        DelModifyIncomeReportData(dto, base.TaskID);
+                        code = DelModifyIncomeReportData(dto, base.TaskID);
+                    }
+                    if (code.Code != 100)
+                    {
+                        return code.Summary;
                     }
                 }
             }
