@@ -62,7 +62,7 @@ update BPMInstProcSteps set Memo='Approved' where StepID=9002");
                 // a loan of the department in the next year keeps this one from being deleted
                 db.Sql(@"insert into BPMInstTasks(TaskID, ProcessName, State) values(901, '费用借款审批流程', 'Running')
 insert into Budget_Loan(TaskID, BudgetPlanID, DepartmentID, ReportDate) values(901, 500, 'ObtelixOU://101-财务部', '2027-01-10')");
-                Assert.Equal("", loan.TaskDelete(false));
+                Assert.Equal("下年度费用借款审批流程已经存在，当前选择的流程不能被删除。", loan.TaskDelete(false));
                 Assert.Equal("0/300", db.MarchFreezeAndReal());
                 db.Sql("delete from Budget_Loan where TaskID=901");
                 Assert.Equal("", loan.TaskDelete(false));

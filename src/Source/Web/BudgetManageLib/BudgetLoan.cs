@@ -222,7 +222,7 @@ namespace BudgetManageLib
             }
             else
             {
-                PublicFuction.PopMsg("下年度费用借款审批流程已经存在，当前选择的流程不能被删除。");
+                message = "下年度费用借款审批流程已经存在，当前选择的流程不能被删除。";
             }
             return message;
         }
