@@ -52,7 +52,7 @@ namespace BudgetManageLib
         {
             if (!String.IsNullOrEmpty(subjectCode))
             {
-                int onyear = DateTime.Now.Year;
+                int onyear = String.IsNullOrEmpty(onYear) ? DateTime.Now.Year : COSystemLib.Base.PublicFuction.CNullToInt(onYear);
                 BudgetDetail bd = new BudgetDetail();
                 int count = bd.CountByYearAndSubject(onyear, subjectCode);
                 if (count > 0 || count == -1)

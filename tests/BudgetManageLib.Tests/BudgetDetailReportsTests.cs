@@ -253,6 +253,7 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M1MoneyPre, M2MoneyPr
                 db.Sql("insert into BPMInstTasks(TaskID, State) values(200, 'Running') insert into Budget_BudgetPlan(TaskID, BudgetYear) values(200, " + year + ") insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode) values(200, '500101')");
                 Assert.Equal("该科目不能删除!", UfidaSubject.Del("500101", year));
                 Assert.Equal("", UfidaSubject.Del("5001", year));
+                Assert.Equal("该科目不能删除!", UfidaSubject.Del("660101", "2024")); // in plan 100 of 2024
                 Assert.Equal(new[] { "500101" }, Codes(db.Rows("select SubjectCode from Wygl_Charge_UfidaSubject where OnYear = '" + year + "'")));
                 Assert.True(UfidaSubject.DelAll());
                 Assert.Equal(0M, Dec(db.Value("select count(*) from Wygl_Charge_UfidaSubject where OnYear = ''")));
