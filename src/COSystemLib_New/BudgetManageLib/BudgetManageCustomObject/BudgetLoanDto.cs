@@ -152,7 +152,7 @@ namespace BudgetManageLib
                 int i = 0;
                 foreach (int code in Enum.GetValues(typeof(BudgetManageGlobal.BudgetPayType)))
                 {
-                    if (payType.IndexOf(code.ToString()) >= 0)
+                    if (payType != null && payType.IndexOf(code.ToString()) >= 0)
                     {
                         result += resourse[i] + ",";
                     }
@@ -208,7 +208,7 @@ namespace BudgetManageLib
             {
                 int begin = 0;
                 int end = 0;
-                if (ReportUserName.Length > 30)
+                if (ReportUserName != null && ReportUserName.Length > 30)
                 {
                     begin = ReportUserName.IndexOf("->") + 2;
                     end = ReportUserName.LastIndexOf("->");
@@ -248,7 +248,7 @@ namespace BudgetManageLib
             {
                 int begin = 0;
                 int end = 0;
-                if (HandlePerson.Length > 30)
+                if (HandlePerson != null && HandlePerson.Length > 30)
                 {
                     begin = HandlePerson.IndexOf("->") + 2;
                     end = HandlePerson.LastIndexOf("->");
@@ -334,7 +334,7 @@ namespace BudgetManageLib
             {
                 int begin = 0;
                 int end = 0;
-                if (DepartmentName.Length > 30)
+                if (DepartmentName != null && DepartmentName.Length > 30)
                 {
                     begin = DepartmentName.IndexOf("->") + 2;
                     end = DepartmentName.LastIndexOf("->");
