@@ -28,23 +28,24 @@ namespace BudgetManageLib
                     requestStream.Write(bytes, 0, bytes.Length);
                 }
 
-                HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-
-                if (resp.StatusCode != HttpStatusCode.OK)
+                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 {
-                    string msg = String.Format("POST failed. Received HTTP {0}", resp.StatusCode);
-                    result = msg;
+                    if (resp.StatusCode != HttpStatusCode.OK)
+                    {
+                        string msg = String.Format("POST failed. Received HTTP {0}", resp.StatusCode);
+                        result = msg;
+                    }
+                    else
+                    {
+                        //这里用StreamReader来读取HttpWebResponse返回的信息
+                        Stream stream = resp.GetResponseStream();
+                        StreamReader sr = new StreamReader(stream);
+                        result = sr.ReadToEnd();
+                        sr.Close();
+                        stream.Close();
+                    }
+                    resp.Close();
                 }
-                else
-                {
-                    //这里用StreamReader来读取HttpWebResponse返回的信息
-                    Stream stream = resp.GetResponseStream();
-                    StreamReader sr = new StreamReader(stream);
-                    result = sr.ReadToEnd();
-                    sr.Close();
-                    stream.Close();
-                }
-                resp.Close();
             }
             catch (WebException we)
             {

@@ -46,7 +46,7 @@ namespace BudgetManageLib
                 string md5 = Sign(strUrl, "utf-8");
 
                 //拼接json，传给接口
-                string jsonStr = "{\"bizCode\":\"" + entity.bizCode + "\",\"flowInstance\":\"" + entity.flowInstance + "\",\"flowState\":\"" + entity.flowState + "\",\"flowType\":\"" + entity.flowType + "\",\"sign\":\"" + md5 + "\"}";
+                string jsonStr = "{\"bizCode\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(entity.bizCode) + "\",\"flowInstance\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(entity.flowInstance) + "\",\"flowState\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(entity.flowState) + "\",\"flowType\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(entity.flowType) + "\",\"sign\":\"" + md5 + "\"}";
 
                 responseVal = DoHttpPost(jsonStr, postUrl);
                 string msgLog = string.Format("{0}TaskID={1}, json信息：{2} 步骤信息发送结果：{3}", contractStr, taskID, jsonStr, responseVal);
@@ -76,15 +76,18 @@ namespace BudgetManageLib
                     reqStream.Close();
                 }
 
-                System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse();
-                Stream stream = resp.GetResponseStream();
-                using (StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8))
+                using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse())
                 {
-                    result = reader.ReadToEnd();
+                    Stream stream = resp.GetResponseStream();
+                    using (StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8))
+                    {
+                        result = reader.ReadToEnd();
+                    }
                 }
             }
             catch (WebException wex)
             {
+                if (wex.Response != null) wex.Response.Close();
                 result = wex.Message;
             }
             string msgLog = string.Format("绿城招标接口:{0},{1}", url, result);

@@ -110,7 +110,7 @@ namespace BudgetManageLib
             parameterList.addParameter("@Account", SqlDbType.VarChar, 0, account);
             DataTable dt = new DataTable();
             DataSource.Query(sql, parameterList, dt);
-            if (dt != null) 
+            if (dt != null && dt.Rows.Count > 0) 
             {
                 result=PublicFuction.CNullToStr(dt.Rows[0]["UserName"]);
             }
