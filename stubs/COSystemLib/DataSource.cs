@@ -102,6 +102,7 @@ namespace COSystemLib
                             scope.Variables[p.Name] = new Variable { Type = type, Value = SqlValues.Convert(p.Value, type) };
                         }
                     work(engine, scope);
+                    if (engine.StatementError != null) throw engine.StatementError;
                     if (table != null && engine.Results.Count > 0) Copy(engine.Results[0], table);
                     if (set != null)
                         for (int i = 0; i < engine.Results.Count; i++)

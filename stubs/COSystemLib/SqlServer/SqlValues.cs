@@ -77,6 +77,8 @@ namespace COSystemLib.SqlServer
     internal class TSqlError : Exception
     {
         public TSqlError(string message) : base(message) { }
+        /// <summary>An error that ends its statement only, unless XACT_ABORT is ON.</summary>
+        public bool StatementOnly;
     }
 
     internal static class SqlValues

@@ -44,8 +44,11 @@ namespace COSystemLib.SqlServer
         readonly TSqlEngine outer;
         int tranCount;
         int tempCount;
+        bool xactAbort;
         Dictionary<string, SqlType> columnTypes;
         public readonly List<DataTable> Results = new List<DataTable>();
+        /// <summary>The first error that ended only its statement (XACT_ABORT OFF): the batch ran on, the caller gets it at the end.</summary>
+        public TSqlError StatementError;
 
         public static TSqlEngine Current { get { return current; } }
 
@@ -124,6 +127,10 @@ namespace COSystemLib.SqlServer
                 {
                     Run(statements[i], scope);
                 }
+                catch (TSqlError error) when (error.StatementOnly && !xactAbort)
+                {
+                    if (StatementError == null) StatementError = error;
+                }
                 catch (GotoSignal jump)
                 {
                     int target = -1;
@@ -190,6 +197,8 @@ namespace COSystemLib.SqlServer
                 return;
             }
             if (statement is ExecuteStatement) { RunExecute(((ExecuteStatement)statement).ExecuteSpecification, scope); return; }
+            PredicateSetStatement option = statement as PredicateSetStatement;
+            if (option != null && option.Options == SetOptions.XactAbort) { xactAbort = option.IsOn; return; }
             if (statement is BeginTransactionStatement)
             {
                 if (tranCount++ == 0) RunSqlite("BEGIN", null);
@@ -422,7 +431,7 @@ namespace COSystemLib.SqlServer
                 string column = TSqlTranslator.Quote(c.ColumnIdentifier.Value);
                 if (c.IdentityOptions != null) { parts.Add(column + " INTEGER PRIMARY KEY AUTOINCREMENT"); continue; }
                 SqlType type = TypeOf(c.DataType);
-                string part = column + " " + type.ToSqlite() + (type.IsText ? " COLLATE TSQL" : "");
+                string part = column + " " + type.ToSqlite() + (type.IsText ? " COLLATE TSQL" : "") + (type.IsText && type.Length > 0 ? " CHECK (length(" + column + ") <= " + type.Length + ")" : "");
                 foreach (ConstraintDefinition constraint in c.Constraints)
                 {
                     NullableConstraintDefinition nullable = constraint as NullableConstraintDefinition;
@@ -552,7 +561,11 @@ namespace COSystemLib.SqlServer
             }
             catch (SqliteException ex)
             {
-                throw new TSqlError(ex.Message.Replace("SQLite error\r\n", "").Replace("SQLite error\n", ""));
+                string message = ex.Message.Replace("SQLite error\r\n", "").Replace("SQLite error\n", "");
+                // SQL Server ends only the statement on a constraint violation; a CHECK here is a too long text
+                if (ex.ErrorCode == SQLiteErrorCode.Constraint)
+                    throw new TSqlError(message.Contains("CHECK") ? "String or binary data would be truncated." : message) { StatementOnly = true };
+                throw new TSqlError(message);
             }
             finally
             {
