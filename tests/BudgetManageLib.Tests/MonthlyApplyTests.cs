@@ -150,6 +150,18 @@ insert into Budget_ExpenseReportDetail(TaskID, SubjectCode, ReportMoney) values(
         }
 
         [Fact]
+        public void PurchasePlanWithAUnitLongerThanItsColumnFreezesNothing()
+        {
+            using (TestDatabase db = Plan())
+            {
+                BudgetPurchasePlan flow = Purchase(db);
+                db.Sql("update Budget_PurchasePlan set DetailData = replace(DetailData, '∝个∝', '∝个（黑色原装墨盒，适用于财务部、人事部、行政部、工程部、客服部及各项目部的激光打印机和复印机，每月按各部门的用量统一配送）∝') where TaskID=300");
+                Assert.Equal("String or binary data would be truncated.", flow.DoCustomBusiness("300", "3001", "Post", "0", null, "false"));
+                Assert.Equal(0M, db.Money(100, "660101", "M4ApplyFreeze"));
+            }
+        }
+
+        [Fact]
         public void PurchasePlanRefusesASubjectSumOverWhatMayBeAppliedASecondPlanAndDeletionAfterAReport()
         {
             using (TestDatabase db = Plan())

@@ -88,7 +88,7 @@ and a.BudgetPlanID = @BudgetPlanID and a.ApplyMonth = @ApplyMonth and a.TaskID <
         {
             StringBuilder sqlTemp = new StringBuilder();
             ParameterList param = new ParameterList();
-            sqlTemp.Append("begin transaction ");
+            sqlTemp.Append("set xact_abort on begin transaction ");
 
             //创建或修改后，申请数据变化时，清除已有的申请数据
             sqlTemp.AppendLine(" delete "+BPMDBSetting.DBName+"..Budget_PurchasePlanDetail where TaskID="+ obj.TaskID);
@@ -160,7 +160,7 @@ and a.BudgetPlanID = @BudgetPlanID and a.ApplyMonth = @ApplyMonth and a.TaskID <
         {
             StringBuilder sqlTemp = new StringBuilder();
             ParameterList param = new ParameterList();
-            sqlTemp.Append("begin transaction ");
+            sqlTemp.Append("set xact_abort on begin transaction ");
 
             
             for (int i = 0; i < recordList.Count; i++)
@@ -211,7 +211,7 @@ and a.BudgetPlanID = @BudgetPlanID and a.ApplyMonth = @ApplyMonth and a.TaskID <
         {
             StringBuilder sqlTemp = new StringBuilder();
             ParameterList param = new ParameterList();
-            sqlTemp.Append("begin transaction ");
+            sqlTemp.Append("set xact_abort on begin transaction ");
 
             
             for (int i = 0; i < recordList.Count; i++)
@@ -279,7 +279,7 @@ and a.BudgetPlanID = @BudgetPlanID and a.ApplyMonth = @ApplyMonth and a.TaskID <
         {
             StringBuilder sqlTemp = new StringBuilder();
             ParameterList param = new ParameterList();
-            sqlTemp.Append("begin transaction ");
+            sqlTemp.Append("set xact_abort on begin transaction ");
 
            
             for (int i = 0; i < recordList.Count; i++)
