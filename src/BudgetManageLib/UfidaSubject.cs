@@ -132,7 +132,7 @@ namespace BudgetManageLib
         {
 
             StringBuilder strSql = new StringBuilder();
-            strSql.Append("begin transaction ");
+            strSql.Append("set xact_abort on begin transaction ");
             if (needDelete)
             {
                 strSql.Append("delete Wygl_Charge_UfidaSubject where OnYear = '" + SqlText(onYear) + "'").Append("\n");
@@ -196,7 +196,7 @@ namespace BudgetManageLib
         {
 
             StringBuilder strSql = new StringBuilder();
-            strSql.Append("begin transaction ");
+            strSql.Append("set xact_abort on begin transaction ");
 
             for (int i = 0; i < ufidaSubjectUpdateList.Count; i++)
             {

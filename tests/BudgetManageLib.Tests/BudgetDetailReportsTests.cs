@@ -240,6 +240,10 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M1MoneyPre, M2MoneyPr
                 };
                 Assert.True(UfidaSubject.BatchAdd(chart, false, year));
                 Assert.True(UfidaSubject.BatchAdd(chart, true, year));
+                // a name longer than the column's 200: the year's chart stays as it was
+                UfidaSubjectDTO longName = new UfidaSubjectDTO { SubjectCode = "500102", SubjectName = string.Concat(Enumerable.Repeat("直接人工", 51)), Layer = 2, ParentCode = "5001" };
+                Assert.False(UfidaSubject.BatchAdd(new List<UfidaSubjectDTO> { chart[0], longName }, true, year));
+                Assert.Equal(new[] { "5001", "500101" }, Codes(db.Rows("select SubjectCode from Wygl_Charge_UfidaSubject where OnYear = '" + year + "' order by ID")));
                 chart[1].SubjectName = "材料";
                 chart[1].Direction = 0;
                 Assert.True(UfidaSubject.BatchUpdate(new List<UfidaSubjectDTO> { chart[1] }, year));
