@@ -162,7 +162,7 @@ namespace BudgetManageLib
             param.addParameter("@BudgetPlanID", SqlDbType.Int, 0, dto.BudgetPlanID);
             param.addParameter("@SubjectCode", SqlDbType.VarChar, 0, dto.SubjectCode);
             StringBuilder sb = new StringBuilder();
-            sb.Append("begin transaction ");
+            sb.Append("set xact_abort on begin transaction ");
             sb.Append("update " + BPMDBSetting.DBName + "..Budget_BudgetDetail").Append(" set");
             sb.Append(" M" + dto.CurrMonth + "MoneyReal=M" +dto.CurrMonth +"MoneyReal+@ReportMoney");
             sb.Append(" ,[UpdateDate]=getdate() ");
@@ -189,7 +189,7 @@ namespace BudgetManageLib
             param.addParameter("@BudgetPlanID", SqlDbType.Int, 0, dto.BudgetPlanID);
             param.addParameter("@SubjectCode", SqlDbType.VarChar, 0, dto.SubjectCode);
             StringBuilder sb = new StringBuilder();
-            sb.Append("begin transaction ");
+            sb.Append("set xact_abort on begin transaction ");
             sb.Append("update " + BPMDBSetting.DBName + "..Budget_BudgetDetail").Append(" set");
             sb.Append(" M" + dto.CurrMonth + "MoneyReal=M" + dto.CurrMonth + "MoneyReal-@ReportMoney");
             sb.Append(" ,[UpdateDate]=getdate() ");

@@ -40,7 +40,7 @@ namespace BudgetManageLib
         {
             StringBuilder sql = new StringBuilder();
             ParameterList parameterList = new ParameterList();
-            sql.Append("begin transaction ");
+            sql.Append("set xact_abort on begin transaction ");
             sql.AppendLine(" delete " + BPMDBSetting.DBName + "..Budget_IncomeApplyDetail where TaskID="+obj.TaskID);
             //更新预算明细
             for (int i = 0; i < obj.IncomeApplyDetailList.Count; i++)
@@ -66,7 +66,7 @@ namespace BudgetManageLib
         {
             StringBuilder sql = new StringBuilder();
             ParameterList parameterList = new ParameterList();
-            sql.Append("begin transaction ");
+            sql.Append("set xact_abort on begin transaction ");
             //更新预算明细
             for (int i = 0; i < recordList.Count; i++)
             {
@@ -122,7 +122,7 @@ namespace BudgetManageLib
   
             StringBuilder sql = new StringBuilder();
             ParameterList parameterList = new ParameterList();
-            sql.Append("begin transaction ");
+            sql.Append("set xact_abort on begin transaction ");
             //还原预算计划
             for (int i = 0; i < recordList.Count; i++)
             {
