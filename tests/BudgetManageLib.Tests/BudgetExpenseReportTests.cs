@@ -100,10 +100,10 @@ insert into Budget_PurchasePlanDetail(TaskID, SubjectCode, Name, CountNum, Apply
                 new BudgetExpenseReport(200).StepApproved(2001);
                 db.Sql(@"insert into BPMInstTasks(TaskID, ProcessName, State) values(201, '费用报销审批流程', 'Running')
 insert into Budget_ExpenseReport(TaskID, BudgetPlanID, DepartmentID, ReportDate, ReportData) values(201, 100, 'ObtelixOU://12-财务部', '2025-01-10', '')");
-                new BudgetExpenseReport(200).TaskDelete(false);
+                Assert.Equal("下年度费用报销审批流程已经存在，当前选择的流程不能被删除。", new BudgetExpenseReport(200).TaskDelete(false));
                 Assert.Equal("300/0 50/0", db.MarchFreezeAndReal());
                 db.Sql("update BPMInstTasks set State = 'Deleted' where TaskID = 201");
-                new BudgetExpenseReport(200).TaskDelete(false);
+                Assert.Equal("", new BudgetExpenseReport(200).TaskDelete(false));
                 Assert.Equal("0/0 0/0", db.MarchFreezeAndReal());
             }
         }
@@ -123,6 +123,8 @@ insert into Budget_ExpenseReport(TaskID, BudgetPlanID, ExpenseReportNum, ReportD
 insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, ReportMoney) values(202, 100, '660101', 50)");
                 error = Assert.Throws<NSBPMException>(() => new BudgetExpenseReport(200) { StepID = 2001 }.BeforeStepApproved(true, "post", null));
                 Assert.Contains("流水号为BX002的费用报销审批流程", error.Message);
+                db.Sql("delete from Budget_ExpenseReportDetail where TaskID = 200");
+                Assert.True(new BudgetExpenseReport(200).BeforeJump(false, new[] { 2001 }, "部门审批"));
             }
         }
 

@@ -113,6 +113,33 @@ insert into Budget_ExpenseReportDetail(TaskID, BudgetPlanID, SubjectCode, Subjec
             }
         }
 
+        [Theory]
+        [InlineData("CG", "采购报销审批流程")]
+        [InlineData("CGNew", "02.03.10 采购报销审批流程")]
+        public void DeletingIsRefusedWhileTheDepartmentHasANextYearsReport(string type, string process)
+        {
+            using (var db = new TestDatabase())
+            {
+                Load(db, process, "http://127.0.0.1:9/");
+                Assert.Equal("", Handler(type).StepApproved(3001));
+                db.Sql(@"insert into BPMInstTasks(TaskID, ProcessName, State) values(301, '" + process + @"', 'Running')
+insert into Budget_ExpenseReport(TaskID, BudgetPlanID, DepartmentID, ReportDate, ReportData) values(301, 100, 'ObtelixOU://12-财务部', '2025-01-10', '')");
+                Assert.Equal("下年度费用报销审批流程已经存在，当前选择的流程不能被删除。", Handler(type).TaskDelete(false));
+                Assert.Equal("300/0", db.MarchFreezeAndReal());
+            }
+        }
+
+        [Fact]
+        public void TheRestartCheckOfAReportWithoutDetailRowsPasses()
+        {
+            using (var db = new TestDatabase())
+            {
+                Load(db, "采购报销审批流程", "http://127.0.0.1:9/");
+                db.Sql("delete from Budget_ExpenseReportDetail");
+                Assert.True(new BudgetExpenseReportForCG(300).BeforeJump(false, new[] { 3001 }, "部门审批"));
+            }
+        }
+
         [Fact]
         public void WhenNothingListensThePostAnswersTheErrorAndTheFlowGoesOn()
         {

@@ -182,7 +182,8 @@ namespace BudgetManageLib
             }
             else
             {
-                PublicFuction.PopMsg("下年度费用报销审批流程已经存在，当前选择的流程不能被删除。");
+                reString = "下年度费用报销审批流程已经存在，当前选择的流程不能被删除。";
+                PublicFuction.PopMsg(reString);
             }
             return reString;
         }
@@ -651,6 +652,7 @@ namespace BudgetManageLib
                 return flag;
             }
             List<BudgetERDetailDTO> detailList = this.GetExpenseReportDetailList();
+            if (detailList.Count == 0) return flag;
             List<BudgetDetailDTO> budgetDetailList = new BudgetDetail().FindByBudgetPlanID(detailList[0].BudgetPlanID.ToString());
             BudgetExpenseReportDAO expenseReportDAO = new BudgetExpenseReportDAO();
             BudgetExpenseReportDTO dto = expenseReportDAO.QueryByTaskID(taskID, base.FromBPM);

@@ -207,7 +207,8 @@ namespace BudgetManageLib
             }
             else
             {
-                PublicFuction.PopMsg("下年度费用报销审批流程已经存在，当前选择的流程不能被删除。");
+                err = "下年度费用报销审批流程已经存在，当前选择的流程不能被删除。";
+                PublicFuction.PopMsg(err);
             }
             return err;
         }
@@ -778,6 +779,7 @@ namespace BudgetManageLib
             else
             {
                 List<BudgetERDetailDTO> list = GetExpenseReportDetailList();
+                if (list.Count == 0) return isContinue;
                 List<BudgetDetailDTO> listOld = new BudgetDetail().FindByBudgetPlanID(list[0].BudgetPlanID.ToString());
 
                 BudgetExpenseReportDTO obj = new BudgetExpenseReportDAO().QueryByTaskID(taskID,base.FromBPM);

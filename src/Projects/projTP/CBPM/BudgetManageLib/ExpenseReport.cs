@@ -162,7 +162,8 @@ namespace BudgetManageLib
             }
             else
             {
-                PublicFuction.PopMsg("下年度费用报销审批流程已经存在，当前选择的流程不能被删除。");
+                result = "下年度费用报销审批流程已经存在，当前选择的流程不能被删除。";
+                PublicFuction.PopMsg(result);
             }
             return result;
         }
@@ -686,6 +687,7 @@ namespace BudgetManageLib
             }
             
             List<BudgetERDetailDTO> list = GetExpenseReportDetailList();
+            if (list.Count == 0) return result;
             List<BudgetDetailDTO> listBudgetDetail = new BudgetDetail().FindByBudgetPlanID(list[0].BudgetPlanID.ToString());
             BudgetExpenseReportDTO expObj = new BudgetExpenseReportDAO().QueryByTaskID(taskID, this.FromBPM);
             List<Hashtable> hsList = ReportDataToList(expObj.ReportData);
