@@ -91,6 +91,22 @@ insert into Budget_PurchasePlanDetail(TaskID, SubjectCode, Name, CountNum, Apply
             }
         }
 
+        [Theory]
+        [InlineData("0")]
+        [InlineData("1")]
+        public void APurchaseReportWhoseItemCannotBeSavedIsRefusedAndFreezesNothing(string viaPlan)
+        {
+            using (var db = new TestDatabase())
+            {
+                Load(db, viaPlan);
+                db.Sql(@"update Budget_ExpenseReport set ReportType = 6, PurchasePlanID = 400, ReportData = '{SubjectCode:''660101'',M3ReportMoney:200}',
+ DetailData = '100∝财务部预算∝660101∝办公费∝" + new string('纸', 201) + "∝箱∝100∝5∝500∝100∝2∝200∝A4' where TaskID = 200");
+                Assert.NotEqual("", new BudgetExpenseReport(200).StepApproved(2001));
+                Assert.Equal("0/0 0/0", db.MarchFreezeAndReal());
+                Assert.Equal("纸张", db.Value("select ExpenseDetail from Budget_ExpenseReportDetail"));
+            }
+        }
+
         [Fact]
         public void DeletingIsRefusedWhileTheDepartmentHasANextYearsReport()
         {

@@ -64,6 +64,18 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
         }
 
         [Fact]
+        public void ExpenseApplyWhoseDetailCannotBeSavedIsRefusedAndFreezesNothing()
+        {
+            using (TestDatabase db = Plan())
+            {
+                Apply(db);
+                db.Sql("update Budget_ExpenseApply set DetailData = '660101∝办公费∝1000∝1000∝300∝0∝笔§660102∝" + new string('差', 201) + "∝400∝400∝100∝0∝§' where TaskID=200");
+                Assert.NotEqual("", new BudgetExpenseApply(200).DoCustomBusiness("200", "2001", "Post", "0", null, "false"));
+                Assert.Equal(0M, db.Money(100, "660101", "M3ApplyFreeze"));
+            }
+        }
+
+        [Fact]
         public void ExpenseApplyRejectReleasesTheFreezeUnlessStillAtTheFirstStep()
         {
             using (TestDatabase db = Plan())

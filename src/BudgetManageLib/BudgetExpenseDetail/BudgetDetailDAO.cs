@@ -153,7 +153,7 @@ namespace BudgetManageLib
         internal ReturnCode BatchInsertToDB(List<BudgetDetailDTO> budgetDetailList, int planID)
         {
             StringBuilder sqlStr = new StringBuilder ();
-            sqlStr.Append("begin transaction ");
+            sqlStr.Append("set xact_abort on begin transaction ");
             sqlStr.Append(" delete " + DbName + "..").Append(this.TableName).Append(" where BudgetPlanID =" + planID);
 
             for(int i=0;i<budgetDetailList.Count;i++)
@@ -213,7 +213,7 @@ namespace BudgetManageLib
             {
                 if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
-                    sqlStr.Append("begin transaction ");
+                    sqlStr.Append("set xact_abort on begin transaction ");
                     sqlStr.AppendLine(" delete " + BPMDBSetting.DBName + "..Budget_ExpenseReportDetail where TaskID=" + obj.TaskID);
                     for (int j = 0; j < obj.BudgetExpenseReportDetailList.Count; j++)
                     {
@@ -226,14 +226,15 @@ namespace BudgetManageLib
                             + " where TaskID = " + obj.PurchasePlanID + " and SubjectCode = '" + EscapeSql(detail.SubjectCode) + "' and Name = '" + EscapeSql(detail.Name) + "' \r\n"); 
                     }
                     sqlStr.Append("commit transaction ");
-                    DataSource.Execute(sqlStr.ToString());
+                    ReturnCode rc = DataSource.Execute(sqlStr.ToString());
+                    if (rc.Code != 100) return rc;
                 }
 
                 return (new BudgetExpenseReportDAO().ExpenseReportStart(obj.TaskID));
             }
             else
             {
-                sqlStr.Append("begin transaction ");
+                sqlStr.Append("set xact_abort on begin transaction ");
                 if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count>0)
                 {
                     //报销信息
@@ -300,7 +301,7 @@ namespace BudgetManageLib
             {
                 if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
-                    sqlStr.Append("begin transaction ");
+                    sqlStr.Append("set xact_abort on begin transaction ");
                     for (int j = 0; j < obj.BudgetExpenseReportDetailList.Count; j++)
                     {
                         BudgetExpenseReportDetailDTO detail = obj.BudgetExpenseReportDetailList[j];
@@ -315,21 +316,23 @@ namespace BudgetManageLib
                     }
                     sqlStr.Append("commit transaction ");
 
+                    ReturnCode rc;
                     if (fromBPM)
                     {
-                        BPMDataSource.Execute(sqlStr.ToString());
+                        rc = BPMDataSource.Execute(sqlStr.ToString());
                     }
                     else
                     {
-                        DataSource.Execute(sqlStr.ToString());
+                        rc = DataSource.Execute(sqlStr.ToString());
                     }
+                    if (rc.Code != 100) return rc;
                 }
 
                 return (new BudgetExpenseReportDAO().ExpenseReportComplete(obj.TaskID, fromBPM));
             }
             else
             {
-                sqlStr.Append("begin transaction ");
+                sqlStr.Append("set xact_abort on begin transaction ");
                 if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
                     //报销信息
@@ -404,7 +407,7 @@ namespace BudgetManageLib
             {
                 if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
-                    sqlStr.Append("begin transaction ");
+                    sqlStr.Append("set xact_abort on begin transaction ");
                     //报销信息
                     for (int j = 0; j < obj.BudgetExpenseReportDetailList.Count; j++)
                     {
@@ -420,19 +423,20 @@ namespace BudgetManageLib
                     
                     if (fromBPM)
                     {
-                        BPMDataSource.Execute(sqlStr.ToString());
+                        rc = BPMDataSource.Execute(sqlStr.ToString());
                     }
                     else
                     {
-                        DataSource.Execute(sqlStr.ToString());
+                        rc = DataSource.Execute(sqlStr.ToString());
                     }
+                    if (rc.Code != 100) return rc;
                 }
 
                 rc = (new BudgetExpenseReportDAO().ExpenseReportDelete(obj.TaskID));
             }
             else
             {
-                sqlStr.Append("begin transaction ");
+                sqlStr.Append("set xact_abort on begin transaction ");
                 if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
                     //报销信息
@@ -503,7 +507,7 @@ namespace BudgetManageLib
             {
                 if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
-                    sqlStr.Append("begin transaction ");
+                    sqlStr.Append("set xact_abort on begin transaction ");
 
                     for (int j = 0; j < obj.BudgetExpenseReportDetailList.Count; j++)
                     {
@@ -519,18 +523,19 @@ namespace BudgetManageLib
                     
                     if (fromBPM)
                     {
-                        BPMDataSource.Execute(sqlStr.ToString());
+                        rc = BPMDataSource.Execute(sqlStr.ToString());
                     }
                     else
                     {
-                        DataSource.Execute(sqlStr.ToString());
+                        rc = DataSource.Execute(sqlStr.ToString());
                     }
+                    if (rc.Code != 100) return rc;
                 }
                 rc = (new BudgetExpenseReportDAO().ExpenseReportCancel(obj.TaskID, fromBPM));
             }
             else
             {
-                sqlStr.Append("begin transaction ");
+                sqlStr.Append("set xact_abort on begin transaction ");
                 if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
 
@@ -1193,7 +1198,7 @@ namespace BudgetManageLib
         internal ReturnCode FreezeBudgetDetail(List<Hashtable> recordList, int planID, bool fromBPM)
         {
             StringBuilder sqlStr = new StringBuilder();
-            sqlStr.Append("begin transaction \n");
+            sqlStr.Append("set xact_abort on begin transaction \n");
             for (int i = 0; i < recordList.Count; i++)
             {
                 Hashtable dis = recordList[i];
@@ -1239,7 +1244,7 @@ namespace BudgetManageLib
         public ReturnCode UnFreezeAndModifyBudgetDetail(List<Hashtable> recordList, int planID, bool fromBPM)
         {
             StringBuilder sqlStr = new StringBuilder();
-            sqlStr.Append("begin transaction \n");
+            sqlStr.Append("set xact_abort on begin transaction \n");
             for (int i = 0; i < recordList.Count; i++)
             {
                 Hashtable dis = recordList[i];
@@ -1292,7 +1297,7 @@ namespace BudgetManageLib
         internal ReturnCode UnFreezeBudgetDetail(List<Hashtable> recordList, int planID, bool fromBPM)
         {
             StringBuilder sqlStr = new StringBuilder();
-            sqlStr.Append("begin transaction \n");
+            sqlStr.Append("set xact_abort on begin transaction \n");
             for (int i = 0; i < recordList.Count; i++)
             {
                 Hashtable dis = recordList[i];
@@ -1333,7 +1338,7 @@ namespace BudgetManageLib
         internal ReturnCode UndoModifyBudgetDetail(List<Hashtable> recordList, int planID, bool fromBPM)
         {
             StringBuilder sqlStr = new StringBuilder();
-            sqlStr.Append("begin transaction \n");
+            sqlStr.Append("set xact_abort on begin transaction \n");
             for (int i = 0; i < recordList.Count; i++)
             {
                 Hashtable dis = recordList[i];
@@ -1576,7 +1581,7 @@ namespace BudgetManageLib
         internal ReturnCode ExpenseReportStart(List<Hashtable> recordList, int planID, BudgetLoanDto obj)
         {
             StringBuilder sqlStr = new StringBuilder();
-            sqlStr.Append("begin transaction ");
+            sqlStr.Append("set xact_abort on begin transaction ");
             for (int i = 0; i < recordList.Count; i++)
             {
                 Hashtable dis = recordList[i];
@@ -1617,7 +1622,7 @@ namespace BudgetManageLib
         internal ReturnCode UnFreezeExpenseReportData(List<Hashtable> recordList, int planID, int taskID, bool fromBPM, BudgetLoanDto obj)
         {
             StringBuilder sqlStr = new StringBuilder();
-            sqlStr.Append("begin transaction ");
+            sqlStr.Append("set xact_abort on begin transaction ");
             for (int i = 0; i < recordList.Count; i++)
             {
                 Hashtable dis = recordList[i];

@@ -45,7 +45,7 @@ namespace BudgetManageLib
         internal ReturnCode ExpenseApplyStart(List<Hashtable> recordList, BudgetExpenseApplyDTO obj, int budgetPlanID)
         {
             System.Text.StringBuilder sb = new StringBuilder();
-            sb.Append("begin transaction ");
+            sb.Append("set xact_abort on begin transaction ");
             //保存申请的科目明细
             sb.AppendLine(" delete "+BPMDBSetting.DBName+"..Budget_ExpenseApplyDetail where TaskID=" + obj.TaskID);
             for (int i = 0; i < obj.ExpenseApplyDetailList.Count; i++)
@@ -91,7 +91,7 @@ namespace BudgetManageLib
         internal ReturnCode ExpenseApplyComplete(List<Hashtable> recordList, int budgetPlanID)
         {
             System.Text.StringBuilder sb = new StringBuilder();
-            sb.Append("begin transaction ");
+            sb.Append("set xact_abort on begin transaction ");
             for (int i = 0; i < recordList.Count; i++)
             {
                 Hashtable ht = recordList[i];
@@ -134,7 +134,7 @@ namespace BudgetManageLib
         {
             ReturnCode rc;
             System.Text.StringBuilder sb = new StringBuilder();
-            sb.Append("begin transaction ");
+            sb.Append("set xact_abort on begin transaction ");
             for (int i = 0; i < recordList.Count; i++)
             {
                 Hashtable ht = recordList[i];
@@ -193,7 +193,7 @@ namespace BudgetManageLib
         {
             ReturnCode rc;
             System.Text.StringBuilder sb = new StringBuilder();
-            sb.Append("begin transaction ");
+            sb.Append("set xact_abort on begin transaction ");
             for (int i = 0; i < recordList.Count; i++)
             {
                 Hashtable ht = recordList[i];
