@@ -114,20 +114,20 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M1MoneyPre, MonthAllP
                 Assert.Equal(366M, GetCanApplyMoney(5, office, true));
                 Assert.Equal(5M, GetCanReportMoneyByApply(13, office, true));
 
-                // pre 500 + sliding (500 - 13) * 10% - real 90 - apply freeze 11 - adjust 13 - sisters 3
+                // pre 500 + sliding (500 - 13) * 10% - real 90 - reimbursement freeze 12 - adjust 13 - sisters 3
                 Dictionary<string, decimal> json = Json(bd.GetMoneyDetailJsonBySubjectCode(100, "660101", 5, 0));
-                Assert.Equal(431.70M, json["YearCanReport"]);
+                Assert.Equal(430.70M, json["YearCanReport"]);
                 Assert.Equal(100M, json["CurrMonthPre"]);
-                // a reimbursement may not use earlier months: May alone, 100 + 8.7 - 11 - 13
-                Assert.Equal(84.70M, Json(bd.GetMoneyDetailJsonBySubjectCode(100, "660101", 5, 1))["PrevMonthCanReport"]);
+                // a reimbursement may not use earlier months: May alone, 100 + 8.7 - 7 - 13
+                Assert.Equal(88.70M, Json(bd.GetMoneyDetailJsonBySubjectCode(100, "660101", 5, 1))["PrevMonthCanReport"]);
                 db.Sql("update Wygl_Charge_UfidaSubject set IsSonCanCall = 1 where SubjectCode = '6601'");
                 Assert.Equal(350M, Json(bd.GetMoneyDetailJsonBySubjectCode(100, "660101", 5, 0))["YearCanReportByCalc"]);
 
                 json = Json(bd.GetSubjectExpensesMoneyJsonBySubjectCode(100, "660101", 5));
                 Assert.Equal(new[] { 30M, 20, 0, 40, 0, 90 }, new[] { "M1", "M2", "M3", "M4", "M5", "CanExpensesMoney" }.Select(k => json[k]));
                 Assert.Equal(90M, Json(bd.GetSubjectPaymentMoneyJsonBySubjectCode(100, "660101", 5))["CanPaymentMoney"]);
-                // leaf subjects: income 6001 600, expenses 660101 431.70 and 660102 350
-                Assert.Equal(-181.70M, decimal.Parse(bd.GetMoneyDetailByPlanID("100"), CultureInfo.InvariantCulture));
+                // leaf subjects: income 6001 600, expenses 660101 430.70 and 660102 350
+                Assert.Equal(-180.70M, decimal.Parse(bd.GetMoneyDetailByPlanID("100"), CultureInfo.InvariantCulture));
             }
         }
 
@@ -211,6 +211,7 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M1MoneyPre, M2MoneyPr
                 Assert.Equal(570M, Dec(bd.SummaryByDepartmentV(2024, "", "1", "5", 4, "All").Select("SubjectCode='660101' and DepartmentName='合计'").Single()["MoneyPre"]));
                 dt = new BudgetDetailDAO().ApplyedMoenySummary(2024, "5", 4);
                 Assert.Equal(new[] { 40M, 100M, 100M, 50M }, new[] { 1, 2, 3, 4 }.Select(m => Dec(dt.Rows[1]["M" + m + "PreApplyedDiff"])));
+                Assert.Equal(40M, Dec(new BudgetDetailDAO().ApplyedMoenySummary(2024, "", 4).Rows[1]["M1PreApplyedDiff"]));
 
                 // procedures: year totals of leaf subjects, income (6001) against expenses (Direction 1)
                 BudgetDetailDAO dao = new BudgetDetailDAO();

@@ -1528,7 +1528,7 @@ namespace BudgetManageLib
                 Decimal moneyAd = GetMonthAdjustReduceFreezeMoney(month, budgetDetailData, addPrevMonth); //调整减少的金额
                 Decimal monthCallBrotherV = GetMonthCallBrotherMoney(month, budgetDetailData, addPrevMonth);     //已经调用的姐妹科目金额 
                 Decimal moneyReportSliding = GetMonthReportSlidingMoney(month, budgetDetailData, addPrevMonth);     //报销可带入
-                Decimal returnV = (monthPreM + moneyReportSliding - monthRealV - moneyDend - moneyAd - monthCallBrotherV);
+                Decimal returnV = (monthPreM + moneyReportSliding - monthRealV - moneyDendReprot - moneyAd - monthCallBrotherV);
                 return returnV;
             }
         }

@@ -1501,7 +1501,7 @@ namespace BudgetManageLib
             sqlStr.Append(" and b.BudgetYear=@Year and (b.DepartmentID like  @DepartmentID + '%' or @DepartmentID='')");
             sqlStr.Append(" and (d.Layer<=@DisplayLayer or @DisplayLayer=4)");
             sqlStr.Append(" group by d.SubjectCode,d.SubjectName,d.id order by d.id");
-            if (bpmDeID.IndexOf("ObtelixOU") != 0)
+            if (bpmDeID != "" && bpmDeID.IndexOf("ObtelixOU") != 0)
             {
                 bpmDeID = "ObtelixOU://" + bpmDeID + "-";
             }
