@@ -692,7 +692,7 @@ namespace BudgetManageLib
                 {
                     if (IsCanReportQuarter != null && IsCanReportQuarter.Value)
                     {
-                        if (budgetDetailData.SubjectCode.Contains("6001") || budgetDetailData.SubjectCode.Contains("6601"))
+                        if (budgetDetailData.SubjectCode.StartsWith("6001") || budgetDetailData.SubjectCode.StartsWith("6601"))
                         {
                             for (int i = 0; i < currMonth; i++)
                             {

@@ -360,7 +360,7 @@ namespace BudgetManageLib
             }
             if (!string.IsNullOrEmpty(ApproveEndDate))
             {
-                oql = oql + " and t.FinishAt <= DATEADD(DAY,1, @ApproveEndDate)";
+                oql = oql + " and t.FinishAt < DATEADD(DAY,1, @ApproveEndDate)";
             }
             if (!string.IsNullOrEmpty(PayStartDate))
             {

@@ -226,7 +226,7 @@ namespace BudgetManageLib
                 int index = 0;
                 foreach (int item in Enum.GetValues(typeof(BudgetPayType)))
                 {
-                    if (payType.IndexOf(item.ToString()) >= 0)
+                    if (payType != null && payType.IndexOf(item.ToString()) >= 0)
                     {
                         resultPayType += payTypeNamearr[index] + ",";
                     }
@@ -284,7 +284,7 @@ namespace BudgetManageLib
             {
                 int startIndex = 0;
                 int endIndex = 0;
-                if (ReportUserName.Length > 30)
+                if (ReportUserName != null && ReportUserName.Length > 30)
                 {
                     startIndex = ReportUserName.IndexOf("->") + 2;
                     endIndex = ReportUserName.LastIndexOf("->");
@@ -293,7 +293,7 @@ namespace BudgetManageLib
                         return ReportUserName.Replace(ReportUserName.Substring(startIndex, endIndex - startIndex), "...");
                     }
                 }
-                return reportUserName;
+                return reportUserName ?? "";
             }
             set { reportUserSName = value; }
         }
@@ -325,7 +325,7 @@ namespace BudgetManageLib
             {
                 int startIndex = 0;
                 int endIndex = 0;
-                if (HandlePerson.Length > 30)
+                if (HandlePerson != null && HandlePerson.Length > 30)
                 {
                     startIndex = HandlePerson.IndexOf("->") + 2;
                     endIndex = HandlePerson.LastIndexOf("->");
@@ -334,7 +334,7 @@ namespace BudgetManageLib
                         return HandlePerson.Replace(HandlePerson.Substring(startIndex, endIndex - startIndex), "...");
                     }
                 }
-                return HandlePerson;
+                return HandlePerson ?? "";
             }
             set { handleSPerson = value; }
         }
@@ -411,7 +411,7 @@ namespace BudgetManageLib
             {
                 int startIndex = 0;
                 int endIndex = 0;
-                if (DepartmentName.Length > 30)
+                if (DepartmentName != null && DepartmentName.Length > 30)
                 {
                     startIndex = DepartmentName.IndexOf("->") + 2;
                     endIndex = DepartmentName.LastIndexOf("->");
@@ -420,7 +420,7 @@ namespace BudgetManageLib
                         return DepartmentName.Replace(DepartmentName.Substring(startIndex, endIndex - startIndex), "...");
                     }
                 }
-                return DepartmentName;
+                return DepartmentName ?? "";
             }
             set { departmentSName = value; }
         }
