@@ -692,7 +692,7 @@ namespace BudgetManageLib
                 {
                     if (IsCanReportQuarter != null && IsCanReportQuarter.Value)
                     {
-                        if (budgetDetailData.SubjectCode.Contains("6001") || budgetDetailData.SubjectCode.Contains("6601"))
+                        if (budgetDetailData.SubjectCode.StartsWith("6001") || budgetDetailData.SubjectCode.StartsWith("6601"))
                         {
                             for (int i = 0; i < currMonth; i++)
                             {
@@ -1528,7 +1528,7 @@ namespace BudgetManageLib
                 Decimal moneyAd = GetMonthAdjustReduceFreezeMoney(month, budgetDetailData, addPrevMonth); //调整减少的金额
                 Decimal monthCallBrotherV = GetMonthCallBrotherMoney(month, budgetDetailData, addPrevMonth);     //已经调用的姐妹科目金额 
                 Decimal moneyReportSliding = GetMonthReportSlidingMoney(month, budgetDetailData, addPrevMonth);     //报销可带入
-                Decimal returnV = (monthPreM + moneyReportSliding - monthRealV - moneyDend - moneyAd - monthCallBrotherV);
+                Decimal returnV = (monthPreM + moneyReportSliding - monthRealV - moneyDendReprot - moneyAd - monthCallBrotherV);
                 return returnV;
             }
         }
