@@ -91,6 +91,8 @@ insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, B
                 Assert.Equal("TZ001", flow.Query(" and a.BudgetPlanID=100").Single().BudgetAdjustNum);
                 Assert.Equal(200, flow.QueryWithPermission("", 3, "wang").Single().TaskID);
                 Assert.Equal(200, flow.QueryWithPermission("", "'660101'", 3, "wang").Single().TaskID);
+                db.Sql("update Budget_BudgetAdjustDetail set SubjectCode='6601''01' where TaskID=200");
+                Assert.Equal(200, flow.QueryWithPermission("", "6601'01", 3, "wang").Single().TaskID);
                 Assert.Empty(flow.QueryWithPermission("", 9, "nobody"));
                 Assert.Empty(flow.QueryWithPermissionForMarket("", "", 3, "wang"));
                 db.Sql("insert into CRM_OperatorHouse(HouseID, OperatorCode) values(7, 3)");

@@ -123,7 +123,7 @@ namespace BudgetManageLib
             //查询语句
             if (!string.IsNullOrEmpty(subjectCode))
             {
-                Condition += " and a.TaskID in(select taskid from " + BPMDBSetting.DBName + "..Budget_BudgetAdjustDetail with(nolock) where subjectCode in(" + subjectCode + "))";
+                Condition += " and a.TaskID in(select taskid from " + BPMDBSetting.DBName + "..Budget_BudgetAdjustDetail with(nolock) where charindex(','+subjectCode+',', ','+@SubjectCode+',')>0)";
             }
             // 当前用户未是参数设置里参数内的人，则只允许查看当前登陆人的自己的
             if (PublicFuction.CNullToInt(new SystemParamValue().getParamValue("30321510", "1")) == 1)
@@ -162,6 +162,7 @@ namespace BudgetManageLib
             ParameterList paramList = new ParameterList();
             paramList.addParameter("@Account", System.Data.SqlDbType.NVarChar, 200, account ?? "");
             paramList.addParameter("@OwnerAccount", System.Data.SqlDbType.NVarChar, 200, COSystemLib.Ado.SystemUsers.Account ?? "");
+            paramList.addParameter("@SubjectCode", System.Data.SqlDbType.NVarChar, 4000, string.Join(",", Array.ConvertAll((subjectCode ?? "").Split(','), c => c.Trim().Trim('\'').Replace("''", "'"))));
             List<BudgetAdjustDTO> list = new List<BudgetAdjustDTO>();
             DataTable _table = new DataTable();
             DataSource.Query(execSql, paramList, _table);
