@@ -79,7 +79,7 @@ namespace BudgetManageLib
             {
                 int sidx = 0;
                 int eidx = 0;
-                if (DepartmentName.Length > 30)
+                if (DepartmentName != null && DepartmentName.Length > 30)
                 {
                     sidx = DepartmentName.IndexOf("->") + 2;
                     eidx = DepartmentName.LastIndexOf("->");
@@ -126,7 +126,7 @@ namespace BudgetManageLib
             {
                 int sidx = 0;
                 int eidx = 0;
-                if (ApplyUserName.Length > 30)
+                if (ApplyUserName != null && ApplyUserName.Length > 30)
                 {
                     sidx = ApplyUserName.IndexOf("->") + 2;
                     eidx = ApplyUserName.LastIndexOf("->");

@@ -33,7 +33,7 @@ namespace BudgetManageLib
             get {
                 int beginIndex = 0;
                 int endIndex = 0;
-                if (DepartmentName.Length > 30) {
+                if (DepartmentName != null && DepartmentName.Length > 30) {
                     beginIndex = DepartmentName.IndexOf("->") + 2;
                     endIndex = DepartmentName.LastIndexOf("->");
                     if (beginIndex < endIndex) {
@@ -104,7 +104,7 @@ namespace BudgetManageLib
             {
                 int beginIndex = 0;
                 int endIndex = 0;
-                if (HandleUserName.Length > 30)
+                if (HandleUserName != null && HandleUserName.Length > 30)
                 {
                     beginIndex = HandleUserName.IndexOf("->") + 2;
                     endIndex = HandleUserName.LastIndexOf("->");

@@ -122,7 +122,7 @@ namespace BudgetManageLib
             {
                 int start = 0;
                 int end = 0;
-                if (DepartmentName.Length > 30)
+                if (DepartmentName != null && DepartmentName.Length > 30)
                 {
                     start = DepartmentName.IndexOf("->") + 2;
                     end = DepartmentName.LastIndexOf("->");
@@ -154,7 +154,7 @@ namespace BudgetManageLib
             {
                 int start = 0;
                 int end = 0;
-                if (ApplyUserName.Length > 30)
+                if (ApplyUserName != null && ApplyUserName.Length > 30)
                 {
                     start = ApplyUserName.IndexOf("->") + 2;
                     end = ApplyUserName.LastIndexOf("->");
