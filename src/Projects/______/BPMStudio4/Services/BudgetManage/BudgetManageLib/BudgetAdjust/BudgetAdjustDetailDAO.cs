@@ -57,7 +57,7 @@ namespace BudgetManageLib
             ParameterList param = new ParameterList();
             param.addParameter("@BudgetPlanID", SqlDbType.Int, 0, budgetPlanID);
             param.addParameter("@Month", SqlDbType.Int, 0, month);
-            param.addParameter("@SubjectCode", SqlDbType.Int, 0, subject);
+            param.addParameter("@SubjectCode", SqlDbType.VarChar, 0, subject);
             DataTable dt = new DataTable();
             ReturnCode rc = DataSource.Query(sql, param, dt);
             return dt;
