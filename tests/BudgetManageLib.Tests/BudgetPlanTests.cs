@@ -179,6 +179,7 @@ namespace BudgetManageLib.Tests
                 Assert.Equal("预算计划120不是本年度已审批的预算计划,或已在其他汇总中!", new BudgetPlanSum(401).RecedeRestart(false));
                 Assert.Equal("", sum.Approved());
                 Assert.Equal(2, state());
+                Assert.Equal("预算计划汇总不存在!", new BudgetPlanSum(402).Approved());
                 Assert.Throws<NSBPMException>(() => sum.BeforeDelete(false));
 
                 Assert.Equal("", sum.Reject(false));

@@ -361,7 +361,7 @@ namespace BudgetManageLib
                 result.Code = -999;
             }
 
-            return "";
+            return result.Code == 100 ? "" : result.Summary;
         }
 
         /// <summary>
@@ -399,7 +399,7 @@ namespace BudgetManageLib
                 result.Code = -999;
             }
 
-            return "";
+            return result.Code == 100 ? "" : result.Summary;
         }
 
         /// <summary>
