@@ -108,6 +108,7 @@ namespace BudgetManageLib.Tests
                 Assert.True(plan.CanCreate("14", "2024", false));
                 Assert.Equal("Running", plan.FindFlowStatusByDepartAndYear("12", "2024", false).Rows[0]["State"]);
                 Assert.Equal(new[] { 101, 100 }, plan.Query(" and a.BudgetYear=2024").Select(p => p.TaskID));
+                Assert.Equal(new[] { 13, 12 }, plan.Query(" and a.BudgetYear=2024").Select(p => p.DepartmentID));
                 Assert.Equal(new[] { 100 }, plan.QueryWithPermission("", 1).Select(p => p.TaskID));
                 Assert.Equal(new[] { 101, 100 }, plan.QueryWithPermissionForMarket("", 2).Select(p => p.TaskID));
                 int total;

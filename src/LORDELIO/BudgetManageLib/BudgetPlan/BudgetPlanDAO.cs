@@ -180,7 +180,7 @@ namespace BudgetManageLib
             obj.BudgetTitle = PublicFuction.CNullToStr(row["BudgetTitle"]);
             obj.BudgetType = PublicFuction.CNullToInt(row["BudgetType"]);
             obj.BudgetTypeName = PublicFuction.CNullToStr(row["BudgetTypeName"]);
-            obj.DepartmentID = PublicFuction.CNullToInt(row["DepartmentID"]);
+            obj.DepartmentID = PublicFuction.CNullToInt(PublicFuction.CNullToStr(row["DepartmentID"]).Replace("ObtelixOU://", "").Split('-')[0]);
             obj.Description = PublicFuction.CNullToStr(row["Description"]);
             obj.DepartmentName = PublicFuction.CNullToStr(row["DepartmentName"]);
             obj.HandleAccount = PublicFuction.CNullToStr(row["HandleAccount"]);
