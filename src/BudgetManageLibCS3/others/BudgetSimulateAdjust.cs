@@ -243,7 +243,7 @@ namespace BudgetManageLib
                 if (obj.BudgetAdjustDetailList.Count > 0)
                 {
                     System.Text.StringBuilder sql = new StringBuilder();
-                    sql.Append("begin transaction ");
+                    sql.Append("set xact_abort on begin transaction ");
                     sql.AppendLine(" delete "
                         + COSystemLib.BPMWorkFlow.BPMDBSetting.DBName 
                         + "..Budget_BudgetAdjustDetail where TaskID=" 

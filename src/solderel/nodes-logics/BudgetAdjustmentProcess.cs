@@ -322,7 +322,7 @@ namespace BudgetManageLib
                 {
                     StringBuilder sb = new StringBuilder();
                     ParameterList detailParams = new ParameterList();
-                    sb.Append("begin transaction ");
+                    sb.Append("set xact_abort on begin transaction ");
                     sb.AppendLine(" delete " + BPMDBSetting.DBName + "..Budget_BudgetAdjustDetail where TaskID=" + obj.TaskID);
                     for (int i = 0; i < obj.BudgetAdjustDetailList.Count; i++)
                     {
