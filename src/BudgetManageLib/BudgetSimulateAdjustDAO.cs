@@ -219,8 +219,8 @@ namespace BudgetManageLib
             StringBuilder sbSql = new StringBuilder();
             sbSql.Append("select   b.TaskID,min(b.SubjectCode) as SubjectCode,c.BudgetAdjustNum as ProcessNum,'Adjust'" +
             " as ProcessType from " + DbName + "..Budget_BudgetAdjustDetail b, " + DbName + "..Budget_BudgetAdjust c," + DbName + "..BPMInstTasks t \n");
-            sbSql.Append("where  b.SubjectCode + convert(varchar,b.Month) + convert(varchar,c.BudgetPlanID) in (\n");
-            sbSql.Append("select  d.SubjectCode + convert(varchar,d.Month) + convert(varchar,e.BudgetPlanID) \n");
+            sbSql.Append("where  b.SubjectCode + '|' + convert(varchar,b.Month) + '|' + convert(varchar,c.BudgetPlanID) in (\n");
+            sbSql.Append("select  d.SubjectCode + '|' + convert(varchar,d.Month) + '|' + convert(varchar,e.BudgetPlanID) \n");
             sbSql.Append("from " + DbName + "..Budget_BudgetAdjustDetail d, " + DbName + "..Budget_BudgetAdjust e \n");
             sbSql.Append("where d.TaskID = @TaskID and d.TaskID = e.TaskID\n");
             sbSql.Append(")\n");
@@ -232,8 +232,8 @@ namespace BudgetManageLib
             sbSql.Append("\n");
             sbSql.Append("select b.TaskID,min(b.SubjectCode),c.ExpenseReportNum as" +
             " ProcessNum,'Report' as ProcessType from " + DbName + "..Budget_ExpenseReportDetail b, " + DbName + "..Budget_ExpenseReport c," + DbName + "..BPMInstTasks t\n");
-            sbSql.Append("where  b.SubjectCode  + convert(varchar,c.BudgetPlanID) in (\n");
-            sbSql.Append("select  d.SubjectCode + convert(varchar,e.BudgetPlanID) \n");
+            sbSql.Append("where  b.SubjectCode  + '|' + convert(varchar,c.BudgetPlanID) in (\n");
+            sbSql.Append("select  d.SubjectCode + '|' + convert(varchar,e.BudgetPlanID) \n");
             sbSql.Append("from " + DbName + "..Budget_BudgetAdjustDetail d, " + DbName + "..Budget_BudgetAdjust e," + DbName + "..Budget_BudgetPlan p \n");
             sbSql.Append("where d.TaskID = @TaskID and d.TaskID = e.TaskID\n");
             sbSql.Append("and p.TaskID =c.BudgetPlanID\n");

@@ -174,8 +174,8 @@ namespace BudgetManageLib
             StringBuilder sql = new StringBuilder();
 
             sql.Append("select   b.TaskID,min(b.SubjectCode) as SubjectCode,c.BudgetAdjustNum as ProcessNum,'Adjust' as ProcessType from " + DbName + "..Budget_BudgetAdjustDetail b with(nolock), " + DbName + "..Budget_BudgetAdjust c with(nolock)," + DbName + "..BPMInstTasks t with(nolock) \n");
-            sql.Append("where  b.SubjectCode + convert(varchar,b.Month) + convert(varchar,c.BudgetPlanID) in (\n");
-            sql.Append("select  d.SubjectCode + convert(varchar,d.Month) + convert(varchar,e.BudgetPlanID) \n");
+            sql.Append("where  b.SubjectCode + '|' + convert(varchar,b.Month) + '|' + convert(varchar,c.BudgetPlanID) in (\n");
+            sql.Append("select  d.SubjectCode + '|' + convert(varchar,d.Month) + '|' + convert(varchar,e.BudgetPlanID) \n");
             sql.Append("from " + DbName + "..Budget_BudgetAdjustDetail d with(nolock), " + DbName + "..Budget_BudgetAdjust e with(nolock) \n");
             sql.Append("where d.TaskID = @TaskID and d.TaskID = e.TaskID\n");
             sql.Append(")\n");
@@ -186,8 +186,8 @@ namespace BudgetManageLib
             sql.Append("union all \n");
             sql.Append("\n");
             sql.Append("select b.TaskID,min(b.SubjectCode),c.ExpenseReportNum as ProcessNum,'Report' as ProcessType from " + DbName + "..Budget_ExpenseReportDetail b with(nolock), " + DbName + "..Budget_ExpenseReport c with(nolock)," + DbName + "..BPMInstTasks t with(nolock) \n");
-            sql.Append("where  b.SubjectCode  + convert(varchar,c.BudgetPlanID) in (\n");
-            sql.Append("select  d.SubjectCode + convert(varchar,e.BudgetPlanID) \n");
+            sql.Append("where  b.SubjectCode  + '|' + convert(varchar,c.BudgetPlanID) in (\n");
+            sql.Append("select  d.SubjectCode + '|' + convert(varchar,e.BudgetPlanID) \n");
             sql.Append("from " + DbName + "..Budget_BudgetAdjustDetail d with(nolock), " + DbName + "..Budget_BudgetAdjust e with(nolock)," + DbName + "..Budget_BudgetPlan p with(nolock) \n");
             sql.Append("where d.TaskID = @TaskID and d.TaskID = e.TaskID\n");
             sql.Append("and p.TaskID =c.BudgetPlanID\n");
