@@ -91,6 +91,8 @@ insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, B
                 Assert.Equal("TZ001", flow.Query(" and a.BudgetPlanID=100").Single().BudgetAdjustNum);
                 Assert.Equal(200, flow.QueryWithPermission("", 3, "wang").Single().TaskID);
                 Assert.Equal(200, flow.QueryWithPermission("", "'660101'", 3, "wang").Single().TaskID);
+                db.Sql("update Budget_BudgetAdjustDetail set SubjectCode='6601''01' where TaskID=200");
+                Assert.Equal(200, flow.QueryWithPermission("", "6601'01", 3, "wang").Single().TaskID);
                 Assert.Empty(flow.QueryWithPermission("", 9, "nobody"));
                 Assert.Empty(flow.QueryWithPermissionForMarket("", "", 3, "wang"));
                 db.Sql("insert into CRM_OperatorHouse(HouseID, OperatorCode) values(7, 3)");
@@ -128,6 +130,23 @@ insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, B
                 Assert.Equal(new[] { 1000M, 1000M, 0M, 0M, 0M, 1000M }, Ledger(db, "660101"));
                 var ex = Assert.Throws<NSBPMException>(() => new BudgetSimulateAdjust(200).BeforeContinue(false));
                 Assert.Contains("1000.00-363.64", ex.Message);
+            }
+        }
+
+        [Fact]
+        public void StartKeepsTheSavedDetailRowsWhenAPostedRowDoesNotFit()
+        {
+            using (var db = new TestDatabase())
+            {
+                LoadPlanAndAdjustment(db);
+                db.Sql("update Budget_BudgetAdjust set DetailData = '660101∝办公费∝3∝1000∝200∝1200∝调增∝-1§660101∝" + new string('费', 201) + "∝4∝0∝50∝50∝调增∝-1' where TaskID=200");
+                db.Sql("insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, BeforeMoney, ModifyMoney, AfterMoney, Remark, SubjectDiretion) values(200, '660101', '办公费', 3, 1000, 100, 1100, '上次保存', -1)");
+
+                foreach (CustomBPMHandler flow in new CustomBPMHandler[] { new BudgetAdjust(200), new BudgetSimulateAdjust(200) })
+                {
+                    flow.StepApproved(201);
+                    Assert.Equal("上次保存", db.Value("select Remark from Budget_BudgetAdjustDetail where TaskID=200"));
+                }
             }
         }
 
