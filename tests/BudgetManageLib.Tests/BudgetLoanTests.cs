@@ -84,6 +84,8 @@ insert into Budget_Loan(TaskID, BudgetPlanID, DepartmentID, ReportDate) values(9
                 Assert.Throws<NSBPMException>(() => loan.BeforeContinue(false));
                 db.Sql("update Budget_LoanDetail set ReportMoney=1000 update Budget_Loan set ReportData='SubjectCode=660101,M3ReportMoney=1000'");
                 Assert.True(loan.BeforeJump(false, new[] { 9001 }, "部门审批"));
+                db.Sql("delete from Budget_LoanDetail");
+                Assert.True(loan.BeforeJump(false, new[] { 9001 }, "部门审批"));
             }
         }
 

@@ -293,7 +293,7 @@ namespace BudgetManageLib
                         return ReportUserName.Replace(ReportUserName.Substring(startIndex, endIndex - startIndex), "...");
                     }
                 }
-                return reportUserName ?? "";
+                return reportUserName;
             }
             set { reportUserSName = value; }
         }
@@ -334,7 +334,7 @@ namespace BudgetManageLib
                         return HandlePerson.Replace(HandlePerson.Substring(startIndex, endIndex - startIndex), "...");
                     }
                 }
-                return HandlePerson ?? "";
+                return HandlePerson;
             }
             set { handleSPerson = value; }
         }
@@ -420,7 +420,7 @@ namespace BudgetManageLib
                         return DepartmentName.Replace(DepartmentName.Substring(startIndex, endIndex - startIndex), "...");
                     }
                 }
-                return DepartmentName ?? "";
+                return DepartmentName;
             }
             set { departmentSName = value; }
         }

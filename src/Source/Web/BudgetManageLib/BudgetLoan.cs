@@ -223,6 +223,7 @@ namespace BudgetManageLib
             else
             {
                 message = "下年度费用借款审批流程已经存在，当前选择的流程不能被删除。";
+                PublicFuction.PopMsg(message);
             }
             return message;
         }
@@ -775,6 +776,7 @@ namespace BudgetManageLib
                 return result;
             }
             List<BudgetERDetailDTO> erdetailList = this.GetLoanDetailList();//借款单明细
+            if (erdetailList.Count == 0) return result;
             List<BudgetDetailDTO> budgetDetaiList = new BudgetDetail().FindByBudgetPlanID(erdetailList[0].BudgetPlanID.ToString());//预算方案明细
             BudgetLoanDto erDto = new BudgetLoanDao().QueryByTaskID(taskID, base.FromBPM);
             List<Hashtable> adjustDetailList = this.ReportDataToList(erDto.ReportData);//调整方案明细
