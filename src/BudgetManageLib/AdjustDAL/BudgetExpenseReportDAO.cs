@@ -406,8 +406,8 @@ namespace BudgetManageLib
             strSql.Append("select  b.TaskID,min(b.SubjectCode) as SubjectCode,c.BudgetAdjustNum as ProcessNum,'Adjust' as ProcessType from "
                 + DbName + "..Budget_BudgetAdjustDetail b, " + DbName + "..Budget_BudgetAdjust c,"
                 + DbName + "..BPMInstTasks t ");
-            strSql.Append(" where  b.SubjectCode  + convert(varchar,c.BudgetPlanID) in ( ");
-            strSql.Append(" select  d.SubjectCode + convert(varchar,e.BudgetPlanID)  ");
+            strSql.Append(" where  b.SubjectCode  + '|' + convert(varchar,c.BudgetPlanID) in ( ");
+            strSql.Append(" select  d.SubjectCode + '|' + convert(varchar,e.BudgetPlanID)  ");
             strSql.Append(" from " + DbName + "..Budget_ExpenseReportDetail d, "
             + DbName + "..Budget_ExpenseReport e  ");
             strSql.Append(" where d.TaskID = @TaskID and d.TaskID = e.TaskID ");
@@ -422,8 +422,8 @@ namespace BudgetManageLib
             strSql.Append(" select b.TaskID,min(b.SubjectCode),c.ExpenseReportNum as ProcessNum,'Report' as ProcessType from "
                 + DbName + "..Budget_ExpenseReportDetail b, " + DbName + "..Budget_ExpenseReport c,"
                 + DbName + "..BPMInstTasks t ");
-            strSql.Append(" where  b.SubjectCode  + convert(varchar,c.BudgetPlanID) in ( ");
-            strSql.Append(" select  d.SubjectCode + convert(varchar,e.BudgetPlanID)  ");
+            strSql.Append(" where  b.SubjectCode  + '|' + convert(varchar,c.BudgetPlanID) in ( ");
+            strSql.Append(" select  d.SubjectCode + '|' + convert(varchar,e.BudgetPlanID)  ");
             strSql.Append(" from " + DbName + "..Budget_ExpenseReportDetail d, "
             + DbName + "..Budget_ExpenseReport e  ");
             strSql.Append(" where d.TaskID = @TaskID and d.TaskID = e.TaskID ");

@@ -414,8 +414,8 @@ namespace BudgetManageLib
         {
             StringBuilder sql = new StringBuilder();
             sql.Append("select  b.TaskID,min(b.SubjectCode) as SubjectCode,c.BudgetAdjustNum as ProcessNum,'Adjust' as ProcessType from " + DbName+"..Budget_BudgetAdjustDetail b, " + DbName + "..Budget_BudgetAdjust c," + DbName + "..BPMInstTasks t ");
-            sql.Append(" where  b.SubjectCode  + convert(varchar,c.BudgetPlanID) in ( ");
-            sql.Append(" select  d.SubjectCode + convert(varchar,e.BudgetPlanID)  ");
+            sql.Append(" where  b.SubjectCode  + '|' + convert(varchar,c.BudgetPlanID) in ( ");
+            sql.Append(" select  d.SubjectCode + '|' + convert(varchar,e.BudgetPlanID)  ");
             sql.Append(" from " + DbName + "..Budget_LoanDetail d, " + DbName + "..Budget_Loan e  ");
             sql.Append(" where d.TaskID = @TaskID and d.TaskID = e.TaskID ");
             sql.Append(" and b.Month<= Month(e.ReportDate) ");
@@ -426,8 +426,8 @@ namespace BudgetManageLib
             sql.Append(" and t.State not in ('Deleted','Rejected','Aborted') group by b.TaskID,c.BudgetAdjustNum");
             sql.Append(" union all  ");
             sql.Append(" select b.TaskID,min(b.SubjectCode),c.ExpenseReportNum as ProcessNum,'Report' as ProcessType from " + DbName+"..Budget_LoanDetail b, " + DbName + "..Budget_Loan c," + DbName + "..BPMInstTasks t ");
-            sql.Append(" where  b.SubjectCode  + convert(varchar,c.BudgetPlanID) in ( ");
-            sql.Append(" select  d.SubjectCode + convert(varchar,e.BudgetPlanID)  ");
+            sql.Append(" where  b.SubjectCode  + '|' + convert(varchar,c.BudgetPlanID) in ( ");
+            sql.Append(" select  d.SubjectCode + '|' + convert(varchar,e.BudgetPlanID)  ");
             sql.Append(" from " + DbName+"..Budget_LoanDetail d, " + DbName + "..Budget_Loan e  ");
             sql.Append(" where d.TaskID = @TaskID and d.TaskID = e.TaskID ");
             sql.Append(" ) ");
