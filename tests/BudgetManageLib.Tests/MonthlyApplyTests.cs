@@ -64,6 +64,20 @@ insert into Budget_BudgetDetail(BudgetPlanID, SubjectCode, M3MoneyPre) values(10
         }
 
         [Fact]
+        public void ExpenseApplyWithAMonthLeftEmptyIsFrozenAndApplied()
+        {
+            using (TestDatabase db = Plan())
+            {
+                Apply(db);
+                db.Sql("update Budget_ExpenseApply set ApplyData = '{SubjectCode:''660101'',M3:300,M4:}' where TaskID=200");
+                Assert.Equal("", new BudgetExpenseApply(200).DoCustomBusiness("200", "2001", "Post", "0", null, "false"));
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyFreeze"));
+                Assert.Equal("", new BudgetExpenseApply(200).Approved());
+                Assert.Equal(300M, db.Money(100, "660101", "M3ApplyedMoney"));
+            }
+        }
+
+        [Fact]
         public void ExpenseApplyWhoseDetailCannotBeSavedIsRefusedAndFreezesNothing()
         {
             using (TestDatabase db = Plan())

@@ -45,6 +45,7 @@ namespace BudgetManageLib
         internal ReturnCode ExpenseApplyStart(List<Hashtable> recordList, BudgetExpenseApplyDTO obj, int budgetPlanID)
         {
             System.Text.StringBuilder sb = new StringBuilder();
+            ParameterList param = new ParameterList();
             sb.Append("set xact_abort on begin transaction ");
             //保存申请的科目明细
             sb.AppendLine(" delete "+BPMDBSetting.DBName+"..Budget_ExpenseApplyDetail where TaskID=" + obj.TaskID);
@@ -69,11 +70,16 @@ namespace BudgetManageLib
 
                 IDictionaryEnumerator enu = ht.GetEnumerator();
                 sb.Append("update "+BPMDBSetting.DBName+"..Budget_BudgetDetail ").Append(" set");
+                int j = 0;
                 while (enu.MoveNext())
                 {
-                    string colName = enu.Key + "ApplyFreeze";
+                    string valueName = "@V" + i + "_" + j++;
+                    decimal value;
+                    decimal.TryParse(Convert.ToString(enu.Value), out value);
+                    param.addParameter(valueName, SqlDbType.Decimal, 0, value);
+                    string colName = (enu.Key + "ApplyFreeze").Replace("]", "]]");
                     sb.Append("\n [" + colName + "]+=");
-                    sb.Append(enu.Value.ToString() + ",");
+                    sb.Append(valueName + ",");
 
                 }
                 sb.Append(" [UpdateDate]=getdate() ");
@@ -84,13 +90,14 @@ namespace BudgetManageLib
             }
             sb.Append("commit transaction ");
 
-            ReturnCode rc = DataSource.Execute(sb.ToString(), null);
+            ReturnCode rc = DataSource.Execute(sb.ToString(), param);
             return rc;
         }
 
         internal ReturnCode ExpenseApplyComplete(List<Hashtable> recordList, int budgetPlanID)
         {
             System.Text.StringBuilder sb = new StringBuilder();
+            ParameterList param = new ParameterList();
             sb.Append("set xact_abort on begin transaction ");
             for (int i = 0; i < recordList.Count; i++)
             {
@@ -100,16 +107,21 @@ namespace BudgetManageLib
 
                 IDictionaryEnumerator enu = ht.GetEnumerator();
                 sb.Append("update " + BPMDBSetting.DBName + "..Budget_BudgetDetail ").Append(" set");
+                int j = 0;
                 while (enu.MoveNext())
                 {
+                    string valueName = "@V" + i + "_" + j++;
+                    decimal value;
+                    decimal.TryParse(Convert.ToString(enu.Value), out value);
+                    param.addParameter(valueName, SqlDbType.Decimal, 0, value);
                     //扣减冻结金额
-                    string colName = enu.Key + "ApplyFreeze";
+                    string colName = (enu.Key + "ApplyFreeze").Replace("]", "]]");
                     sb.Append("\n [" + colName + "]-=");
-                    sb.Append(enu.Value.ToString() + ",");
+                    sb.Append(valueName + ",");
                     //增加已申请金额
-                    string colName2 = enu.Key + "ApplyedMoney";
+                    string colName2 = (enu.Key + "ApplyedMoney").Replace("]", "]]");
                     sb.Append("\n [" + colName2 + "]+=");
-                    sb.Append(enu.Value.ToString() + ",");
+                    sb.Append(valueName + ",");
 
                 }
                 sb.Append(" [UpdateDate]=getdate() ");
@@ -120,7 +132,7 @@ namespace BudgetManageLib
             }
             sb.Append("commit transaction ");
 
-            ReturnCode rc = DataSource.Execute(sb.ToString(), null);
+            ReturnCode rc = DataSource.Execute(sb.ToString(), param);
             return rc;
         }
         /// <summary>
@@ -134,6 +146,7 @@ namespace BudgetManageLib
         {
             ReturnCode rc;
             System.Text.StringBuilder sb = new StringBuilder();
+            ParameterList param = new ParameterList();
             sb.Append("set xact_abort on begin transaction ");
             for (int i = 0; i < recordList.Count; i++)
             {
@@ -143,11 +156,16 @@ namespace BudgetManageLib
 
                 IDictionaryEnumerator enu = ht.GetEnumerator();
                 sb.Append("update " + BPMDBSetting.DBName + "..Budget_BudgetDetail ").Append(" set");
+                int j = 0;
                 while (enu.MoveNext())
                 {
-                    string colName = enu.Key + "ApplyFreeze";
+                    string valueName = "@V" + i + "_" + j++;
+                    decimal value;
+                    decimal.TryParse(Convert.ToString(enu.Value), out value);
+                    param.addParameter(valueName, SqlDbType.Decimal, 0, value);
+                    string colName = (enu.Key + "ApplyFreeze").Replace("]", "]]");
                     sb.Append("\n [" + colName + "]-=");
-                    sb.Append(enu.Value.ToString() + ",");
+                    sb.Append(valueName + ",");
 
                 }
                 sb.Append(" [UpdateDate]=getdate() ");
@@ -157,7 +175,7 @@ namespace BudgetManageLib
             }
             sb.Append("commit transaction ");
 
-             rc = DataSource.Execute(sb.ToString(), null);
+             rc = DataSource.Execute(sb.ToString(), param);
             return rc;
         }
         #endregion
@@ -193,6 +211,7 @@ namespace BudgetManageLib
         {
             ReturnCode rc;
             System.Text.StringBuilder sb = new StringBuilder();
+            ParameterList param = new ParameterList();
             sb.Append("set xact_abort on begin transaction ");
             for (int i = 0; i < recordList.Count; i++)
             {
@@ -202,12 +221,17 @@ namespace BudgetManageLib
 
                 IDictionaryEnumerator enu = ht.GetEnumerator();
                 sb.Append("update " + BPMDBSetting.DBName + "..Budget_BudgetDetail").Append(" set");
+                int j = 0;
                 while (enu.MoveNext())
                 {
+                    string valueName = "@V" + i + "_" + j++;
+                    decimal value;
+                    decimal.TryParse(Convert.ToString(enu.Value), out value);
+                    param.addParameter(valueName, SqlDbType.Decimal, 0, value);
                     //扣减已申请金额
-                    string colName = enu.Key + "ApplyedMoney";
+                    string colName = (enu.Key + "ApplyedMoney").Replace("]", "]]");
                     sb.Append("\n [" + colName + "]-=");
-                    sb.Append(enu.Value.ToString() + ",");
+                    sb.Append(valueName + ",");
 
                 }
                 sb.Append(" [UpdateDate]=getdate() ");
@@ -218,7 +242,7 @@ namespace BudgetManageLib
 
             sb.Append("commit transaction ");
 
-            rc = DataSource.Execute(sb.ToString(), null);
+            rc = DataSource.Execute(sb.ToString(), param);
             return rc;
         }
 
