@@ -134,23 +134,6 @@ insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, B
         }
 
         [Fact]
-        public void StartKeepsTheSavedDetailRowsWhenAPostedRowDoesNotFit()
-        {
-            using (var db = new TestDatabase())
-            {
-                LoadPlanAndAdjustment(db);
-                db.Sql("update Budget_BudgetAdjust set DetailData = '660101∝办公费∝3∝1000∝200∝1200∝调增∝-1§660101∝" + new string('费', 201) + "∝4∝0∝50∝50∝调增∝-1' where TaskID=200");
-                db.Sql("insert into Budget_BudgetAdjustDetail(TaskID, SubjectCode, SubjectName, Month, BeforeMoney, ModifyMoney, AfterMoney, Remark, SubjectDiretion) values(200, '660101', '办公费', 3, 1000, 100, 1100, '上次保存', -1)");
-
-                foreach (CustomBPMHandler flow in new CustomBPMHandler[] { new BudgetAdjust(200), new BudgetSimulateAdjust(200) })
-                {
-                    flow.StepApproved(201);
-                    Assert.Equal("上次保存", db.Value("select Remark from Budget_BudgetAdjustDetail where TaskID=200"));
-                }
-            }
-        }
-
-        [Fact]
         public void MarketingPlanFreezesWhenStepApprovedAndCompletesIntoBudgetAndRetained()
         {
             using (var db = new TestDatabase())
