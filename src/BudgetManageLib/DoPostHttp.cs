@@ -49,6 +49,7 @@ namespace BudgetManageLib
             }
             catch (WebException we)
             {
+                if (we.Response != null) we.Response.Close();
                 result = we.Message;
             }
             catch (Exception ex)
