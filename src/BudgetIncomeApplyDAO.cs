@@ -105,7 +105,7 @@ namespace BudgetManageLib
             parameters.addParameter("@TaskID",SqlDbType.Int,0,taskID);
 
             DataTable rslts = new DataTable();
-            ReturnCode rc = DataSource.Execute(sql.ToString(), parameters);
+            ReturnCode rc = DataSource.Execute(sql, parameters);
             if (rc.Code == 100)
             {
                 return true;
