@@ -118,8 +118,6 @@ namespace BudgetManageLib
         /// </summary>
         internal ReturnCode UndoModifyIncomeApplyData(List<Hashtable> recordList, int budgetPlanID,int TaskID)
         {
-            ReturnCode rcc;
-  
             StringBuilder sql = new StringBuilder();
             ParameterList parameterList = new ParameterList();
             sql.Append("set xact_abort on begin transaction ");
@@ -148,8 +146,7 @@ namespace BudgetManageLib
                 parameterList.addParameter("@SubjectCode" + i, SqlDbType.NVarChar, 4000, subjectCode);
             }
             sql.Append("commit transaction ");
-            rcc = DataSource.Execute(sql.ToString(), parameterList);
-            return rcc;
+            return DataSource.Execute(sql.ToString(), parameterList);
         }
         #region 分页
         /// <summary>
