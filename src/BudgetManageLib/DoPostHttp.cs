@@ -32,8 +32,7 @@ namespace BudgetManageLib
                 {
                     if (resp.StatusCode != HttpStatusCode.OK)
                     {
-                        string msg = String.Format("POST failed. Received HTTP {0}", resp.StatusCode);
-                        result = msg;
+                        result = String.Format("POST failed. Received HTTP {0}", resp.StatusCode);
                     }
                     else
                     {
