@@ -234,14 +234,12 @@ namespace BudgetManageLib
 
         public override string Approved()
         {
-            string ret1 = IncomeReportComplete("1");
-            return ret1;
+            return IncomeReportComplete("1");
         }
 
         public override string StepApproved(int stepid)
         {
-            string ret2 = IncomeReportComplete("1");
-            return ret2;
+            return IncomeReportComplete("1");
         }
     }
 }
