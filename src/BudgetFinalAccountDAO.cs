@@ -53,7 +53,7 @@ namespace BudgetManageLib
 
         internal BudgetFinalAccountDTO RowToObj(DataRow row)
         {
-            BudgetFinalAccountDTO objBudgetFinalAccount = new BudgetFinalAccountDTO()
+            return new BudgetFinalAccountDTO()
             {
                 ID = PublicFuction.CNullToInt(row["ID"]),
                 Title = PublicFuction.CNullToStr(row["Title"]),
@@ -65,7 +65,6 @@ namespace BudgetManageLib
                 Remark = PublicFuction.CNullToStr(row["Remark"]),
                 OpDate = PublicFuction.CNullToStr(row["OpDate"])
             };
-            return objBudgetFinalAccount;
         }
         /// <summary>
         /// 预算计划选择查询

@@ -64,7 +64,7 @@ namespace BudgetManageLib
 
         private UfidaSubjectDTO RowToObj(System.Data.DataRow row)
         {
-            var dto = new UfidaSubjectDTO
+            return new UfidaSubjectDTO
             {
                 ID = PublicFuction.CNullToInt64(row["ID"]),
                 Direction = PublicFuction.CNullToInt(row["Direction"]),
@@ -74,7 +74,6 @@ namespace BudgetManageLib
                 SubjectCode = PublicFuction.CNullToStr(row["SubjectCode"]),
                 SubjectName = PublicFuction.CNullToStr(row["SubjectName"])
             };
-            return dto;
         }
     }
 }
