@@ -147,7 +147,7 @@ namespace BudgetManageLib
             for (int i = 0; i < childs.Count; i++)
             {
                 if (Childs[i].SubjectCode.Equals(subjectCode))
-                    child = (UfidaSubjectDTO)Childs[i];
+                    child = Childs[i];
                 else if (!Childs[i].IsLeaf)
                 {
                     child = Childs[i].getChildById(subjectCode);
