@@ -794,7 +794,7 @@ namespace BudgetManageLib
             string result = "";
             string sqlStr = "select BudgetYear from " + DbName + "..Budget_BudgetPlan  with(nolock) where TaskID=" + budgetPlanID.ToString() + " ";
             DataTable dt = new DataTable();
-            DataSource.Query(sqlStr.ToString(), null, dt);
+            DataSource.Query(sqlStr, null, dt);
             if (dt != null && dt.Rows.Count > 0)
             {
                 result = dt.Rows[0]["BudgetYear"].ToString();
@@ -802,7 +802,7 @@ namespace BudgetManageLib
 
             dt = new DataTable();
             sqlStr = "select top 1 SubjectCode from Wygl_Charge_UfidaSubject  with(nolock) where OnYear='" + result + "' ";
-            DataSource.Query(sqlStr.ToString(), null, dt);
+            DataSource.Query(sqlStr, null, dt);
             if (dt != null && dt.Rows.Count == 0)
             {
                 result = "";
@@ -819,7 +819,7 @@ namespace BudgetManageLib
             string result = "";
             string sqlStr = "select DepartmentID from " + DbName + "..Budget_BudgetPlan  with(nolock) where TaskID=" + budgetPlanID.ToString() + " ";
             DataTable dt = new DataTable();
-            DataSource.Query(sqlStr.ToString(), null, dt);
+            DataSource.Query(sqlStr, null, dt);
             if (dt != null && dt.Rows.Count > 0)
             {
                 result = dt.Rows[0]["DepartmentID"].ToString();
