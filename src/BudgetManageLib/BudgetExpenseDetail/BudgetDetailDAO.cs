@@ -211,7 +211,7 @@ namespace BudgetManageLib
 
             if (isFromCK.Equals("1"))//走计划
             {
-                if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
+                if (obj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
                     sqlStr.Append("set xact_abort on begin transaction ");
                     sqlStr.AppendLine(" delete " + BPMDBSetting.DBName + "..Budget_ExpenseReportDetail where TaskID=" + obj.TaskID);
@@ -235,7 +235,7 @@ namespace BudgetManageLib
             else
             {
                 sqlStr.Append("set xact_abort on begin transaction ");
-                if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count>0)
+                if (obj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && obj.BudgetExpenseReportDetailList.Count>0)
                 {
                     //报销信息
                     sqlStr.AppendLine(" delete " + BPMDBSetting.DBName + "..Budget_ExpenseReportDetail where TaskID=" + obj.TaskID);
@@ -299,7 +299,7 @@ namespace BudgetManageLib
 
             if (isFromCK.Equals("1"))//走计划
             {
-                if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
+                if (obj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
                     sqlStr.Append("set xact_abort on begin transaction ");
                     for (int j = 0; j < obj.BudgetExpenseReportDetailList.Count; j++)
@@ -333,7 +333,7 @@ namespace BudgetManageLib
             else
             {
                 sqlStr.Append("set xact_abort on begin transaction ");
-                if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
+                if (obj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
                     //报销信息
                     for (int j = 0; j < obj.BudgetExpenseReportDetailList.Count; j++)
@@ -405,7 +405,7 @@ namespace BudgetManageLib
 
             if (isFromCK.Equals("1"))//走计划
             {
-                if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
+                if (obj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
                     sqlStr.Append("set xact_abort on begin transaction ");
                     //报销信息
@@ -437,7 +437,7 @@ namespace BudgetManageLib
             else
             {
                 sqlStr.Append("set xact_abort on begin transaction ");
-                if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
+                if (obj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
                     //报销信息
                     for (int j = 0; j < obj.BudgetExpenseReportDetailList.Count; j++)
@@ -505,7 +505,7 @@ namespace BudgetManageLib
 
             if (isFromCK.Equals("1"))
             {
-                if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
+                if (obj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
                     sqlStr.Append("set xact_abort on begin transaction ");
 
@@ -536,7 +536,7 @@ namespace BudgetManageLib
             else
             {
                 sqlStr.Append("set xact_abort on begin transaction ");
-                if (obj.ReportType == 6 && obj.BudgetExpenseReportDetailList.Count > 0)
+                if (obj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && obj.BudgetExpenseReportDetailList.Count > 0)
                 {
 
                     for (int j = 0; j < obj.BudgetExpenseReportDetailList.Count; j++)
