@@ -450,22 +450,19 @@ namespace BudgetManageLib
         public int CountByYearAndSubject(int year, String subject)
         {
             BudgetDetailDAO budgetDetailDao = new BudgetDetailDAO();
-            int n = budgetDetailDao.CountByYearAndSubject(year, subject);
-            return n;
+            return budgetDetailDao.CountByYearAndSubject(year, subject);
         }
 
         public DataTable Summary(int year, String deID, int displayLayer)
         {
 
-            DataTable dt = new BudgetDetailDAO().Summary(year, deID, displayLayer);
-            return dt;
+            return new BudgetDetailDAO().Summary(year, deID, displayLayer);
         }
 
         public DataTable Summary(int year, String deID, int displayLayer, string ProcessStatusList)
         {
 
-            DataTable dt = new BudgetDetailDAO().Summary(year, deID, displayLayer, ProcessStatusList);
-            return dt;
+            return new BudgetDetailDAO().Summary(year, deID, displayLayer, ProcessStatusList);
         }
         internal decimal GetBudgetFreezeMoney(int budgetPlanID, string subject, int month)
         {
@@ -929,8 +926,7 @@ namespace BudgetManageLib
         {
             decimal preM = GetMonthPreMoney(currMonth, budgetDetailData, addPrevMonth, budgetDetailData.SubjectCode);
             decimal adjustM = GetMonthAdjustReduceFreezeMoney(currMonth, budgetDetailData, addPrevMonth);
-            decimal sliding = Math.Round((preM - adjustM) * 0.01M * budgetDetailData.UfidaSubjectInfo.ReportSlidingPercent, 2);
-            return sliding;
+            return Math.Round((preM - adjustM) * 0.01M * budgetDetailData.UfidaSubjectInfo.ReportSlidingPercent, 2);
         }
 
         /// <summary>
@@ -1528,8 +1524,7 @@ namespace BudgetManageLib
                 Decimal moneyAd = GetMonthAdjustReduceFreezeMoney(month, budgetDetailData, addPrevMonth); //调整减少的金额
                 Decimal monthCallBrotherV = GetMonthCallBrotherMoney(month, budgetDetailData, addPrevMonth);     //已经调用的姐妹科目金额 
                 Decimal moneyReportSliding = GetMonthReportSlidingMoney(month, budgetDetailData, addPrevMonth);     //报销可带入
-                Decimal returnV = (monthPreM + moneyReportSliding - monthRealV - moneyDendReprot - moneyAd - monthCallBrotherV);
-                return returnV;
+                return (monthPreM + moneyReportSliding - monthRealV - moneyDendReprot - moneyAd - monthCallBrotherV);
             }
         }
         /// <summary>
@@ -1618,8 +1613,7 @@ namespace BudgetManageLib
         }
         public DataTable Summary(long budgetPlanID)
         {
-            DataTable dt = new BudgetDetailDAO().Summary(budgetPlanID);
-            return dt;
+            return new BudgetDetailDAO().Summary(budgetPlanID);
         }
 
         public DataTable GetBudgetExpenseReport(int year, string startmonth, string endmonth, string deID, int displayLayer, string ProcessStatusList)
@@ -1638,14 +1632,12 @@ namespace BudgetManageLib
         public DataTable SummaryByDepartment(int year, String deID, string startmonth, string endmonth, int displayLayer, string ProcessStatusList)
         {
 
-            DataTable dt = new BudgetDetailDAO().SummaryByDepartment(year, deID, startmonth, endmonth, displayLayer, ProcessStatusList);
-            return dt;
+            return new BudgetDetailDAO().SummaryByDepartment(year, deID, startmonth, endmonth, displayLayer, ProcessStatusList);
         }
         public DataTable SummaryByDepartmentV(int year, String deID, string startmonth, string endmonth, int displayLayer, string ProcessStatusList)
         {
 
-            DataTable dt = new BudgetDetailDAO().SummaryByDepartmentV(year, deID, startmonth, endmonth, displayLayer, ProcessStatusList);
-            return dt;
+            return new BudgetDetailDAO().SummaryByDepartmentV(year, deID, startmonth, endmonth, displayLayer, ProcessStatusList);
         }
 
         /// <summary>
