@@ -453,7 +453,7 @@ namespace BudgetManageLib
             ParameterList param = new ParameterList();
             param.addParameter("@TaskID", SqlDbType.Int, 0, TaskID);
             DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Execute(oql.ToString(), param);
+            ReturnCode rc = DataSource.Execute(oql, param);
             if (rc.Code == 100)
             { return true; }
             else
@@ -466,7 +466,7 @@ namespace BudgetManageLib
             param.addParameter("@TaskID", SqlDbType.Int, 0, TaskID);
             param.addParameter("@PayDate", SqlDbType.VarChar, 0, PayDate);
             DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Execute(oql.ToString(), param);
+            ReturnCode rc = DataSource.Execute(oql, param);
             return rc;
         }
         internal DataTable QueryPayeeInfo(string handleAccount, string fieldName, string fieldValue)
