@@ -466,8 +466,7 @@ namespace BudgetManageLib
             param.addParameter("@TaskID", SqlDbType.Int, 0, TaskID);
             param.addParameter("@PayDate", SqlDbType.VarChar, 0, PayDate);
             DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Execute(oql, param);
-            return rc;
+            return DataSource.Execute(oql, param);
         }
         internal DataTable QueryPayeeInfo(string handleAccount, string fieldName, string fieldValue)
         {
