@@ -724,7 +724,7 @@ namespace BudgetManageLib
                                 if (int.TryParse(monthStr, out month))
                                 {
                                     decimal money = 0;
-                                    if (expObj.ReportType == 6 && expObj.BudgetExpenseReportDetailList.Count > 0)
+                                    if (expObj.ReportType == (int)BudgetManageGlobal.BudgetExpenseReportType.采购招待费报销 && expObj.BudgetExpenseReportDetailList.Count > 0)
                                     {
                                         money = BudgetDetail.GetCanReportMoneyByApply(month, bdD, false);
                                     }
