@@ -705,8 +705,7 @@ namespace BudgetManageLib
         #region 退回提交人修改(撤消再启动） (还要做预算冻结，还原解冻还原处理）
         public override string PickBackRestart(bool fromBPM)
         {
-            string err = ExpenseReportCancel(fromBPM);
-            return err;
+            return ExpenseReportCancel(fromBPM);
         }
 
         #endregion
@@ -929,8 +928,7 @@ namespace BudgetManageLib
         public DataTable QueryPayeeInfo(string handleAccount, string fieldValue,string fieldName)
         {
             BudgetExpenseReportDAO objDAO = new BudgetExpenseReportDAO();
-            DataTable dt = objDAO.QueryPayeeInfo(handleAccount, fieldName, fieldValue);
-            return dt;
+            return objDAO.QueryPayeeInfo(handleAccount, fieldName, fieldValue);
         }
         /// <summary>
         /// 费用报销 预算任务号查询

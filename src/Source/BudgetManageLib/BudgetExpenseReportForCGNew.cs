@@ -598,8 +598,7 @@ namespace BudgetManageLib
         #endregion
         public override string PickBackRestart(bool fromBPM)
         {
-            string str = ExpenseReportCancel(fromBPM);
-            return str;
+            return ExpenseReportCancel(fromBPM);
         }
         public DataTable Summary(string BeginDate, string EndDate, string DepartmentID, string code, long UserID)
         {

@@ -615,8 +615,7 @@ namespace BudgetManageLib
 
         public override string PickBackRestart(bool fromBPM)
         {
-            string result = ExpenseReportCancel(fromBPM);
-            return result;
+            return ExpenseReportCancel(fromBPM);
         }
         #endregion
 
@@ -627,8 +626,7 @@ namespace BudgetManageLib
             {
                 EndDate = DateTime.Now.ToString();
             }
-            DataTable dt = new BudgetExpenseReportDAO().Summary(BeginDate, EndDate, DepartmentID, code, UserID);
-            return dt;
+            return new BudgetExpenseReportDAO().Summary(BeginDate, EndDate, DepartmentID, code, UserID);
         }
         #endregion
 
