@@ -157,7 +157,7 @@ namespace BudgetManageLib
             }
             else
             {
-                DataSource.Query(sqlWhere.ToString(), null, dt);
+                DataSource.Query(sqlWhere, null, dt);
             }
             return dt;
         }
@@ -216,8 +216,8 @@ namespace BudgetManageLib
             ParameterList param = new ParameterList();
             param.addParameter("@TaskID", SqlDbType.Int, 0, TaskID);
             DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Execute(sql.ToString(), param);
-            if ((int)rc.Code == 100)
+            ReturnCode rc = DataSource.Execute(sql, param);
+            if (rc.Code == 100)
             {
                 return true;
             }
@@ -239,7 +239,7 @@ namespace BudgetManageLib
             ParameterList param = new ParameterList();
             param.addParameter("@BudgetTaskID", SqlDbType.Int, 0, budgetTaskID);
             param.addParameter("@OtherMatterTaskID", SqlDbType.Int, 0, omTaskID);
-            return DataSource.Execute(sql.ToString(), param);
+            return DataSource.Execute(sql, param);
         }
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace BudgetManageLib
             string sql = "update " + DbName + "..BPM_OtherMatterFlow set BudgetTaskID=-1 where BudgetTaskID=@BudgetTaskID";
             ParameterList param = new ParameterList();
             param.addParameter("@BudgetTaskID", SqlDbType.Int, 0, budgetTaskID);
-            return DataSource.Execute(sql.ToString(), param);
+            return DataSource.Execute(sql, param);
         }
     }
 }
