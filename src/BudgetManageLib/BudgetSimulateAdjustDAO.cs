@@ -203,7 +203,7 @@ namespace BudgetManageLib
             }
             else
             {
-                DataSource.Query(strSql.ToString(), null, dt);
+                DataSource.Query(strSql, null, dt);
             }
             return dt;
         }
@@ -261,7 +261,7 @@ namespace BudgetManageLib
             ParameterList pl = new ParameterList();
             pl.addParameter("@TaskID", SqlDbType.Int, 0, TaskID);
             DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Execute(strSql.ToString(), pl);
+            ReturnCode rc = DataSource.Execute(strSql, pl);
             if (rc.Code == 100)
             {
                 return true;
@@ -281,7 +281,7 @@ namespace BudgetManageLib
             ParameterList pl = new ParameterList();
             pl.addParameter("@BudgetTaskID", SqlDbType.Int, 0, budgetTaskID);
             pl.addParameter("@OtherMatterTaskID", SqlDbType.Int, 0, omTaskID);
-            return DataSource.Execute(strSql.ToString(), pl);
+            return DataSource.Execute(strSql, pl);
         }
 
         /// <summary>
@@ -294,7 +294,7 @@ namespace BudgetManageLib
             string strSql = "update " + DbName + "..BPM_OtherMatterFlow set BudgetTaskID=-1 where BudgetTaskID=@BudgetTaskID";
             ParameterList pl = new ParameterList();
             pl.addParameter("@BudgetTaskID", SqlDbType.Int, 0, budgetTaskID);
-            return DataSource.Execute(strSql.ToString(), pl);
+            return DataSource.Execute(strSql, pl);
         }
     }
 }
