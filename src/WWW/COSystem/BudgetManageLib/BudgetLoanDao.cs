@@ -448,7 +448,7 @@ namespace BudgetManageLib
             ParameterList param = new ParameterList();
             param.addParameter("@TaskID", SqlDbType.Int, 0, TaskID);
             DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Execute(strSql.ToString(), param);
+            ReturnCode rc = DataSource.Execute(strSql, param);
             if (rc.Code == 100) return true;
             else return false;
         }
