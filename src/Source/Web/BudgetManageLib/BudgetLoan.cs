@@ -979,7 +979,7 @@ namespace BudgetManageLib
                 dto = new BudgetLoanDto();
                 dto = dao.RowToObj(dt.Rows[0]);
             }
-            return dto as BudgetLoanDto;
+            return dto;
         }
 
         public List<BudgetERDetailDTO> GetLoanDetailList()
