@@ -817,8 +817,7 @@ namespace BudgetManageLib
         /// </summary>
         public override string PickBackRestart(bool fromBPM)
         {
-            string result = this.BudgetAdjustCancel(fromBPM);
-            return result;
+            return this.BudgetAdjustCancel(fromBPM);
         }
 
         /// <summary>

@@ -670,8 +670,7 @@ namespace BudgetManageLib
 
         public override string PickBackRestart(bool fromBPM)
         {
-            string result = BudgetSimulateAdjustCancel(fromBPM);
-            return result;
+            return BudgetSimulateAdjustCancel(fromBPM);
         }
 
         public override string Abort(bool fromBPM)

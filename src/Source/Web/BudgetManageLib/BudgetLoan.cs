@@ -697,8 +697,7 @@ namespace BudgetManageLib
         /// <returns></returns>
         public override string PickBackRestart(bool fromBPM)
         {
-            string result = this.ExpenseReportCancel(fromBPM);
-            return result;
+            return this.ExpenseReportCancel(fromBPM);
         }
         #endregion
         public DataTable Summary(string BeginDate, string EndDate, string DepartmentID, string code, long UserID)
