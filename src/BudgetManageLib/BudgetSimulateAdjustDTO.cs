@@ -270,27 +270,27 @@ namespace BudgetManageLib
                     _budgetAdjustDetailDTO = new List<BudgetAdjustDetailDTO>();
                     if (!String.IsNullOrEmpty(DetailData))
                     {
-                        string[] texts = DetailData.Split((char)167);
-                        for(int i=0; i<texts.Length; i++)
+                        string[] detailArray = DetailData.Split((char)167);
+                        for(int i=0; i<detailArray.Length; i++)
                         {
-                            if(String.IsNullOrEmpty(texts[i])){
+                            if(String.IsNullOrEmpty(detailArray[i])){
                                 continue;
                             }
-                            string[] texts1 = texts[i].Split((char)8733);
+                            string[] detailRowArray = detailArray[i].Split((char)8733);
                             BudgetAdjustDetailDTO item = new BudgetAdjustDetailDTO();
 
-                            if(texts1.Length >= 7)
+                            if(detailRowArray.Length >= 7)
                             {
-                                item.SubjectCode = texts1[0];
-                                item.SubjectCodeName = texts1[1];
-                                item.Month = COSystemLib.Base.PublicFuction.CNullToInt(texts1[2]);
-                                item.BeforeMoney = COSystemLib.Base.PublicFuction.CNullToDec(texts1[3]);
-                                item.ModifyMoney = COSystemLib.Base.PublicFuction.CNullToDec(texts1[4]);
-                                item.AfterMoney = COSystemLib.Base.PublicFuction.CNullToDec(texts1[5]);
-                                item.Remark = texts1[6];
-                                if (texts1.Length > 7)
+                                item.SubjectCode = detailRowArray[0];
+                                item.SubjectCodeName = detailRowArray[1];
+                                item.Month = COSystemLib.Base.PublicFuction.CNullToInt(detailRowArray[2]);
+                                item.BeforeMoney = COSystemLib.Base.PublicFuction.CNullToDec(detailRowArray[3]);
+                                item.ModifyMoney = COSystemLib.Base.PublicFuction.CNullToDec(detailRowArray[4]);
+                                item.AfterMoney = COSystemLib.Base.PublicFuction.CNullToDec(detailRowArray[5]);
+                                item.Remark = detailRowArray[6];
+                                if (detailRowArray.Length > 7)
                                 {
-                                    item.SubjectDiretion = COSystemLib.Base.PublicFuction.CNullToInt(texts1[7]);
+                                    item.SubjectDiretion = COSystemLib.Base.PublicFuction.CNullToInt(detailRowArray[7]);
                                 }
                                 item.TaskID = this.TaskID;
                                 item.TermID = i + 1;
