@@ -180,8 +180,7 @@ namespace BudgetManageLib
         /// <returns></returns>
         public override string PickBackRestart(bool fromBPM)
         {
-            string strFromStepID = ExpenseApplyCancel();
-            return strFromStepID;
+            return ExpenseApplyCancel();
         }
         /// <summary>
         /// 越过之前检查业务数据是否有效
@@ -501,9 +500,8 @@ namespace BudgetManageLib
             BudgetExpenseApplyDTO dto = FindByTaskID();
             if (dto != null)
             {
-                int budgetPlanID = dto.BudgetPlanID;
 
-                return ExpenseApplyCancel(dto.ApplyDataRecordList, budgetPlanID);
+                return ExpenseApplyCancel(dto.ApplyDataRecordList, dto.BudgetPlanID);
 
             }
             else
