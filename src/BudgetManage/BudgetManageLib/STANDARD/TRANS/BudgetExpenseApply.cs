@@ -131,8 +131,8 @@ namespace BudgetManageLib
         {
             string[] strToStepNames = GetStepNames(toStepIDs);
             string strErrmsg = "";
-            string strFromStepID = GetStepName(fromStepID);
-            if (FIRST_NODENAME.Equals(strFromStepID))
+            string strFromStepName = GetStepName(fromStepID);
+            if (FIRST_NODENAME.Equals(strFromStepName))
             {
                 if (Array.IndexOf(strToStepNames, FIRST_NODENAME) == -1)
                 {
@@ -157,8 +157,8 @@ namespace BudgetManageLib
         public override bool BeforeRecedeBack(int fromStepID, int[] toStepIDs)
         {
             string[] strToStepNames = GetStepNames(toStepIDs);
-            string strFromStepID = GetStepName(fromStepID);
-            if (FIRST_NODENAME.Equals(strFromStepID))
+            string strFromStepName = GetStepName(fromStepID);
+            if (FIRST_NODENAME.Equals(strFromStepName))
             {
                 if (Array.IndexOf(strToStepNames, FIRST_NODENAME) == -1)
                 {
@@ -190,10 +190,10 @@ namespace BudgetManageLib
         /// <returns></returns>
         public override bool BeforeJump(bool fromBPM, int[] fromStepIds, string toStepName)
         {
-            string[] strFromStepIdes = GetStepNames(fromStepIds);
+            string[] strFromStepNames = GetStepNames(fromStepIds);
             bool result = true;
             //如果从提交申请节点跳转出来就要检查业务有效性
-            if (Array.IndexOf(strFromStepIdes, FIRST_NODENAME) > -1)
+            if (Array.IndexOf(strFromStepNames, FIRST_NODENAME) > -1)
             {
                 if (!FIRST_NODENAME.Equals(toStepName))
                 {
@@ -220,9 +220,9 @@ namespace BudgetManageLib
         }
         public override string Jump(bool fromBPM, int[] fromStepIds, string toStepName)
         {
-            string[] strFromStepIdes = GetStepNames(fromStepIds);
+            string[] strFromStepNames = GetStepNames(fromStepIds);
             string errMsg = "";
-            if (Array.IndexOf(strFromStepIdes, FIRST_NODENAME) > -1)
+            if (Array.IndexOf(strFromStepNames, FIRST_NODENAME) > -1)
             {
                 if (!FIRST_NODENAME.Equals(toStepName))
                 {
