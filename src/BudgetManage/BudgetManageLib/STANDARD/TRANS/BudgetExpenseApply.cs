@@ -675,7 +675,7 @@ namespace BudgetManageLib
 
             //添加数据权限
             SystemRoleRight systemRoleRight = new SystemRoleRight();
-            EViewRight viewRight = systemRoleRight.GetViewRight(Convert.ToInt64(userID), "303217");
+            EViewRight viewRight = systemRoleRight.GetViewRight(userID, "303217");
             string safeAccount = BudgetExpenseApplyDAO.EscapeSql(account);
             condition = condition + " and (a.ApplyAccount='"+safeAccount+"' or 'admin'='"+safeAccount+"' or a.TaskID in (select TaskID from "+BPMDBSetting.DBName+"..BPMInstProcSteps where  HandlerAccount='" + safeAccount + "' and ProcessName='" + BudgetExpenseApplyDAO.EscapeSql(this.processName) + "') ";
             if (viewRight == EViewRight.OnlyPersonal || EViewRight.NoView == viewRight)
