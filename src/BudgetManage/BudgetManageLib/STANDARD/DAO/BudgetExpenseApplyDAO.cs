@@ -189,7 +189,7 @@ namespace BudgetManageLib
             ParameterList param = new ParameterList();
             param.addParameter("@TaskID", SqlDbType.Int, 0, taskID);
             DataTable table = new DataTable();
-            ReturnCode rc = DataSource.Execute(sql.ToString(), param);
+            ReturnCode rc = DataSource.Execute(sql, param);
             if (rc.Code == 100)
                 return true;
             else
