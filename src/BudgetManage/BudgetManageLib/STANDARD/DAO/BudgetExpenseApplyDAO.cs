@@ -90,8 +90,7 @@ namespace BudgetManageLib
             }
             sb.Append("commit transaction ");
 
-            ReturnCode rc = DataSource.Execute(sb.ToString(), param);
-            return rc;
+            return DataSource.Execute(sb.ToString(), param);
         }
 
         internal ReturnCode ExpenseApplyComplete(List<Hashtable> recordList, int budgetPlanID)
@@ -132,8 +131,7 @@ namespace BudgetManageLib
             }
             sb.Append("commit transaction ");
 
-            ReturnCode rc = DataSource.Execute(sb.ToString(), param);
-            return rc;
+            return DataSource.Execute(sb.ToString(), param);
         }
         /// <summary>
         /// 解冻申请金额
@@ -144,7 +142,6 @@ namespace BudgetManageLib
         /// <returns></returns>
         internal ReturnCode UnFreezeExpenseApplyData(List<Hashtable> recordList, int planID, int taskID)
         {
-            ReturnCode rc;
             System.Text.StringBuilder sb = new StringBuilder();
             ParameterList param = new ParameterList();
             sb.Append("set xact_abort on begin transaction ");
@@ -175,8 +172,7 @@ namespace BudgetManageLib
             }
             sb.Append("commit transaction ");
 
-             rc = DataSource.Execute(sb.ToString(), param);
-            return rc;
+             return DataSource.Execute(sb.ToString(), param);
         }
         #endregion
 
@@ -209,7 +205,6 @@ namespace BudgetManageLib
         /// <returns></returns>
         internal ReturnCode UndoModifyExpenseApplyData(List<Hashtable> recordList, int budgetPlanID,int TaskID)
         {
-            ReturnCode rc;
             System.Text.StringBuilder sb = new StringBuilder();
             ParameterList param = new ParameterList();
             sb.Append("set xact_abort on begin transaction ");
@@ -242,8 +237,7 @@ namespace BudgetManageLib
 
             sb.Append("commit transaction ");
 
-            rc = DataSource.Execute(sb.ToString(), param);
-            return rc;
+            return DataSource.Execute(sb.ToString(), param);
         }
 
         internal DataTable FindAfterSerial(int taskID)
