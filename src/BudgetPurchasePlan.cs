@@ -234,8 +234,7 @@ namespace BudgetManageLib
         /// <returns></returns>
         public override string PickBackRestart(bool fromBPM)
         {
-            string b = ExpenseApplyCancel();
-            return b;
+            return ExpenseApplyCancel();
         }
         /// <summary>
         /// 跳转前处理
@@ -375,8 +374,7 @@ namespace BudgetManageLib
                 }
                 else
                 {
-                    string message = ExpenseApplyCancel();
-                    return message;
+                    return ExpenseApplyCancel();
                 }
             }
             else
@@ -586,8 +584,7 @@ namespace BudgetManageLib
             BudgetPurchasePlanDTO obj = FindByTaskID();
             if (obj != null)
             {
-                int planID = obj.BudgetPlanID;
-                return this.ExpenseApplyCancel(obj.ApplyDataRecordList, planID);
+                return this.ExpenseApplyCancel(obj.ApplyDataRecordList, obj.BudgetPlanID);
             }
             else
             {
@@ -818,8 +815,7 @@ namespace BudgetManageLib
 
         public DataTable BudgetPurchasePlanDetail(int PurchasePlanID)
         {
-            DataTable bp = dao.BudgetPurchasePlanDetail(PurchasePlanID);
-            return bp;
+            return dao.BudgetPurchasePlanDetail(PurchasePlanID);
         }
     }            
 }
