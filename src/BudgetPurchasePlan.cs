@@ -175,7 +175,7 @@ namespace BudgetManageLib
         {
            
             string[] toStepNameArr = GetStepNames(toStepIDs);
-            string b = "";
+            string errMsg = "";
             string fromStepName = GetStepName(fromStepID);
 
             //1.退回到制单节点,并退回人是由制单节点退回  ，重新计算经费申请
@@ -185,18 +185,18 @@ namespace BudgetManageLib
             {
                 if (Array.IndexOf(toStepNameArr, FIRST_NODENAME) == -1)
                 {
-                    b = ExpenseApplyStart();
+                    errMsg = ExpenseApplyStart();
                 }
             }
             else
             {
                 if (Array.IndexOf(toStepNameArr, FIRST_NODENAME) > -1)
                 {
-                    b = ExpenseApplyCancel();
+                    errMsg = ExpenseApplyCancel();
                 }
             }
 
-            return b;
+            return errMsg;
 
         }
 
@@ -295,7 +295,7 @@ namespace BudgetManageLib
         {
 
             string[] fromStepNameArr = GetStepNames(fromStepIds);
-            string b = "";
+            string errMsg = "";
 
             //1.退回到制单节点,并退回人是由制单节点退回  ，重新计算经费申请
             //2.退回到其它节点,并退回人是由制单节点退回  ，取消经费申请
@@ -303,18 +303,18 @@ namespace BudgetManageLib
             {
                 if (!FIRST_NODENAME.Equals(toStepName))
                 {
-                    b = ExpenseApplyStart();
+                    errMsg = ExpenseApplyStart();
                 }
             }
             else
             {
                 if (FIRST_NODENAME.Equals(toStepName))
                 {
-                    b = ExpenseApplyCancel();
+                    errMsg = ExpenseApplyCancel();
                 }
             }
 
-            return b;
+            return errMsg;
         }
 
         /// <summary>
@@ -325,7 +325,7 @@ namespace BudgetManageLib
         public override string Continue(bool fromBPM)
         {
           
-            string b = "";
+            string errMsg = "";
             //看流程是否由制单节点进行恢复
             DataTable dt = this.GetLastHumanStep(fromBPM);
             if (dt.Rows.Count > 0)
@@ -333,7 +333,7 @@ namespace BudgetManageLib
                 if (FIRST_NODENAME.Equals(PublicFuction.CNullToStr(dt.Rows[0]["NodeName"])))
                 {
                     //通过内核调用重新开始节点方法（此方法中，不需要发送任何业务操作）
-                    return b;
+                    return errMsg;
                 }
                 else//1.恢复到制单节点  ，设置申请冻结金额
                 {
@@ -352,8 +352,8 @@ namespace BudgetManageLib
             }
             else
             {
-                b = "流程步骤有误!";
-                return b;
+                errMsg = "流程步骤有误!";
+                return errMsg;
             }
         }
 
@@ -417,7 +417,7 @@ namespace BudgetManageLib
         /// <returns></returns>
         public override bool BeforeContinue(bool fromBPM)
         {          
-            bool b = true;
+            bool flag = true;
 
             //用来计算报销冻结金额的OBJ对象
             BudgetExpenseReportDAO caDao = new BudgetExpenseReportDAO();
@@ -429,7 +429,7 @@ namespace BudgetManageLib
                 if (FIRST_NODENAME.Equals(PublicFuction.CNullToStr(dt.Rows[0]["NodeName"])))
                 {
                     //不验证
-                    return b;
+                    return flag;
                 }
                 else//1.恢复到制单节点  ，设置申请冻结金额
                 {
@@ -438,7 +438,7 @@ namespace BudgetManageLib
                     ReturnCode code = ApplyMoneyValidate(obj);
                     if (code.Code < 0)
                     {
-                        b = false;
+                        flag = false;
                         throw new NSBPMException(code.Summary);
                     }
 
@@ -447,7 +447,7 @@ namespace BudgetManageLib
                     if (dtRe != null && dtRe.Rows.Count > 0)
                     {
                         string msgRe = this.GetExistsAfterSerailErrorMessage(dtRe);
-                        b = false;
+                        flag = false;
 
                         throw new NSBPMException(msgRe);
                     }
@@ -455,10 +455,10 @@ namespace BudgetManageLib
             }
             else
             {
-                b = false;
+                flag = false;
                 throw new NSBPMException("流程步骤有误!");
             }
-            return b;
+            return flag;
         }
 
         /// <summary>
@@ -468,19 +468,19 @@ namespace BudgetManageLib
         /// <returns></returns>
         public override bool BeforeDelete(bool fromBPM)
         {
-            bool b = true;
+            bool flag = true;
 
             DataTable dt = dao.FindAfterSerial(base.TaskID);
             if (dt != null && dt.Rows.Count > 0)
             {
                 string msg = this.GetExistsAfterSerailErrorMessage(dt);
-                b = false;
+                flag = false;
                 throw new NSBPMException(msg);
             }
 
-            b = true;
+            flag = true;
 
-            return b;
+            return flag;
         }
 
         #region 获取错误提示信息
