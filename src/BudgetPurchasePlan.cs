@@ -802,15 +802,15 @@ namespace BudgetManageLib
         public List<BudgetPurchasePlanDTO> GetListByQuery(int pageSize, int currentPage, string condition, string orderby, out int totalCount)
         {
             DataTable dt = dao.GetByQuery(pageSize, currentPage, condition, orderby, out totalCount);
-            List<BudgetPurchasePlanDTO> obj = new List<BudgetPurchasePlanDTO>();
+            List<BudgetPurchasePlanDTO> list = new List<BudgetPurchasePlanDTO>();
             BudgetPurchasePlanDTO bp = null;
             foreach (DataRow row in dt.Rows)
             {
                 bp = new BudgetPurchasePlanDTO();
                 bp.FillPropertyValueAuto<BudgetPurchasePlanDTO>(row, bp);
-                obj.Add(bp);
+                list.Add(bp);
             }
-            return obj;
+            return list;
         }
 
         public DataTable BudgetPurchasePlanDetail(int PurchasePlanID)
