@@ -258,7 +258,7 @@ and a.BudgetPlanID = @BudgetPlanID and a.ApplyMonth = @ApplyMonth and a.TaskID <
             ParameterList param = new ParameterList();
             param.addParameter("@TaskID", SqlDbType.Int, 0, taskID);
             DataTable tableResult = new DataTable();
-            ReturnCode code = DataSource.Execute(sql.ToString(), param);
+            ReturnCode code = DataSource.Execute(sql, param);
             if (code.Code == 100)
             {
                 return true;
