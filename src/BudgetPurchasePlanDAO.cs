@@ -243,8 +243,7 @@ and a.BudgetPlanID = @BudgetPlanID and a.ApplyMonth = @ApplyMonth and a.TaskID <
                 param.addParameter("@S" + i, SqlDbType.NVarChar, 0, subjectCode);
             }
             sqlTemp.Append("commit transaction ");
-            ReturnCode code = DataSource.Execute(sqlTemp.ToString(), param);
-            return code;
+            return DataSource.Execute(sqlTemp.ToString(), param);
         }
 
         /// <summary>
@@ -310,8 +309,7 @@ and a.BudgetPlanID = @BudgetPlanID and a.ApplyMonth = @ApplyMonth and a.TaskID <
                 param.addParameter("@S" + i, SqlDbType.NVarChar, 0, subjectCode);
             }
             sqlTemp.Append("commit transaction ");
-            ReturnCode code = DataSource.Execute(sqlTemp.ToString(), param);
-            return code;
+            return DataSource.Execute(sqlTemp.ToString(), param);
         }
 
         /// <summary>
