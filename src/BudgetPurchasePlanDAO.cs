@@ -347,10 +347,10 @@ and a.BudgetPlanID = @BudgetPlanID and a.ApplyMonth = @ApplyMonth and a.TaskID <
 
         public DataTable BudgetPurchasePlanDetail(int PurchasePlanID)
         {
-            string condition = "select * from " + BPMDBSetting.DBName + "..Budget_PurchasePlanDetail  where TaskID = " + PurchasePlanID.ToString();
+            string sql = "select * from " + BPMDBSetting.DBName + "..Budget_PurchasePlanDetail  where TaskID = " + PurchasePlanID.ToString();
 
             DataTable dtReturn = new DataTable();
-            DataSource.Query(condition, null, dtReturn);
+            DataSource.Query(sql, null, dtReturn);
             return dtReturn;
         }
         
