@@ -36,32 +36,32 @@ namespace BudgetManageLib
                     if (!string.IsNullOrEmpty(DetailData))
                     {
 
-                        string[] strarr1 = DetailData.Split('§');
-                        for (int i = 0; i < strarr1.Length; i++)
+                        string[] dataRows = DetailData.Split('§');
+                        for (int i = 0; i < dataRows.Length; i++)
                         {
-                            if (string.IsNullOrEmpty(strarr1[i]))
+                            if (string.IsNullOrEmpty(dataRows[i]))
                                 continue;
-                            string[] strarr2 = strarr1[i].Split('∝');
-                            BudgetPurchasePlanDetailDTO budget1 = new BudgetPurchasePlanDetailDTO();
-                            if (strarr2.Length >= 10)
+                            string[] dataCols = dataRows[i].Split('∝');
+                            BudgetPurchasePlanDetailDTO detailObj = new BudgetPurchasePlanDetailDTO();
+                            if (dataCols.Length >= 10)
                             {
-                                budget1.SubjectCode = strarr2[0];
-                                budget1.SubjectName = strarr2[1];
-                                budget1.CurrMonthMoneyPre = PublicFuction.CNullToDec(strarr2[2]);
-                                budget1.CanApplyMoney = PublicFuction.CNullToDec(strarr2[3]);
+                                detailObj.SubjectCode = dataCols[0];
+                                detailObj.SubjectName = dataCols[1];
+                                detailObj.CurrMonthMoneyPre = PublicFuction.CNullToDec(dataCols[2]);
+                                detailObj.CanApplyMoney = PublicFuction.CNullToDec(dataCols[3]);
 
-                                budget1.Name = PublicFuction.CNullToStr(strarr2[4]);
-                                budget1.Unit = PublicFuction.CNullToStr(strarr2[5]);
-                                budget1.Price = PublicFuction.CNullToDec(strarr2[6]);
-                                budget1.CountNum = PublicFuction.CNullToDec(strarr2[7]);
+                                detailObj.Name = PublicFuction.CNullToStr(dataCols[4]);
+                                detailObj.Unit = PublicFuction.CNullToStr(dataCols[5]);
+                                detailObj.Price = PublicFuction.CNullToDec(dataCols[6]);
+                                detailObj.CountNum = PublicFuction.CNullToDec(dataCols[7]);
 
-                                budget1.ApplyMoney = PublicFuction.CNullToDec(strarr2[8]);
-                                budget1.ApplyRemark = PublicFuction.CNullToStr(strarr2[9]);
+                                detailObj.ApplyMoney = PublicFuction.CNullToDec(dataCols[8]);
+                                detailObj.ApplyRemark = PublicFuction.CNullToStr(dataCols[9]);
 
-                                budget1.TaskID = this.TaskID;
-                                budget1.TermID = i + 1;
+                                detailObj.TaskID = this.TaskID;
+                                detailObj.TermID = i + 1;
 
-                                _purchasePlanDetailList.Add(budget1);
+                                _purchasePlanDetailList.Add(detailObj);
                             }
                         }
                     }
@@ -190,12 +190,12 @@ namespace BudgetManageLib
                 List<Hashtable> returnList = new List<Hashtable>();
                 if (!string.IsNullOrEmpty(ApplyData))
                 {
-                    string[] strArr1 = ApplyData.Split('※');
-                    for (int i = 0; i < strArr1.Length; i++)
+                    string[] rowArray = ApplyData.Split('※');
+                    for (int i = 0; i < rowArray.Length; i++)
                     {
-                        if (!string.IsNullOrEmpty(strArr1[i]))
+                        if (!string.IsNullOrEmpty(rowArray[i]))
                         {
-                            Hashtable hash = PublicFunction.Str2HashTable(strArr1[i]);
+                            Hashtable hash = PublicFunction.Str2HashTable(rowArray[i]);
                             returnList.Add(hash);
                         }
                     }
