@@ -498,7 +498,7 @@ namespace BudgetManageLib
             }
             else
             {
-                throw new NSBPMException(rs.Summary.ToString());
+                throw new NSBPMException(rs.Summary);
             }
         }
         #endregion 
