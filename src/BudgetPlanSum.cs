@@ -189,7 +189,7 @@ namespace BudgetManageLib
             }
             else
             {
-                throw new NSBPMException(result.Summary.ToString());
+                throw new NSBPMException(result.Summary);
             }
         }
 
@@ -440,7 +440,7 @@ namespace BudgetManageLib
             }
             else
             {
-                throw new NSBPMException(result.Summary.ToString());
+                throw new NSBPMException(result.Summary);
             }
         }
 
