@@ -36,7 +36,7 @@ namespace BudgetManageLib
             try
             {
                 ParameterList cmdParameter = new ParameterList();
-                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, this.TaskID);
                 cmdParameter.addParameter("@UserID", SqlDbType.BigInt, 0, (HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1"));
                 string sqlString = "Budget_BudgetPlanSum_BPM_RecedeRestart";
                 result = DataSource.RunProc(sqlString, cmdParameter, dt);
@@ -78,7 +78,7 @@ namespace BudgetManageLib
             try
             {
                 ParameterList cmdParameter = new ParameterList();
-                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, this.TaskID);
                 cmdParameter.addParameter("@UserID", SqlDbType.BigInt, 0, (HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1"));
                 string sqlString = "Budget_BudgetPlanSum_BPM_RecedeRestart";
                 result = DataSource.RunProc(sqlString, cmdParameter, dt);
@@ -120,7 +120,7 @@ namespace BudgetManageLib
             try
             {
                 ParameterList cmdParameter = new ParameterList();
-                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, this.TaskID);
                 cmdParameter.addParameter("@UserID", SqlDbType.BigInt, 0, (HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1"));
                 string sqlString = "Budget_BudgetPlanSum_BPM_Delete";
                 result = DataSource.RunProc(sqlString, cmdParameter, dt);
@@ -163,7 +163,7 @@ namespace BudgetManageLib
             try
             {
                 ParameterList cmdParameter = new ParameterList();
-                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, this.TaskID);
                 cmdParameter.addParameter("@UserID", SqlDbType.BigInt, 0, (HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1"));
                 string sqlString = "Budget_BudgetPlanSum_BPM_BeforeDelete";
                 result = DataSource.RunProc(sqlString, cmdParameter, dt);
@@ -205,7 +205,7 @@ namespace BudgetManageLib
             try
             {
                 ParameterList cmdParameter = new ParameterList();
-                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, this.TaskID);
                 cmdParameter.addParameter("@UserID", SqlDbType.BigInt, 0, (HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1"));
                 string sqlString = "Budget_BudgetPlanSum_BPM_Delete";
                 result = DataSource.RunProc(sqlString, cmdParameter, dt);
@@ -247,7 +247,7 @@ namespace BudgetManageLib
             try
             {
                 ParameterList cmdParameter = new ParameterList();
-                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, this.TaskID);
                 cmdParameter.addParameter("@UserID", SqlDbType.BigInt, 0, (HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1"));
                 string sqlString = "Budget_BudgetPlanSum_BPM_Delete";
                 result = DataSource.RunProc(sqlString, cmdParameter, dt);
@@ -341,7 +341,7 @@ namespace BudgetManageLib
             try
             {
                 ParameterList cmdParameter = new ParameterList();
-                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                cmdParameter.addParameter("@TaskID", SqlDbType.Int, 0, this.TaskID);
                 cmdParameter.addParameter("@UserID", SqlDbType.BigInt, 0, (HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1"));
                 string sqlString = "Budget_BudgetPlanSum_BPM_Approved";
                 result = DataSource.RunProc(sqlString, cmdParameter, dt);
