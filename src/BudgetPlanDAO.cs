@@ -116,7 +116,7 @@ namespace BudgetManageLib
             DataTable dtbl = new DataTable();
             ParameterList pList = new ParameterList();
             pList.addParameter("@UserID", SqlDbType.BigInt, 0, UserID);
-            DataSource.Query(strBld.ToString(), pList, dtbl);
+            DataSource.Query(strBld, pList, dtbl);
 
             return dtbl;
         }
@@ -169,7 +169,7 @@ namespace BudgetManageLib
             DataTable dtbl = new DataTable();
             ParameterList pList = new ParameterList();
             pList.addParameter("@UserID", SqlDbType.BigInt, 0, UserID);
-            DataSource.Query(strBld.ToString(), pList, dtbl);
+            DataSource.Query(strBld, pList, dtbl);
 
             return dtbl;
         }
