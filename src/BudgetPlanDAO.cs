@@ -107,7 +107,7 @@ namespace BudgetManageLib
         }
         public DataTable QueryWithPermission(string condition, long UserID)
         {
-            string strBld = "select a.*,t.State from " + DbName + "..Budget_BudgetPlan a," + DbName + "..BPMInstTasks t,System_UserDepartmentRight udr,System_Department d " +
+            string sql = "select a.*,t.State from " + DbName + "..Budget_BudgetPlan a," + DbName + "..BPMInstTasks t,System_UserDepartmentRight udr,System_Department d " +
                 " where a.TaskID = t.TaskID and t.State<>'Deleted' and a.DepartmentID like 'ObtelixOU://' + convert(varchar,udr.DepartmentID) +'-' + '%'" +
                 " and convert(varchar,udr.DepartmentID) = d.DepartmentID and udr.UserID=@UserID"+
                 condition+
@@ -116,7 +116,7 @@ namespace BudgetManageLib
             DataTable dtbl = new DataTable();
             ParameterList pList = new ParameterList();
             pList.addParameter("@UserID", SqlDbType.BigInt, 0, UserID);
-            DataSource.Query(strBld, pList, dtbl);
+            DataSource.Query(sql, pList, dtbl);
 
             return dtbl;
         }
@@ -161,7 +161,7 @@ namespace BudgetManageLib
 
         public DataTable QueryWithPermissionForMarket(string condition, long UserID)
         {
-            string strBld = "select a.*,t.State from " + DbName + "..Budget_BudgetPlan a WITH(NOLOCK)\r\n" +
+            string sql = "select a.*,t.State from " + DbName + "..Budget_BudgetPlan a WITH(NOLOCK)\r\n" +
                 "left join " + DbName + "..BPMInstTasks t WITH(NOLOCK) on a.TaskID = t.TaskID\r\n" +
                 " where t.State<>'Deleted' and (a.PrecinctID = 0 or a.PrecinctID in (select HouseID from CRM_OperatorHouse WITH(NOLOCK) where OperatorCode = @UserID)) \r\n"+
                  condition + " order by a.TaskID desc";
@@ -169,7 +169,7 @@ namespace BudgetManageLib
             DataTable dtbl = new DataTable();
             ParameterList pList = new ParameterList();
             pList.addParameter("@UserID", SqlDbType.BigInt, 0, UserID);
-            DataSource.Query(strBld, pList, dtbl);
+            DataSource.Query(sql, pList, dtbl);
 
             return dtbl;
         }
